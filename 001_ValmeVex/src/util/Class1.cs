@@ -1,0 +1,10 @@
+/*
+ * An empty internal class with no members and no behaviour.
+ */
+namespace ValmeVex.util
+{
+    class Class1
+    {
+    }
+
+}

@@ -1,0 +1,8 @@
+using WpfFormsLib.forms;
+
+namespace QuaroNia
+{
+    public class NoAkctabak502 : NoAkctabak501
+    {
+    }
+}

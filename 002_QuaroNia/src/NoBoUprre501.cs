@@ -1,0 +1,9 @@
+using WpfFormsLib;
+
+namespace QuaroNia
+{
+    public class NoBoUprre501 : QuaroNia.forms.fns.Boupr.NoBoUpr503
+	{
+
+	}
+}

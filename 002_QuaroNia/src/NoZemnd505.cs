@@ -1,0 +1,6 @@
+namespace QuaroNia
+{
+    class NoZemnd505 : NoZemnd504
+    {
+    }
+}

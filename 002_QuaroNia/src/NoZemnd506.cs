@@ -1,0 +1,6 @@
+namespace QuaroNia
+{
+    class NoZemnd506 : NoZemnd505
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using RennefenUchetLib.fns;
+using WpfFormsLib.classes.elements;
+using WpfFormsLib.classes.nabivalka;
+using WpfFormsLib.classes.nabivalka.panelext;
+
+namespace QuaroNia.forms.fns.Buhotch
+{
+    public class NoBuhotch510 : NoBuhotch509
+    {
+        protected override string KapRezTagName => "Капитал";
+    }
+    
+}
