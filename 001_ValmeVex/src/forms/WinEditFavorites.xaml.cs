@@ -7,7 +7,6 @@
  * right-hand grid.
  */
 using CommonWpfLib.forms;
-using LorveTecLib.ee;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

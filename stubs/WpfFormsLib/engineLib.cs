@@ -1,0 +1,127 @@
+// Stand-in for the maker's WpfFormsLib.engineLib: the shared state and helpers that the program
+// calls (messages, log, CU folder, settings, references, abonents, journal).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using CommonLib.SQL;
+using WpfFormsLib.classes;
+using WpfFormsLib.classes.nabivalka.dirs;
+
+namespace WpfFormsLib
+{
+    public static class engineLib
+    {
+        public const string REF_CUSTOM_NAME = "ref_custom.xml";
+
+        public static string loginCurrent;
+        public static string VerProg = "1.0";
+        public static string db_ver;
+        public static string ConnStr;
+        public static string KO_14 = "КО";
+        public static bool IsDevMode;
+        public static Abonent abnCurr;
+        public static UserCU user_cu;
+        public static SettHelperLocal settLocal;
+        public static SettHelper2 settHelper = new SettHelper2(getFull_CU_path("settings.xml"));
+        public static List<DirGeneric> listDirs = DirGeneric.getDirs().ToList();
+
+        public static string getFull_CU_pathOnly() => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CU");
+
+        public static string getFull_CU_path(string name) => Path.Combine(getFull_CU_pathOnly(), name);
+
+        public static string getTmpDir() => getFull_CU_path("tmp");
+
+        public static string getRef() => getFull_CU_path("ref.xml");
+
+        public static string getProgName() => "ValmeVex";
+
+        public static void log(string s, bool toScreen = true)
+        {
+            try
+            {
+                File.AppendAllText(getFull_CU_path("log.txt"), DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss ") + s + Environment.NewLine);
+            }
+            catch (Exception) { }
+        }
+
+        public static void tell(string s) => MessageBox.Show(s, "Сообщение");
+
+        public static void tell(string format, params object[] args) => tell(string.Format(format, args));
+
+        public static void tell(UIElement content) =>
+            new Window { Title = "Сообщение", Content = content, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterScreen }.ShowDialog();
+
+        public static bool ask(string s) => MessageBox.Show(s, "Вопрос", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+
+        public static void runEx(Exception ex)
+        {
+            log(ex.ToString());
+            tell(ex.Message);
+        }
+
+        public static void setIcon(Window w) { }
+
+        public static void setIconAndBackground(Window w) => setIcon(w);
+
+        public static object getResource(string key) => Application.Current?.TryFindResource(key);
+
+        /// <summary>Shows the group's elements only in dev mode.</summary>
+        public static void setVisToGroup(params UIElement[] els)
+        {
+            foreach (var e in els) e.Visibility = IsDevMode ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>"100 56 36" gives "64 38 24".</summary>
+        public static string getHexByDec(string s) =>
+            string.Join(" ", s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(a => int.Parse(a).ToString("X2")));
+
+        /// <summary>The local database named by the first line of CU\conn.txt; a Jet provider means Jet.</summary>
+        public static DinamicSQLGeneric getSql()
+        {
+            var conn = File.ReadAllLines(getFull_CU_path("conn.txt"))[0];
+            var type = conn.IndexOf("Jet.OLEDB", StringComparison.OrdinalIgnoreCase) >= 0 ? MyDBType.JETDB : MyDBType.MSSQL;
+            return new DinamicSQLGeneric(conn, type);
+        }
+
+        /// <summary>Runs the upgrade script (batches split on GO lines) and stores its version.</summary>
+        public static void updateDb(DinamicSQLGeneric sql, string file, string ver)
+        {
+            var batches = System.Text.RegularExpressions.Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$",
+                System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            foreach (var b in batches.Where(b => !string.IsNullOrWhiteSpace(b)))
+                sql.ExecuteNonQuery(b);
+            sql.ExecuteNonQuery("update [ver] set ver_value=@par1", ver);
+            db_ver = ver;
+        }
+
+        /// <summary>References live in ref.xml; nothing extra is kept in the database here.</summary>
+        public static void loadRefsFromDb(Action act) => act?.Invoke();
+
+        /// <summary>From five years back to next year, as strings.</summary>
+        public static void loadYears(ComboBox cb)
+        {
+            cb.Items.Clear();
+            for (int y = DateTime.Now.Year - 5; y <= DateTime.Now.Year + 1; y++) cb.Items.Add(y.ToString());
+        }
+
+        public static string[] verbosePeriod(int p) => new[] { ((Periods)p).ToString(), ((Periods)p).ToString().Replace('_', ' ') };
+
+        public static string verbosePerCat(PerCat c) => PeriodItem.verbose(c);
+
+        public static void loadAbonentsToCombo(DinamicSQLGeneric sql, ComboBox cb, bool withDeleted)
+        {
+            cb.Items.Clear();
+            foreach (var a in Abonent.loadAll(sql, withDeleted)) cb.Items.Add(a);
+        }
+
+        /// <summary>Writes one journal row.</summary>
+        public static void addLogToDB(DinamicSQLGeneric sql, int abnId, int formId, string operation, string text) =>
+            sql.ExecuteNonQuery("insert into journal (jr_abn_id, jr_form_id, jr_operation, jr_text, jr_date) values (@par1, @par2, @par3, @par4, getdate())",
+                abnId, formId, operation, text);
+
+        public static Stream getStreamFromFile(string fn) => File.OpenRead(fn);
+    }
+}
