@@ -35,7 +35,6 @@ using WpfFormsLib.classes;
 using WpfFormsLib.classes.procInfos;
 using WpfFormsLib.classes.nabivalka.dirs;
 using WpfFormsLib.classes.nabivalka.abn;
-using WpfFormsLib.classes.abn;
 using WpfFormsLib.forms;
 using WpfFormsLib.uc;
 
@@ -213,6 +212,11 @@ namespace ValmeVex
         private int lastCol = -1;
 
         ListViewHelper helper = new ListViewHelper();
+
+        /// <summary>
+        /// Several users share the database: the user column, list refresh and journal are shown.
+        /// </summary>
+        bool IsMultyUser { get; set; }
 
         public Window1()
         {

@@ -24,7 +24,6 @@ using CommonLib;
 using CommonLib.SQL;
 using CommonLib.util;
 using CommonWpfLib.utils;
-using LorveTecLib;
 using WpfFormsLib;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
@@ -632,6 +631,44 @@ namespace ValmeVex {
             else
             {
                 tbLicenseInStatusBar.Visibility = Visibility.Collapsed;
+            }
+        }
+
+        /// <summary>
+        /// Shows the processors that pass filter. The column the list was sorted by is kept in
+        /// lastCol and sorted again after the reload.
+        /// </summary>
+        private void loadFormsToListView(ListView lv, List<ProcInfo> list, ref int lastCol, Func<ProcInfo, bool> filter) {
+            var cols = (lv.View as GridView).Columns;
+            if(lv.Items.SortDescriptions.Count > 0)
+            {
+                var sorted = lv.Items.SortDescriptions[0].PropertyName;
+                lastCol = cols.ToList().FindIndex(c => (c.DisplayMemberBinding as System.Windows.Data.Binding)?.Path.Path == sorted);
+            }
+            lv.ItemsSource = list.Where(filter).ToList();
+            if(lastCol >= 0 && lastCol < cols.Count)
+            {
+                var path = (cols[lastCol].DisplayMemberBinding as System.Windows.Data.Binding).Path.Path;
+                lv.Items.SortDescriptions.Add(new System.ComponentModel.SortDescription(path, System.ComponentModel.ListSortDirection.Ascending));
+            }
+        }
+
+        private void showFormsCount() {
+            tbFormsCount.Text = "Форм: " + listView1.Items.Count;
+        }
+
+        /// <summary>
+        /// Selects and shows the form that was opened last (lastFormIdeny), if it is in the list.
+        /// </summary>
+        private void findLastForm() {
+            foreach(ProcInfo p in listView1.Items)
+            {
+                if(p.getIdentifier() == lastFormIdeny)
+                {
+                    listView1.SelectedItem = p;
+                    listView1.ScrollIntoView(p);
+                    return;
+                }
             }
         }
 

@@ -23,13 +23,11 @@ using WpfFormsLib.classes;
 using System.Data;
 using System.Xml;
 using WpfFormsLib.classes.procInfos;
-using CommonLib.SQL.models;
 using WpfFormsLib.classes.nabivalka.dirs;
 using WpfFormsLib.classes.nabivalka.abn;
 using WpfFormsLib.forms;
 using System.Runtime.CompilerServices;
 using WpfFormsLib;
-using CommonLib.exceptions;
 
 
 namespace ValmeVex
@@ -158,16 +156,6 @@ namespace ValmeVex
             }
             fi1 = null;
             return false;
-        }
-
-        /// <summary>
-        /// Doubles single quotes so the text can sit inside a T-SQL string literal, e.g. O'Neil
-        /// becomes O''Neil. Null is returned unchanged and string.Format then writes it as empty
-        /// text.
-        /// </summary>
-        static string escapeSql(string s)
-        {
-            return s == null ? null : s.Replace("'", "''");
         }
 
         /// <summary>
@@ -726,6 +714,15 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
         {
             return engineLib.user_cu.Id.ToString() + getLoginAndWorkstation();
 
+        }
+
+        /// <summary>
+        /// The login and the workstation as one word, e.g. "user@WS1": lock rows keep it as the
+        /// second space-separated token of their operation text.
+        /// </summary>
+        string getLoginAndWorkstation()
+        {
+            return ((engineLib.loginCurrent ?? "") + "@" + Environment.MachineName).Replace(" ", "");
         }
 
         /// <summary>

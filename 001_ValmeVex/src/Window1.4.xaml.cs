@@ -124,7 +124,89 @@ namespace ValmeVex
         /// </summary>
         private void cbPeriods_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (isReloadПериодичность) return;
             refreshList();
+        }
+
+        /// <summary>
+        /// выбор направления: периодичность gets the period categories of the direction's forms,
+        /// sorted with perCatSorter, and its first one is chosen
+        /// </summary>
+        private void cbDir1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (isReset || cbDir1.SelectedItem == null) return;
+            isReloadDir = true;
+            периодичность.Items.Clear();
+            var cats = mapPerCats[getSelectedDir().GetType()];
+            cats.Sort(perCatSorter);
+            foreach (var pc in cats)
+                периодичность.Items.Add(new ComboBoxItem() { Content = engineLib.verbosePerCat(pc), Tag = pc });
+            isReloadDir = false;
+            if (периодичность.Items.Count > 0) периодичность.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// выбор периодичности: cbPeriods1 gets the periods of the category, and its first one is
+        /// chosen, which reloads the list
+        /// </summary>
+        private void периодичность_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (isReloadDir || периодичность.SelectedItem == null) return;
+            isReloadПериодичность = true;
+            cbPeriods1.Items.Clear();
+            var dir = getSelectedDir();
+            foreach (var p in PeriodItem.Map[getPerCatFromItem(периодичность.SelectedItem)])
+            {
+                p.setCurrDir(dir);
+                cbPeriods1.Items.Add(p);
+            }
+            isReloadПериодичность = false;
+            if (cbPeriods1.Items.Count > 0) cbPeriods1.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// выбор формы в списке
+        /// </summary>
+        private void listView1_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var pi = listView1.SelectedItem as ProcInfo;
+            if (pi != null) setToolBarsDependOfCurFormInfo(pi.FormInfo);
+        }
+
+        /// <summary>
+        /// настройки: on OK the settings are saved
+        /// </summary>
+        private void settings_Click(object sender, RoutedEventArgs e)
+        {
+            var w = new WinSettings(engineLib.settHelper);
+            w.Owner = this;
+            if (w.ShowDialog() == true)
+                saveSettings();
+        }
+
+        /// <summary>
+        /// Runs act on the FormInfo of the form selected in the list, with its file path set.
+        /// Without a selection the user is told so, unless silent.
+        /// </summary>
+        void runCurrentForm(Action<FormInfo> act, bool silent)
+        {
+            var pi = listView1.SelectedItem as ProcInfo;
+            if (pi == null || pi.FormInfo == null)
+            {
+                if (!silent) tellFormNotSelected();
+                return;
+            }
+            setFullPath(pi.FormInfo);
+            act(pi.FormInfo);
+        }
+
+        /// <summary>
+        /// The login, the workstation and the form's period for journal texts, e.g. " user@WS1
+        /// kvartal_1-2024"; PanelJournal finds a document's rows by that period.
+        /// </summary>
+        string getLoginAndWorkstationAndPeriod(FormInfo fi)
+        {
+            return " " + getLoginAndWorkstation() + " " + fi.PeriodOnForm.getFull();
         }
         /// <summary>
         /// выбор года
@@ -245,6 +327,22 @@ namespace ValmeVex
             {
                 // Failures in creating or running the processor are reported through runEx instead
                 // of propagating to the button handler.
+                runEx(e);
+            }
+        }
+
+        /// <summary>
+        /// Opens the current correction of a saved form with action "CHANGE".
+        /// </summary>
+        void edit2(FormInfo fi1)
+        {
+            try
+            {
+                FormProcGeneric pro = fi1.createProcessor();
+                runForm1(fi1, pro, "CHANGE", getLoginAndWorkstationAndPeriod(fi1), (fi) => new CorrInfo(fi.Corr));
+            }
+            catch (Exception e)
+            {
                 runEx(e);
             }
         }

@@ -8,29 +8,21 @@ using CommonWpfLib.components;
 using CommonWpfLib.utils.check;
 using Microsoft.Win32;
 using System.Resources;
+using System.Collections.Generic;
 using WpfFormsLib.classes;
+using WpfFormsLib.classes.procInfos;
 using WpfFormsLib.classes.nabivalka.abn;
-using WpfFormsLib.classes.nabivalka.blocking;
 using WpfFormsLib.classes.nabivalka.dirs;
-using WpfFormsLib.classes.nabivalka.img;
-using WpfFormsLib.classes.nabivalka.menu;
-using WpfFormsLib.classes.nabivalka.plugins;
 using WpfFormsLib.forms;
 using System.Windows;
 using System.Data.Common;
 using static WpfFormsLib.engineLib;
-using static wpflib.pathLib;
-using WpfFormsLib.classes.nabivalka.rep.style;
-using static wpflib.xmlLib.xmlEngineLib;
 using System.Runtime.CompilerServices;
-using static WpfFormsLib.classes.nabivalka.rep.repSys1;
-using WpfFormsLib.classes.nabivalka.rep.columns;
 using System.Windows.Controls.Primitives;
 using Label = System.Windows.Controls.Label;
 using TextBox = System.Windows.Controls.TextBox;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
-using WpfFormsLib.classes.nabivalka.rep;
 using CommonWpfLib.utils;
 
 namespace ValmeVex
@@ -69,6 +61,16 @@ namespace ValmeVex
                 // (admin/WS1)", so it can be appended directly to other text.
                 return " (" + getWhoBlockedWithoutBracets() + ")";
             }
+        }
+
+        /// <summary>
+        /// The Tag of a cbDir1 item: a direction and the processors of its forms.
+        /// </summary>
+        private class DIR_KEEPER
+        {
+            public DirGeneric Dir { get; set; }
+
+            public List<ProcInfo> ProcInfoList { get; set; }
         }
 
         private class CorrInfo

@@ -10,7 +10,6 @@
  */
 using CommonLib.SQL;
 using CommonLib.util;
-using CommonLib.log;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -23,10 +22,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using LorveTec.util;
 using WpfFormsLib.classes;
 using WpfFormsLib.forms;
-using WpfFormsLib.classes.xmlSchemas;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.dirs;
 using WpfFormsLib.classes.nabivalka.abn;

@@ -223,6 +223,35 @@ namespace ValmeVex
         }
 
         /// <summary>
+        /// Asks for a Rosstat template, with WinForDialog beside the file dialog showing the
+        /// template's name, and for the region, then adds the form through createRosstatCustomForm
+        /// and reloads the lists when it was added.
+        /// </summary>
+        private void createRosstatCustomFormWithAsk()
+        {
+            var dlg = new WpfCustomFileDialog.OpenFileDialog<ValmeVex.forms.WinForDialog>();
+            dlg.Filter = "XML|*.xml";
+            if (dlg.ShowDialog(this) != true) return;
+
+            string regeon = FormAskString.askString("Код региона", this, ss => !String.IsNullOrWhiteSpace(ss));
+            if (String.IsNullOrWhiteSpace(regeon)) return;
+
+            var panelEditor = new EditorPanel();
+            var cfi = createRosstatCustomForm(panelEditor, engineLib.getFull_CU_pathOnly(), dlg.FileName, regeon.Trim());
+            engineLib.tell(cfi.ResultInfo);
+            if (cfi == panelEditor.cfi1)
+                reloadAllAfterCustomRosstat();
+        }
+
+        /// <summary>
+        /// Orders period categories as the PerCat values are declared, from the shortest period.
+        /// </summary>
+        private int perCatSorter(PerCat a, PerCat b)
+        {
+            return ((int)a).CompareTo((int)b);
+        }
+
+        /// <summary>
         /// Deletion needs the custom reference file on disk. It offers only entries whose ProcInfo
         /// is ProcInfoRosstat with Version equal to the custom marker. If either check fails, the
         /// user is told and the handler stops.

@@ -48,6 +48,42 @@ namespace WpfCustomFileDialog
         event Action<IFileDlgExt, string> EventFileNameChanged;
     }
 
+    /// <summary>
+    /// An open-file dialog: a path box with a browse button, and the add-on window T shown beside
+    /// it, told of every path typed or chosen.
+    /// </summary>
+    public class OpenFileDialog<T> : IFileDlgExt where T : WindowAddOnBase, new()
+    {
+        public event Action<IFileDlgExt, string> EventFileNameChanged;
+
+        public string Filter { get; set; }
+
+        public string FileName { get; private set; }
+
+        public bool? ShowDialog(Window owner)
+        {
+            var path = new TextBox { Margin = new Thickness(4) };
+            var browse = new Button { Content = "Обзор...", Margin = new Thickness(4) };
+            var w = new CommonWpfLib.forms.WinCommonDialog { Title = "Выбор файла", Owner = owner, Width = 500, SizeToContent = SizeToContent.Height };
+            var dock = new DockPanel();
+            DockPanel.SetDock(browse, Dock.Right);
+            dock.Children.Add(browse);
+            dock.Children.Add(path);
+            w.init(dock);
+            var addOn = new T { ParentDlg = this, Owner = w };
+            path.TextChanged += (s, e) => EventFileNameChanged?.Invoke(this, path.Text);
+            browse.Click += (s, e) =>
+            {
+                var ofd = new Microsoft.Win32.OpenFileDialog { Filter = Filter };
+                if (ofd.ShowDialog(w) == true) path.Text = ofd.FileName;
+            };
+            w.Loaded += (s, e) => { addOn.Left = w.Left + w.ActualWidth; addOn.Top = w.Top; addOn.Show(); };
+            var res = w.ShowDialog();
+            FileName = path.Text;
+            return res == true && System.IO.File.Exists(FileName);
+        }
+    }
+
     /// <summary>A window shown beside a file dialog; ParentDlg is the dialog.</summary>
     public class WindowAddOnBase : Window
     {

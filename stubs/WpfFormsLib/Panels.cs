@@ -2,6 +2,7 @@
 // PanelJournal, WinOrganiz): plain WPF with just what the program's code uses.
 using System;
 using System.Linq;
+using System.Xml;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -13,8 +14,82 @@ using WpfFormsLib.classes;
 
 namespace WpfFormsLib.forms
 {
-    public partial class PanelNabivalka
+    public interface IPanelNabivalka
     {
+        bool IsMody { get; }
+        bool close_panel_Click(object sender, RoutedEventArgs e);
+        FormProcGeneric getProc();
+    }
+
+    /// <summary>
+    /// The data-entry panel of a form. Here it shows the form's title and saves its document
+    /// (the form's DocXml, or its template file) as a calculation of FormInfo's correction.
+    /// </summary>
+    public class PanelNabivalka : DockPanel, IPanelNabivalka
+    {
+        private readonly FormProcGeneric proc;
+        private DinamicSQLGeneric sql;
+
+        public PanelNabivalka(FormProcGeneric proc, Abonent abn, object owner, bool isReadOnly, bool passCorr)
+        {
+            this.proc = proc;
+            proc.setAbn(abn);
+            IsReadOnly = isReadOnly;
+            var bar = new StackPanel { Orientation = Orientation.Horizontal };
+            var save = new Button { Content = "Сохранить", Margin = new Thickness(2), IsEnabled = !isReadOnly };
+            var close = new Button { Content = "Закрыть", Margin = new Thickness(2) };
+            save.Click += (s, e) => { try { this.save(); } catch (Exception ex) { engineLib.runEx(ex); } };
+            close.Click += (s, e) => close_panel_Click(s, e);
+            bar.Children.Add(save);
+            bar.Children.Add(close);
+            SetDock(bar, Dock.Top);
+            Children.Add(bar);
+            Children.Add(new TextBlock { Margin = new Thickness(4), Text = proc.FormInfo.ProcInfo.Title + ", " + abn?.NameOrFio + ", корр. " + proc.FormInfo.Corr });
+            Loaded += (s, e) => OnTabLoad?.Invoke(this);
+        }
+
+        public SaverUser saverInUser { get; set; }
+        public string LogMode { get; set; }
+        public string LoginAndWorkstationAndPeriod { get; set; }
+        public int BlockId { get; private set; } = -1;
+        public bool IsReadOnly { get; }
+        public bool IsMody => false;
+        public event Action<PanelNabivalka> OnTabLoad;
+        public Action<PanelNabivalka, bool> OnCloseForm { get; set; }
+
+        public void setBlockId(int id, DinamicSQLGeneric sql)
+        {
+            BlockId = id;
+            this.sql = sql;
+        }
+
+        public FormProcGeneric getProc() => proc;
+
+        /// <summary>Closes the panel; a null sender means the program is exiting.</summary>
+        public bool close_panel_Click(object sender, RoutedEventArgs e)
+        {
+            OnCloseForm?.Invoke(this, sender == null);
+            return true;
+        }
+
+        private void save()
+        {
+            var fi = proc.FormInfo;
+            var doc = fi.DocXml;
+            if (doc == null)
+            {
+                doc = new XmlDocument();
+                if (System.IO.File.Exists(fi.FilePathWithExt)) doc.Load(fi.FilePathWithExt);
+                else doc.LoadXml("<Файл/>");
+            }
+            var fn = System.IO.Path.GetTempFileName();
+            doc.Save(fn);
+            fi.insertPure1(FormInfo.getArhivedBlob(fn), -1);
+            engineLib.addLogToDB(sql, fi.AbnId.Value, fi.Id, LogMode ?? "CHANGE", "Корр " + fi.Corr + LoginAndWorkstationAndPeriod);
+            LogMode = "CHANGE";
+            engineLib.tell("Сохранено");
+        }
+
         public static void setEnableToButtons(bool b, params ButtonBase[] buttons)
         {
             foreach (var x in buttons) setButtEnab(x, b);
@@ -95,6 +170,23 @@ namespace WpfFormsLib.classes.nabivalka.abn
             res.getXml();
             res.updateToDb(sql);
             return res;
+        }
+    }
+}
+
+namespace WpfFormsLib.forms
+{
+    /// <summary>The journal rows of a form, abonent and period (jr_text holds the period).</summary>
+    public class PanelJournal : ListView
+    {
+        public PanelJournal(DinamicSQLGeneric sql, int formId, int abnId, int corr, string period)
+        {
+            var gv = new GridView();
+            foreach (var c in new[] { "JR_DATE", "JR_OPERATION", "JR_TEXT" })
+                gv.Columns.Add(new GridViewColumn { Header = c.Substring(3), DisplayMemberBinding = new System.Windows.Data.Binding("[" + c + "]") });
+            View = gv;
+            ItemsSource = sql.ExecuteQuery("select jr_date, jr_operation, jr_text from journal where jr_form_id=@par1 and jr_abn_id=@par2 and jr_text like @par3 order by jr_date desc",
+                formId, abnId, "%" + period + "%");
         }
     }
 }

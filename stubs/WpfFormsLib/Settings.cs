@@ -68,7 +68,7 @@ namespace WpfFormsLib.classes
         }
 
         public int LastAbnId { get => getInt(); set => set(value); }
-        public int LastDirIndex { get => getInt(); set => set(value); }
+        public int LastDirIndex { get => getInt(0); set => set(value); }
         public int PerIndex { get => getInt(); set => set(value); }
         public int PerCatIndex { get => getInt(); set => set(value); }
         public string PerCatName { get => get(); set => set(value); }

@@ -28,6 +28,11 @@ namespace WpfFormsLib
         public static SettHelper2 settHelper = new SettHelper2(getFull_CU_path("settings.xml"));
         public static List<DirGeneric> listDirs = DirGeneric.getDirs().ToList();
 
+        /// <summary>Rows of the local [reference] table by category, then code.</summary>
+        public static Dictionary<string, Dictionary<string, string>> references = new Dictionary<string, Dictionary<string, string>>();
+
+        private static DinamicSQLGeneric sqlLocal;
+
         public static string getFull_CU_pathOnly() => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CU");
 
         public static string getFull_CU_path(string name) => Path.Combine(getFull_CU_pathOnly(), name);
@@ -83,7 +88,8 @@ namespace WpfFormsLib
         {
             var conn = File.ReadAllLines(getFull_CU_path("conn.txt"))[0];
             var type = conn.IndexOf("Jet.OLEDB", StringComparison.OrdinalIgnoreCase) >= 0 ? MyDBType.JETDB : MyDBType.MSSQL;
-            return new DinamicSQLGeneric(conn, type);
+            sqlLocal = new DinamicSQLGeneric(conn, type);
+            return sqlLocal;
         }
 
         /// <summary>Runs the upgrade script (batches split on GO lines) and stores its version.</summary>
@@ -97,8 +103,14 @@ namespace WpfFormsLib
             db_ver = ver;
         }
 
-        /// <summary>References live in ref.xml; nothing extra is kept in the database here.</summary>
-        public static void loadRefsFromDb(Action act) => act?.Invoke();
+        /// <summary>Reads the [reference] rows through the connection that getSql made, then runs act.</summary>
+        public static void loadRefsFromDb(Action act)
+        {
+            references = sqlLocal.ExecuteQuery("select ref_category, ref_key, ref_value from [reference]")
+                .GroupBy(r => (string)r["REF_CATEGORY"])
+                .ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["REF_KEY"], r => r["REF_VALUE"] as string));
+            act?.Invoke();
+        }
 
         /// <summary>From five years back to next year, as strings.</summary>
         public static void loadYears(ComboBox cb)
