@@ -1,4 +1,3 @@
-using CommonWpfLib.Files;
 using CommonWpfLib.utils;
 using System.Windows;
 using WpfFormsLib;
@@ -6,7 +5,6 @@ using WpfFormsLib.classes;
 using WpfFormsLib.classes.fake.boxes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.forms;
-using WpfFormsLib.forms.xmlrab;
 
 namespace QuaroNia
 {

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib;
+using WpfFormsLib.forms;
 
 namespace QuaroNia
 {

@@ -14,7 +14,6 @@ using WpfFormsLib;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.forms;
-using WpfFormsLib.forms.fns.doh;
 
 namespace QuaroNia
 {

@@ -14,8 +14,6 @@ using WpfFormsLib.forms;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
 
-using RennefenUchetLib;
-using RennefenUchetRes;
 using System.Windows.Documents;
 using CommonWpfLib.utils;
 namespace QuaroNia

@@ -7,14 +7,11 @@ using System.Windows.Controls;
 using System.Xml;
 using WpfFormsLib;
 using WpfFormsLib.classes;
-using WpfFormsLib.classes.infos;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.panelext;
-using WpfFormsLib.classes.xmlproc;
 using WpfFormsLib.forms;
 using System.Linq;
 using WpfFormsLib.classes.procInfos;
-using Addit;
 using System.Windows.Media.Animation;
 
 namespace QuaroNia

@@ -4,13 +4,10 @@ using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.panelext;
 using WpfFormsRes.forms.fns.ndpi;
 using System.Xaml;
-using WpfFormsLib.doc;
 using System.Windows;
 using System.Windows.Controls;
-using WpfFormsLib.functions;
 using System.Security.Policy;
 using System.Security.Cryptography;
-using RennefenUchetLib;
 
 
 namespace QuaroNia {

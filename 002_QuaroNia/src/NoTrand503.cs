@@ -1,4 +1,5 @@
 using System;
+using RennefenUchetLib;
 using System.Collections.Generic;
 using System.Linq;
 using WpfFormsLib.classes;
@@ -7,13 +8,11 @@ using System.Windows.Controls;
 using WpfFormsLib;
 
 using System.Xml;
-using RennefenUchetLib;
 using CommonWpfLib.utils;
 using WpfFormsLib.forms;
 using QuaroNia;
 using WpfFormsLib.classes.nabivalka;
 using CommonLib;
-using RennefenUchet.impl.ns.print.options;
 
 namespace QuaroNia
 {

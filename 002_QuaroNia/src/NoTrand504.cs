@@ -1,10 +1,6 @@
-using RennefenFileLib;
-using RennefenUchetRes.Extensions;
 using QuaroNia;
-using CommonLib.struc;
 using CommonLib.util;
 using CommonWpfLib.utils;
-using ComponentsExtNameSpace;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,8 +1,6 @@
-using RennefenUchetRes.Extensions;
 using QuaroNia;
 using CommonLib.util;
 using CommonWpfLib.utils;
-using ComponentsExtNameSpace;
 using System.Windows.Controls;
 
 namespace QuaroNia

@@ -1,9 +1,6 @@
-using RennefenUchetRes.Extensions;
 using QuaroNia;
-using CommonLib.struc;
 using CommonLib.util;
 using CommonWpfLib.utils;
-using ComponentsExtNameSpace;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,12 +10,10 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Xml;
-using TemplatesDbLib;
 using WpfFormsLib;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.forms;
-using WpfFormsLib.utils;
 
 namespace QuaroNia
 {

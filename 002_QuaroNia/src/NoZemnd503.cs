@@ -9,10 +9,8 @@ using System.Windows.Controls;
 using System.Xml;
 using WpfFormsLib;
 using WpfFormsLib.classes;
-using WpfFormsLib.classes.excel;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.forms;
-using WpfFormsLib.forms.nabivalka;
 
 namespace QuaroNia
 {

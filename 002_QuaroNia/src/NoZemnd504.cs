@@ -1,17 +1,10 @@
 using System;
 using System.Linq;
 using System.Xml;
-using CommonLib.Components;
 using WpfFormsLib;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
-using WpfFormsLib.controls;
 using WpfFormsLib.forms;
-using WpfFormsRes.forms;
-using WpfFormsRes.forms.nabivalka;
-using WpfFormsRes.forms.pfr;
-using WpfFormsRes.forms.pfr.zvolneniya_po_zemle;
-using WpfFormsRes.Properties;
 
 namespace QuaroNia
 {

@@ -37,6 +37,12 @@ namespace CommonLib.util
         }
 
         public static bool isDigitString(string s) => s.Length > 0 && s.All(char.IsDigit);
+
+        /// <summary>"1,5" and "1.5" give 1.5; blank or not a number gives null.</summary>
+        public static double? getDoubleOrNull(this string s) =>
+            double.TryParse((s ?? "").Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
+
+        public static double getDouble(string s) => getDoubleOrNull(s) ?? 0;
     }
 
     /// <summary>
@@ -68,10 +74,23 @@ namespace CommonLib
 {
     public static class XmlUtils
     {
+        /// <summary>The attribute's value, or null when the node lacks it.</summary>
+        public static string ReadAttr(this XmlNode n, string name) => n?.Attributes?[name]?.Value;
+
         /// <summary>Sets (or, with create, adds) an attribute of the element.</summary>
         public static void SetAttr(this XmlElement e, string name, string value, bool create)
         {
             if (create || e.HasAttribute(name)) e.SetAttribute(name, value);
         }
+    }
+}
+
+namespace CommonLib.utils
+{
+    public static class StringExt
+    {
+        /// <summary>The number in s; blank gives 0, other text that is no number 0 with zeroIfEmpty and NaN without.</summary>
+        public static double getDouble(this string s, bool zeroIfEmpty) =>
+            util.CommonUtils.getDoubleOrNull(s) ?? (zeroIfEmpty || string.IsNullOrWhiteSpace(s) ? 0 : double.NaN);
     }
 }

@@ -94,7 +94,7 @@ namespace CommonWpfLib.components.gridsort
 
         public int RowCurrent => lv.SelectedIndex;
 
-        public new event Action<object> MouseDoubleClick;
+        public event Action<object> MouseDoubleClick;
 
         public event Action<int> OnRowClick;
 

@@ -2,6 +2,7 @@
 // methods with just what the program uses.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
@@ -150,6 +151,25 @@ namespace CommonWpfLib.utils
             w.Width = SystemParameters.WorkArea.Width * part;
             w.Height = SystemParameters.WorkArea.Height * part;
         }
+
+        /// <summary>The element's parents, nearest first (and the element itself with withSelf).</summary>
+        public static List<object> getParentalsChain(this DependencyObject d, bool withSelf = false)
+        {
+            var l = new List<object>();
+            if (withSelf) l.Add(d);
+            for (var p = LogicalTreeHelper.GetParent(d) ?? VisualTreeHelper.GetParent(d); p != null; p = LogicalTreeHelper.GetParent(p) ?? VisualTreeHelper.GetParent(p))
+                l.Add(p);
+            return l;
+        }
+
+        public static object getFirstParentByType(this DependencyObject d, Type t, List<object> chain = null) =>
+            (chain ?? d.getParentalsChain()).FirstOrDefault(t.IsInstanceOfType);
+
+        public static object getAncestor(Type t, DependencyObject d) => d.getFirstParentByType(t);
+
+        /// <summary>The grid's children by row.</summary>
+        public static Dictionary<int, List<UIElement>> getMapOfRows(this Grid g) =>
+            g.Children.OfType<UIElement>().GroupBy(Grid.GetRow).ToDictionary(x => x.Key, x => x.ToList());
 
         /// <summary>Shows the XAML of an element in a window.</summary>
         public static void showXaml(UIElement e)

@@ -57,6 +57,10 @@ namespace WpfFormsLib.classes
         public string PredstOtchUL { get; set; }
         public string PredstNaimDoc { get; set; }
 
+        public string NaimOrgShort { get; set; }
+        public List<string> OkvadList { get; } = new List<string>();
+        public string getKppIfUl() => isUl() ? Kpp : "";
+        public string getFioFull() => string.Join(" ", Fam, Ima, Otch).Trim();
         public string NameOrFio => !string.IsNullOrWhiteSpace(Name) ? Name : string.Join(" ", Fam, Ima, Otch).Trim();
 
         /// <summary>A legal entity has a 10-digit INN.</summary>
@@ -165,6 +169,7 @@ namespace WpfFormsLib.classes
 
 namespace WpfFormsLib.classes.nabivalka.abn
 {
+    using System;
     public class EmploItem
     {
         public string Fam { get; set; }
@@ -173,5 +178,10 @@ namespace WpfFormsLib.classes.nabivalka.abn
         public string Dol { get; set; }
         public string Inn { get; set; }
         public bool IsManager { get; set; }
+        public string Snils { get; set; }
+        public string SerNom { get; set; }
+        public string Grazhd { get; set; }
+        public string KodUdLich { get; set; }
+        public DateTime? Date1 { get; set; }
     }
 }

@@ -2,6 +2,15 @@
 // the program and the form library call or override, with plain bodies.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using CommonWpfLib.utils;
+using WpfFormsLib.classes.fake;
+using System.IO;
+using System.Windows.Controls;
+using WpfFormsLib.classes.nabivalka.dirs;
+using WpfFormsLib.classes.nabivalka.panelext;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml;
@@ -13,7 +22,19 @@ namespace WpfFormsLib.forms
 {
     public class FormProcGeneric
     {
-        private Abonent abn;
+        private Abonent abnSet;
+
+        /// <summary>The form's pages; the first one holds the document's header.</summary>
+        protected TabControl1 tab1 = new TabControl1();
+        protected StringBuilder sbResLog = new StringBuilder();
+        protected Dictionary<string, object> mapForChildWin = new Dictionary<string, object>();
+
+        protected Abonent abn => getAbn();
+        protected PanelMul pageFirst => getMainElementOfTabItemByIndexAsPanelMul(0);
+        public PanelMul PageFirst => pageFirst;
+        public bool IsDatabaseSaveLoad { get; set; }
+        public bool IsPrint { get; set; }
+        protected string Knd => FormInfo?.ProcInfo?.Knd;
 
         public FormInfo FormInfo { get; set; }
         public Dispatcher Disp { get; set; }
@@ -22,9 +43,130 @@ namespace WpfFormsLib.forms
         public bool IsLoadingExternal { get; set; }
         public virtual bool NeedAbnInfoInXml => true;
 
-        public Abonent getAbn() => abn ?? engineLib.abnCurr;
+        public Abonent getAbn() => abnSet ?? engineLib.abnCurr;
 
-        public void setAbn(Abonent a) => abn = a;
+        public void setAbn(Abonent a) => abnSet = a;
+
+        protected void log(string s) => engineLib.log(s);
+
+        // numbers
+        public static double getDouble(string s, bool zeroIfEmpty = true) =>
+            string.IsNullOrWhiteSpace(s) && zeroIfEmpty ? 0 : double.Parse(s.Trim().Replace(',', '.'), CultureInfo.InvariantCulture);
+        public static double getDoubleOrZero(string s) => double.TryParse((s ?? "").Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+        protected string getStringFromDouble(double d) => d.ToString("0.####", CultureInfo.InvariantCulture);
+        protected double sumElemsInArray(IElement[] els) => els.OfType<TextBox1>().Sum(t => getDoubleOrZero(t.getText()));
+        protected double sumElemsInArray(double[] ds) => ds.Sum();
+        protected double sumElemsInArray(PanelMul p, string[] ids) => ids.Sum(id => getDoubleOrZero(p.findTextBoxValueTrimmed(id)));
+        protected string getJoined(string a, string b) => a + "_" + b;
+        protected StringBuilder getStringBuilder() => new StringBuilder();
+
+        // pages and blocks
+        public static TabItem getTabItemByElement(DependencyObject d) => d.getFirstParentByType(typeof(TabItem)) as TabItem;
+        protected FrameworkElement getMainElementOfTabItem(TabItem ti) => ti?.Content as FrameworkElement;
+        protected PanelMul getMainElementOfTabItemAsPanel(TabItem ti) => getMainElementOfTabItem(ti) as PanelMul;
+        protected FrameworkElement getMainElementOfTabItemByIndex(int i) => i < tab1.Items.Count ? getMainElementOfTabItem(tab1.Items[i] as TabItem) : null;
+        protected PanelMul getMainElementOfTabItemByIndexAsPanelMul(int i) => getMainElementOfTabItemByIndex(i) as PanelMul;
+        protected FrameworkElement getMainElementOfTabItemFromElement(DependencyObject d) => getMainElementOfTabItem(getTabItemByElement(d));
+        protected IEnumerable<PanelMul> pages => tab1.Items.OfType<TabItem>().Select(getMainElementOfTabItemAsPanel).Where(p => p != null);
+        protected void processRazdels(Action<PanelMul> act) { foreach (var p in pages.ToList()) act(p); }
+        protected void processElements(DependencyObject root, Action<UIElement> act) { foreach (var e in Tree.all<UIElement>(root).ToList()) act(e); }
+        protected List<TabControl1> getInnerTabControls(string tag) => Tree.all<TabControl1>(tab1).ToList();
+        protected PanelMul[] getRazdelsById(string id) => pages.Where(p => p.Id == id).ToArray();
+        protected List<PanelMul> findRazdelsByTagNameStart(string tag) => pages.Where(p => p.TagName != null && p.TagName.StartsWith(tag)).ToList();
+        protected List<PanelMul> getRazdelsByTagName(TabControl tc, string tag) => Tree.all<PanelMul>(tc).Where(p => p.TagName == tag).ToList();
+        protected PanelMul getRazdelByTagName(TabControl tc, string tag) => getRazdelsByTagName(tc, tag).FirstOrDefault();
+        protected PanelMul getParentalRootPanelMul(DependencyObject d) => d.getParentalsChain(true).OfType<PanelMul>().LastOrDefault();
+        private IEnumerable<PanelMul> allPanels(DependencyObject root) => Tree.all<PanelMul>(root ?? tab1);
+        protected PanelMul[] findPanelMulById(string id) => allPanels(null).Where(p => p.Id == id).ToArray();
+        protected PanelMul[] findPanelMulById(DependencyObject root, string id) => allPanels(root).Where(p => p.Id == id).ToArray();
+        protected PanelMul findFirstPanelMulById(string id) => findPanelMulById(id).FirstOrDefault();
+        protected PanelMul[] findPanelMulByTagname(string tag) => findPanelMulByTagname(null, tag);
+        protected PanelMul[] findPanelMulByTagname(DependencyObject root, string tag) => allPanels(root).Where(p => p.TagName == tag).ToArray();
+        public PanelMul[] findPanelMulByTagname1(DependencyObject root, string tag) => findPanelMulByTagname(root, tag);
+        protected PanelMul findFirstPanelMulByTagname(DependencyObject root, string tag) => findPanelMulByTagname(root, tag).FirstOrDefault();
+        protected TextBox1 findTextBoxById(DependencyObject root, string id) => Tree.all<TextBox1>(root ?? tab1).FirstOrDefault(t => t.Id == id);
+        protected TextBox1 findTextBoxByIdFree(DependencyObject root, string id) => findTextBoxById(root, id);
+        protected T findFirstElementById<T>(string id) where T : IElement => Tree.all<T>(tab1).FirstOrDefault(t => t.Id == id);
+        protected List<UIElement> findElementsById(DependencyObject root, string id) => Tree.all<UIElement>(root).Where(e => (e as IElement)?.Id == id).ToList();
+        protected ITagableAttrib findAtribById(DependencyObject root, string id, bool free) => Tree.all<ITagableAttrib>(root).FirstOrDefault(a => a.Id == id);
+        protected ITagableAttrib findAtribByIdFreeExt(DependencyObject root, string id) => findAtribById(root, id, true);
+        protected DatePicker1 findDatePickerById(DependencyObject root, string id) => Tree.all<DatePicker1>(root).FirstOrDefault(a => a.Id == id);
+        protected TextBlock findTextBlockByIdFree(DependencyObject root, string name) => Tree.all<TextBlock>(root).FirstOrDefault(a => a.Name == name);
+        protected string findAtribValueById(string id) => findFirstElementById<ITagableAttrib>(id)?.getText();
+        protected string findAtribValueById(PanelMul p, string id) => Tree.all<ITagableAttrib>(p).FirstOrDefault(a => a.Id == id)?.getText();
+
+        // cloning: a page or block is copied as a new empty one of the same kind
+        public PanelMul clonePanelPure(PanelMul p) => new PanelMul { Id = p.Id, TagName = p.TagName };
+        protected TabItem clonePageByTabItem(TabItem ti, bool select, bool add)
+        {
+            var t = new TabItem { Header = ti.Header, Content = clonePanelPure(getMainElementOfTabItemAsPanel(ti) ?? new PanelMul()) };
+            if (add) tab1.Items.Add(t);
+            if (select) t.IsSelected = true;
+            return t;
+        }
+        protected List<TabItem> getClonedTabs(TabItem ti, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => clonePageByTabItem(ti, false, true)).ToList();
+        protected List<PanelMul> xmlClonePanelsFromNodesList(PanelMul p, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => { var c = clonePanelPure(p); c.setValuesFromAtribs(n); return c; }).ToList();
+        protected void updateTabsNumbers() { for (int i = 0; i < tab1.Items.Count; i++) (tab1.Items[i] as TabItem).Tag = i + 1; }
+        protected void updateHeaderWithOktmo(PanelMul p, string oktmo, string counter = null)
+        {
+            var ti = getTabItemByElement(p);
+            if (ti != null) ti.ToolTip = (oktmo + " " + counter).Trim();
+        }
+
+        // values
+        protected void setValueAndStateToAtrib(ITagableAttrib a, string v) => (a as IEditableAtrib)?.setText(v);
+        protected void setValueAndStateToAtrib(ITagableAttrib a, XmlNode n) => setValueAndStateToAtrib(a, n?.Attributes?[(a as TextBox1)?.TagName ?? a.Id]?.Value);
+        protected void setTextBoxInit(TextBox1 t) { }
+        protected void setValuesToPanelWithStates(PanelMul p, XmlNode n) => p.setValsWithStates(n, setValueAndStateToAtrib);
+        protected void setValuesToPanelWithStatesFull(PanelMul p, XmlNode n) => setValuesToPanelWithStates(p, n);
+        protected void setValuesToPanelWithStatesByTag(PanelMul p, string tag, XmlNode n) => setValuesToPanelWithStates(p.findPanelByTagName(tag) ?? p, n);
+        protected void setCustomValuesToForm(PanelMul p, string id, string v) => p.findTextBoxById(id)?.setCustomValue(v);
+        protected void setCustomValuesToFormAnyWay(string id, string v) => findTextBoxById(null, id)?.setText(v);
+        protected void setACattrPure(TextBox1 t, XmlNode n, string attr) => t.AC = n?.Attributes?[attr] == null;
+        protected void xmlSetVal(PanelMul p, XmlNode n, string attr, string id, bool trim) => p.setValueToTextBoxById(id, trim ? n?.Attributes?[attr]?.Value?.Trim() : n?.Attributes?[attr]?.Value);
+        protected void xmlLoadPanelWithSubPanels(PanelMul p, XmlNode n, Action<XmlNode, PanelMul> sub)
+        {
+            p.setValuesFromAtribs(n);
+            foreach (XmlNode c in n.ChildNodes) sub(c, p);
+        }
+        protected void xmlLoadAuto(XmlDocument doc) { foreach (var p in pages) p.setValuesFromAtribs(doc.DocumentElement); }
+        protected void reloadRefsOfPanels() { }
+        protected void addRefFromClassif(TextBox1 t, object list, string refName, string id) { }
+        protected Abonent getAbonent(XmlDocument doc) => readAbonentDataFromXml(doc);
+
+        // XML writing
+        protected void start(XmlTextWriter w, string tag, params string[] attrs)
+        {
+            w.WriteStartElement(tag);
+            for (int i = 0; i + 1 < attrs.Length; i += 2) w.WriteAttributeString(attrs[i], attrs[i + 1]);
+        }
+        protected void end(XmlTextWriter w) => w.WriteEndElement();
+        protected void attr(XmlTextWriter w, string name, string value) => w.WriteAttributeString(name, value);
+        protected void writeTagableAttrib(XmlTextWriter w, ITagableAttrib a) { if (a is TextBox1 t && t.TagName != null && t.IsNonEmpty) attr(w, t.TagName, t.getText()); }
+        protected void writeAttrFoundedById(XmlTextWriter w, string id) => writeTagableAttrib(w, findTextBoxById(null, id));
+        protected void writePanelByTagName(PanelMul root, string tag, XmlTextWriter w) => root.findPanelByTagName(tag)?.procTags(w, this, sbResLog);
+
+        // errors
+        protected void addError(List<ErrorItem> a, object el, params object[] text) => a.Add(new ErrorItem(el, string.Join(" ", text.Select(errText))));
+        protected void addError(List<ErrorItem> a, object el, int level, params object[] text) => a.Add(new ErrorItem(el, string.Join(" ", text.Select(errText)), level));
+        private static string errText(object o) => o is ITagableAttrib t ? "<" + ((t as TextBox1)?.TagName ?? t.Id) + ">" : o?.ToString();
+        protected void addErrorBothMustBe(List<ErrorItem> a, TextBox1 t1, TextBox1 t2)
+        {
+            if (t1.IsEmpty != t2.IsEmpty) addError(a, t1.IsEmpty ? t1 : t2, "должны быть заполнены оба поля");
+        }
+        protected void addErrorHierarObjects(System.Collections.IList a, object razdel, params object[] objs)
+        {
+            var text = string.Join(" ", objs.OfType<string>());
+            if (a is List<ErrorItem>) a.Add(new ErrorItem(razdel, text));
+            else { var pe = new PanelError { Text = text, RazdelName = (razdel as PanelLight)?.TagName }; pe.addObjects(razdel, text); a.Add(pe); }
+        }
+        protected List<ErrorItem> getCalcResult(List<CalcedItemGeneric> l, CalcType t) => new List<ErrorItem>();
+
+        // hierarchical forms' sections
+        protected PanelHierar hierarMain = new PanelHierar();
+        protected List<PanelLight> getRazdelsByAbsoluteTag(string tag) => all(hierarMain).Select(h => h.Light).Where(l => l?.TagName == tag).ToList();
+        public PanelLight getRazdelByAbsoluteTag(string tag) => getRazdelsByAbsoluteTag(tag).FirstOrDefault();
+        private static IEnumerable<PanelHierar> all(PanelHierar h) => new[] { h }.Concat(h.listChildHierarhs.SelectMany(all));
 
         public virtual bool IsGoodAbonentType(Abonent a) => true;
 
@@ -57,14 +199,76 @@ namespace WpfFormsLib.forms
         public void setWayWhereImportedFrom(string s) => WayImportedFrom = s;
 
         public virtual void correctBeforeCloneIfNeeded(XmlDocument doc) { }
+
+        protected virtual List<LinkSetting> getRequiredRequisites() => null;
+        protected virtual string processAtrValueDatePicker(DatePicker1 dt, string txt, ref bool raw) => null;
+        protected virtual string processTagNameOfNode(ITagablePanel pan1) => null;
+        protected virtual void beforeUploadActions() { }
+        protected virtual void controlManual(List<PanelError> res) { }
+        protected virtual void loadReferences() { }
+        protected virtual void setAbonentInfo() { }
+        public virtual Dictionary<string, object> getDataForChildWindow(FrameworkElement fe) => null;
+        public virtual DirGeneric getDirection() => null;
+        public virtual List<ErrorItem> check() => new List<ErrorItem>();
+        public virtual string getFilename() => null;
+        public virtual string getRootTagName() => null;
+        public virtual string getSaxonFilename() => null;
+        public virtual void beginInfo(XmlTextWriter w) { }
+        public virtual void clearMultyFields(Button b, PanelNabivalka nabi, TextBox1 t) { }
+        public virtual void endInfo(XmlTextWriter w) { }
+        public virtual void processTags(XmlTextWriter w, UIElement ui) { }
+        public virtual void setHandlers(UIElement uiTarget) { }
+        public virtual void writeRootAttribs(XmlTextWriter w) { }
+        public virtual void xmlLoadSpecialPfrTag(PanelMul pan, XmlNode n, string tag, XmlNamespaceManager nsm1) { }
     }
 
     public class generic_nbo : FormProcGeneric
     {
+        public override List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => new List<ImportCheckItem>();
+        protected void writeSvNp(XmlTextWriter w) => writeSvNpInner(w);
+        protected string getRefStringFromFreeStrings(string lines) =>
+            string.Join(";", lines.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()));
+        protected string[] filterByRequisit(string[] sarr, params string[] keep) => sarr.Where(s => keep.Any(k => s.StartsWith(k))).ToArray();
+        protected virtual bool IsFormHasAlterNalPuAtribs() => false;
+        protected virtual bool isNeedsMainTag() => false;
+        protected virtual string getFilePrefix() => null;
+        protected virtual string getHashtagForKbk() => null;
+        protected virtual string getMainNodeName() => null;
+        protected virtual string getOtchestvo() => null;
+        protected virtual string getRefContentPeriods() => null;
+        protected virtual string getRefContentPeriodsReorg() => null;
+        protected virtual string getVersForm() => null;
+        protected virtual string isPanelCanBeCloned(PanelMul p) => null;
+        protected virtual string processAtrValue(TextBox1 tb) => null;
+        protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
+        protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2) => null;
+        protected virtual void afterRefPressed(TextBox1 cbr, Button btn, string val, string valOld, params string[] sarr) { }
+        protected virtual void calc1() { }
+        protected virtual void setHints(Dictionary<string, string> map) { }
+        protected virtual void writeSvNpInner(XmlTextWriter w) { }
+        public virtual string[] filterRef(string[] sarr1, TextBox1 cbr) => null;
+        public virtual void OnPanelExcluding(PanelMul p) { }
+        public virtual void init(XmlDocument doc) { }
     }
 
     public class proc2018_hierar : FormProcGeneric
     {
+        protected TreeView tree1 = new TreeView();
+        protected TreeViewItem curTreeViewItem;
+        protected string importedFromWay;
+        protected PanelNabivalka nabi;
+
+        protected PanelHierar createHierarhFromElemNode(XmlNode elem, object parent = null, object x = null) =>
+            new PanelHierar { NodeElem = elem, Light = new PanelLight(this) { TagName = elem?.Attributes?["name"]?.Value }, DisplayName = elem?.Attributes?["name"]?.Value };
+        protected TreeViewItem getTreeViewItemFromHierar(PanelHierar h)
+        {
+            var t = new TreeViewItem { Header = new PanelTreeViewItem { Hierar = h } };
+            h.ParentTreeViewItem = t;
+            return t;
+        }
+        protected void visualizeViaTree() { }
+        protected PanelMul getCurrentPanelMul() => (curTreeViewItem?.Header as PanelTreeViewItem)?.Tag as PanelMul ?? new PanelMul { TagName = (curTreeViewItem?.Header as PanelTreeViewItem)?.Hierar?.Light?.TagName };
+        protected PanelMul getParentalPanelMulByTagName(PanelMul p, string tag) => p.getParentalsChain(true).OfType<PanelMul>().FirstOrDefault(x => x.TagName == tag);
         public bool IsNewCorr { get; set; }
 
         public double getHierarWidth() => 250;
@@ -74,6 +278,28 @@ namespace WpfFormsLib.forms
         public Abonent readAbonentDataFromXml2018(XmlDocument doc, XmlDocument template) => readAbonentDataFromXml(doc);
 
         public bool isAllGoodBeforeImport2018(XmlDocument doc, XmlDocument template) => isAllGoodBeforeImport(doc);
+
+        protected virtual Action<XmlTextWriter> getWriteExtraDataMethod() => null;
+        protected virtual bool isIgnoreUneditableAtribs(PanelLight panelLight) => false;
+        protected virtual bool isNeedPassRazdel(PanelLight panelLight) => false;
+        protected virtual bool isPassRazdelCheckOfEmpty(PanelLight panelLight) => false;
+        protected virtual string getTooltipForSortButton() => null;
+        protected virtual void addToCenterDock(DockPanel docCenter) { }
+        protected virtual void afterVisualize(PanelLight current) { }
+        public virtual void afterVisualize(string fn) { }
+        protected virtual void calcManual(List<PanelError> res) { }
+        protected virtual void excludeAnotherAtSameParent(PanelMul panelClicked, string tagOwn, string tagAlter, string tagParent) { }
+        protected virtual void razdelExcludeChange(PanelLight current, PanelMul p) { }
+        protected virtual void runThruPanelsManual(PanelLight spravka, int vkladkaIndex) { }
+        public virtual List<PanelError> calc() => new List<PanelError>();
+        public virtual bool checkPanelAlter(PanelLight pl) => false;
+        public virtual void afterUpload(string full) { }
+        public virtual void beforeLightSubPanelsWrite(PanelLight panelLight, XmlTextWriter w, bool isdb) { }
+        public virtual void beforeUpload() { }
+        public virtual void beforeUploadExt(string full) { }
+        public virtual void createRes1(Stream targetStream, bool isPreview) { }
+        public virtual void razdelAdd() { }
+        public virtual void razdelCopy() { }
     }
 }
 

@@ -65,6 +65,14 @@ namespace WpfFormsLib.forms
 
         public FormProcGeneric getProc() => proc;
 
+        public bool Mody { get; private set; }
+
+        public void setMody(bool b) => Mody = b;
+
+        public void setEnabToButtonsByPageProps(PanelMul p) { }
+
+        public static Image getImagePng(string name) => new Image { Source = CommonHelper.getBitmapImage(getImgPath(name + ".png"), typeof(PanelNabivalka)) };
+
         /// <summary>Closes the panel; a null sender means the program is exiting.</summary>
         public bool close_panel_Click(object sender, RoutedEventArgs e)
         {

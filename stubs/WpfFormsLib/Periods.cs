@@ -31,6 +31,7 @@ namespace WpfFormsLib.classes
 
         public PerCat Cat { get; private set; }
         public int Number { get; private set; }
+        public int Num => Number;
         public int FirstMonth { get; private set; }
         public int LastMonth { get; private set; }
         public DirGeneric CurrDir { get; private set; }

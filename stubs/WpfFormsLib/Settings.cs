@@ -12,12 +12,12 @@ using WpfFormsLib.classes.nabivalka.dirs;
 namespace WpfFormsLib.classes
 {
     /// <summary>Name/value settings in an XML file: &lt;settings&gt;&lt;Name&gt;value&lt;/Name&gt;...&lt;/settings&gt;.</summary>
-    public class SettFile
+    public class SettHelper
     {
         private readonly string file;
         protected readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
-        public SettFile(string file)
+        public SettHelper(string file)
         {
             this.file = file;
         }
@@ -28,7 +28,7 @@ namespace WpfFormsLib.classes
         /// <summary>Writes extra elements after the values on save.</summary>
         public Action<XmlTextWriter> SaveAfter { get; set; }
 
-        public SettFile load()
+        public SettHelper load()
         {
             if (!File.Exists(file)) return this;
             docLast = new XmlDocument();
@@ -60,7 +60,7 @@ namespace WpfFormsLib.classes
     }
 
     /// <summary>The program's settings in CU\settings.xml, read when the program starts.</summary>
-    public class SettHelper2 : SettFile
+    public class SettHelper2 : SettHelper
     {
         public SettHelper2(string file) : base(file)
         {
@@ -89,13 +89,13 @@ namespace WpfFormsLib.classes
     }
 
     /// <summary>Settings of this workstation in CU\config.xml.</summary>
-    public class SettHelperLocal : SettFile
+    public class SettHelperLocal : SettHelper
     {
         public SettHelperLocal(string file) : base(file) { }
     }
 
     /// <summary>Settings of the Windows user, in the user's application data folder.</summary>
-    public class SaverUser : SettFile
+    public class SaverUser : SettHelper
     {
         public SaverUser() : base(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ValmeVex", "user.xml")) { }
 

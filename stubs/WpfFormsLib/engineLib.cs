@@ -10,6 +10,14 @@ using CommonLib.SQL;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka.dirs;
 
+namespace RennefenUchetLib
+{
+    public static class RennefenLogger
+    {
+        public static void info(string s) => WpfFormsLib.engineLib.log(s);
+    }
+}
+
 namespace WpfFormsLib
 {
     public static class engineLib
@@ -17,6 +25,7 @@ namespace WpfFormsLib
         public const string REF_CUSTOM_NAME = "ref_custom.xml";
 
         public static string loginCurrent;
+        public static List<string> listNamesLocal = new List<string>();
         public static string VerProg = "1.0";
         public static string db_ver;
         public static string ConnStr;
@@ -133,6 +142,9 @@ namespace WpfFormsLib
         public static void addLogToDB(DinamicSQLGeneric sql, int abnId, int formId, string operation, string text) =>
             sql.ExecuteNonQuery("insert into journal (jr_abn_id, jr_form_id, jr_operation, jr_text, jr_date) values (@par1, @par2, @par3, @par4, getdate())",
                 abnId, formId, operation, text);
+
+        public static forms.PanelNabivalka getPanelNabivalka(DependencyObject d) =>
+            CommonWpfLib.utils.CommonHelper.getFirstParentByType(d, typeof(forms.PanelNabivalka)) as forms.PanelNabivalka;
 
         public static Stream getStreamFromFile(string fn) => File.OpenRead(fn);
     }

@@ -20,7 +20,8 @@ namespace QuaroNia.forms.fns.Boupr
         Dictionary<string, string> mapOuters = new Dictionary<string, string>();
         Dictionary<string, string> mapOutTags = new Dictionary<string, string>() { { "Пояснения", "Пояснения" }, { "АудитЗакл", "АудитЗакл" } };
         List<string> badOuters = new List<string>();
-        List<string> enableTags = new List<string>(new string[] { "Пояснения", "АудитЗакл" });
+        protected virtual List<string> enableTags { get; } = new List<string>(new string[] { "Пояснения", "АудитЗакл" });
+        protected virtual string AuditZaklTag => "АудитЗакл";
         List<string> enableTags1 = new List<string>(new string[] { "Актив1", "Пассив1", "ФинРез1", "ЦелИсп1", "ОтчетИзмКап1", "ДвижениеДен1" });
         System.Windows.Controls.DockPanel dockSelect;
         System.Windows.Controls.DockPanel dockSelect1;
@@ -193,7 +194,7 @@ namespace QuaroNia.forms.fns.Boupr
             }
             
         }
-        void writeRazdelOtherWay1(PanelLight lt, string dir, string full)
+        protected void writeRazdelOtherWay1(PanelLight lt, string dir, string full, string prefix = "NO_BUHPZ", string attname = "НаимФайлПЗ")
         {
             if (mapOuters.ContainsKey(lt.TagName))
             {
@@ -201,9 +202,8 @@ namespace QuaroNia.forms.fns.Boupr
                 string rmsext = System.IO.Path.GetExtension(rms);
                 var rms1 = System.IO.Path.GetFileNameWithoutExtension(full);
                 var sz1 = rms1.Split('_');
-                var tmp1 = $"NO_BUHPZ_{sz1[2]}_{sz1[3]}_{sz1[4]}_{sz1[6]}_{sz1[5]}_{Guid.NewGuid().ToString("N")}{rmsext}";
+                var tmp1 = $"{prefix}_{sz1[2]}_{sz1[3]}_{sz1[4]}_{sz1[6]}_{sz1[5]}_{Guid.NewGuid().ToString("N")}{rmsext}";
                 string targetRms = System.IO.Path.Combine(dir, tmp1);
-                const string attname = "НаимФайлПЗ";
                 lt.setAtrValueByTag(attname, tmp1);
                 var pm = getCurrentPanelMul();
                 if(pm.TagName== lt.TagName)
@@ -584,6 +584,18 @@ namespace QuaroNia.forms.fns.Boupr
             }
             else
             {
+                includeKapResSiblings(pl);
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Of the capital section and the target-funds sections of Пассив, the filled ones stay
+        /// included and the empty alternative is excluded.
+        /// </summary>
+        protected virtual void includeKapResSiblings(PanelLight pl)
+        {
+            {
                 var kapRez = pl.getPanelOwnByTagName("КапРез");
                 var celISp = pl.getPanelOwnByTagName("ЦелевСредства");
                 var fondISp = pl.getPanelOwnByTagName("ФондИмущИнЦФ");
@@ -604,8 +616,20 @@ namespace QuaroNia.forms.fns.Boupr
                     celISp.Excluded = false;
                     fondISp.Excluded = false;
                 }
+            }
+        }
 
-                return true;
+        /// <summary>
+        /// After an import, remembers the attachment file that the imported document names in
+        /// tag's attribute (atrXpath, "@name") as the outer file of that section.
+        /// </summary>
+        protected void loadExtraFromImported(XmlDocument doc, string tag, string atrXpath)
+        {
+            var xz = doc.DocumentElement.SelectSingleNode("Документ/" + tag + "/" + atrXpath);
+            if (xz != null)
+            {
+                var dir = Directory.Exists(importedFromWay) ? importedFromWay : Path.GetDirectoryName(importedFromWay);
+                mapOuters[tag] = Path.Combine(dir, xz.Value);
             }
         }
 

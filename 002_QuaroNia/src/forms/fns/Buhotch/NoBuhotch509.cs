@@ -1,7 +1,4 @@
 using CommonWpfLib;
-using RennefenUchetLib.classes.kbk;
-using RennefenUchetLib.forms.template;
-using RennefenUchetLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,14 +7,8 @@ using System.Text;
 using System.Windows.Controls;
 using WpfFormsLib;
 using WpfFormsLib.classes;
-using WpfFormsLib.classes.fileCreator;
-using WpfFormsLib.classes.fns.util;
-using WpfFormsLib.classes.fns.xmlh;
 using WpfFormsLib.classes.nabivalka.panelext;
 using WpfFormsLib.forms;
-using RennefenUchetLib.classes.abn;
-using WpfImpSeti;
-using WpfLib.forms;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -32,6 +23,9 @@ namespace QuaroNia.forms.fns.Buhotch
 
         const string NAIM_PZ = "НаимФайлПЗ", NAIM_AZ = "НаимФайлАЗ";
         const string RAZD_POJASN = "Пояснения", RAZD_AUDIT = "АудитЗакл";
+        protected virtual string AuditZaklTag => RAZD_AUDIT;
+        protected virtual string NaimFileAz_AtrName => NAIM_AZ;
+        protected virtual string KapRezTagName => "КапРез";
 
         Button btnLoad = null;
 
@@ -54,7 +48,7 @@ namespace QuaroNia.forms.fns.Buhotch
         {
             double sum1400 = 0;
             var rTpassiv = this.getRazdelByAbsoluteTag("Пассив");
-            var raz1420a = rTpassiv.getPanelOwnByTagName("КапРез");
+            var raz1420a = rTpassiv.getPanelOwnByTagName(KapRezTagName);
             var raz1430 = rTpassiv.getPanelOwnByTagName("ЦелевФин");
             var raz1450 = rTpassiv.getPanelOwnByTagName("ДолгосрОбяз");
             var raz1550 = rTpassiv.getPanelOwnByTagName("КраткосрОбяз");
@@ -304,7 +298,7 @@ namespace QuaroNia.forms.fns.Buhotch
                     var dir = Path.GetDirectoryName(full);
                     this.writeRazdelOtherWay1(lr4, dir, full);
                 }
-                var lr5 = this.getRazdelByAbsoluteTag(RAZD_AUDIT);
+                var lr5 = this.getRazdelByAbsoluteTag(AuditZaklTag);
                 if (!lr5.Excluded)
                 {
                     var dir = Path.GetDirectoryName(full);
@@ -393,12 +387,12 @@ namespace QuaroNia.forms.fns.Buhotch
                 var sw = $"NO_BUHAZ_{items[2]}_{items[3]}_{items[4]}_{items[6]}_{items[5]}_{Guid.NewGuid().ToString("N")}" + ext;
                 var fne = Path.Combine(dir, sw);
 
-                lt.setAtrValueByTag(NAIM_AZ, sw);
+                lt.setAtrValueByTag(NaimFileAz_AtrName, sw);
 
                 var pm = this.getCurrentPanelMul();
 
                 if (pm.TagName == lt.TagName)
-                    pm.setValueToTextBoxByTagName(NAIM_AZ, sw);
+                    pm.setValueToTextBoxByTagName(NaimFileAz_AtrName, sw);
 
                 if (s.ToLower() == fne.ToLower())
                 {
@@ -916,17 +910,17 @@ namespace QuaroNia.forms.fns.Buhotch
                     else this.mapOuters.Add(tg, Path.Combine(pt1, node.Value));
                 }
 
-                var prlp1 = this.getRazdelByAbsoluteTag(RAZD_AUDIT);
+                var prlp1 = this.getRazdelByAbsoluteTag(AuditZaklTag);
                 if (prlp1 != null && !string.IsNullOrEmpty(prlp1.getFullText(false)))
                 {
                     var ptv = prlp1.ParentHierar.ParentTreeViewItem.Header as PanelTreeViewItem;
                     ptv.setExclude(false);
                 }
 
-                var node1 = doc.DocumentElement.SelectSingleNode("Документ/АудитЗакл/@НаимФайлАЗ");
+                var node1 = doc.DocumentElement.SelectSingleNode("Документ/" + AuditZaklTag + "/@" + NaimFileAz_AtrName);
                 if (node1 != null)
                 {
-                    var tg = RAZD_AUDIT;
+                    var tg = AuditZaklTag;
                     var ind = this.importedFromWay.LastIndexOf("\\");
                     var pt1 = this.importedFromWay.Substring(0, ind);
 
@@ -946,7 +940,7 @@ namespace QuaroNia.forms.fns.Buhotch
                 var pl = spravka.getPanelsByXPathFull("Документ/Пояснения");
                 if (pl.Count > 0) pl[0].AutoActive = true;
 
-                var pl1 = spravka.getPanelsByXPathFull("Документ/АудитЗакл");
+                var pl1 = spravka.getPanelsByXPathFull("Документ/" + AuditZaklTag);
                 if (pl1.Count > 0) pl1[0].AutoActive = true;
             }
         }
@@ -954,7 +948,7 @@ namespace QuaroNia.forms.fns.Buhotch
 
         protected override bool isIgnoreUneditableAtribs(PanelLight panelLight)
         {
-            if (panelLight.TagName == RAZD_POJASN || panelLight.TagName == RAZD_AUDIT)
+            if (panelLight.TagName == RAZD_POJASN || panelLight.TagName == AuditZaklTag)
             {
                 return false;
             }

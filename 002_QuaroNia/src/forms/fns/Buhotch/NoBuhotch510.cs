@@ -1,5 +1,3 @@
-using RennefenUchetLib.fns;
-using WpfFormsLib.classes.elements;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.panelext;
 

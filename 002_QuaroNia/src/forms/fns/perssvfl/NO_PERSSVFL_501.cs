@@ -7,7 +7,6 @@ using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.panelext;
 using WpfFormsLib.classes.refplugins;
 using WpfFormsLib.forms;
-using WpfFormsRes.forms.fns.ndfl2.ver506;
 
 namespace QuaroNia.forms.fns.perssvfl
 {

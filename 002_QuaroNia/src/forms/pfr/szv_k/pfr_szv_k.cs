@@ -12,14 +12,9 @@ using WpfFormsLib.classes.fake.boxes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.dirs;
 using WpfFormsLib.forms;
-using WpfFormsLib.pages;
 using WpfFormsRes.forms.pfr.szv;
-using RennefenUchetLib;
-using CommonLib.utils;
-using RennefenUchetLib.DAL;
 using System.IO.Compression;
 using System.Linq;
-using WpfFormsLib.dal;
 using CommonWpfLib.forms;
 
 namespace QuaroNia.forms.pfr.szv_k

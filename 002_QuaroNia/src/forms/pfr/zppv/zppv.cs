@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using WpfFormsLib.classes.nabivalka.panelext;
 using WpfFormsLib.forms;
-using WpfFormsLib.Properties;
 
 namespace QuaroNia.forms.pfr.zppv
 {

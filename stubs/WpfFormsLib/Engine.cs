@@ -1,0 +1,413 @@
+// Stand-in for the maker's forms engine types that the form library (QuaroNia) uses: panels,
+// editors, errors, references and the processor families, with plain bodies and no tax rules.
+// Finders search the WPF logical tree of the form; values are the controls' texts.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Xml;
+using CommonWpfLib.utils;
+using WpfFormsLib.classes;
+using WpfFormsLib.classes.fake;
+using WpfFormsLib.classes.fake.boxes;
+using WpfFormsLib.classes.nabivalka;
+using WpfFormsLib.classes.nabivalka.abn;
+using WpfFormsLib.classes.nabivalka.panelext;
+using WpfFormsLib.forms;
+
+namespace WpfFormsLib.classes
+{
+    /// <summary>The logical-tree search the finders use.</summary>
+    public static class Tree
+    {
+        public static IEnumerable<T> all<T>(DependencyObject root)
+        {
+            if (root == null) yield break;
+            foreach (var c in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
+            {
+                if (c is T t) yield return t;
+                foreach (var x in all<T>(c)) yield return x;
+            }
+        }
+    }
+
+    public class TextBox1 : TextBox, ITagableAttrib, IEditableAtrib
+    {
+        public string Id { get; set; }
+        public string TagName { get; set; }
+        public bool AC { get; set; }
+        public bool Calced { get; set; }
+        public List<string> checkList { get; } = new List<string>();
+        public bool IsEmpty => string.IsNullOrWhiteSpace(Text);
+        public bool IsNonEmpty => !IsEmpty;
+        public bool IsInteger => long.TryParse(Text.Trim(), out _);
+        public string getText() => Text.Trim();
+        public void setText(string s) => Text = s ?? "";
+        public void setCustomValue(string s) => setText(s);
+        public void setTextIfAC(string s) { if (AC) setText(s); }
+        public int getInteger() => int.Parse(getText());
+        public string check() => null;
+        public void parseNode(XmlNode n, string attr) => setText(n?.Attributes?[attr]?.Value);
+        public string RefText { get; set; }
+        public bool CanAC { get; set; } = true;
+        public void addCheck(object check) => checkList.Add(check?.ToString());
+        public void createContextMenu() => ContextMenu = new ContextMenu();
+        /// <summary>The value cut to the box's MaxLength, when it has one.</summary>
+        public string getRestrictedValue(string s) => MaxLength > 0 && s.Length > MaxLength ? s.Substring(0, MaxLength) : s;
+        public List<PanelMul> getParentsList() => this.getParentalsChain().OfType<PanelMul>().ToList();
+    }
+
+    public class DatePicker1 : DatePicker, ITagableAttrib
+    {
+        public string Id { get; set; }
+        public string TagName { get; set; }
+        public bool IsEmpty => SelectedDate == null;
+        public string ValueInsteadEmpty { get; set; }
+        public void setText(string s) => SelectedDate = DateTime.TryParse(s, out var d) ? d : (DateTime?)null;
+        public string getText() => SelectedDate?.ToString("dd.MM.yyyy") ?? "";
+    }
+
+    public enum CalcType { EXPRESSION }
+
+    public class CalcedItemGeneric { }
+
+    /// <summary>A calculated check of a text box.</summary>
+    public class CalcedItem2 : CalcedItemGeneric
+    {
+        public CalcedItem2(TextBox1 tb, TabItem ti, FormProcGeneric proc, TabControl tab) { }
+        public void init(CalcType t, int i) { }
+    }
+
+    /// <summary>A requisite that a form needs: its reference panel, value and level.</summary>
+    public class LinkSetting
+    {
+        public LinkSetting(object panel, string value, int level) { }
+    }
+}
+
+namespace WpfFormsLib.classes.nabivalka
+{
+    public class ErrorItem
+    {
+        public const int LVL_ERROR = 0, LVL_WARN = 1;
+
+        public ErrorItem(object element, string text, int level = LVL_ERROR)
+        {
+            Element = element;
+            Text = text;
+            Level = level;
+        }
+
+        public object Element { get; }
+        public string Text { get; }
+        public int Level { get; }
+    }
+
+    public interface IElement
+    {
+        string Id { get; }
+    }
+
+    public interface ITagableAttrib : IElement
+    {
+        string getText();
+    }
+
+    public interface ITagablePanel
+    {
+        string TagName { get; }
+    }
+
+    public interface IEditableAtrib
+    {
+        bool AC { get; }
+        bool Calced { get; }
+        string getText();
+        void setText(string s);
+    }
+}
+
+namespace WpfFormsLib.classes.nabivalka.panelext
+{
+    public enum ErrorType { ERROR, WARN }
+
+    public class PanelAtrib
+    {
+        public string TagName { get; set; }
+        public string Value { get; set; }
+        public bool AC { get; set; }
+        public bool IsEmpty => string.IsNullOrWhiteSpace(Value);
+        public string ValueToCalc => IsEmpty ? "0" : Value;
+    }
+
+    /// <summary>A section of a hierarchical form: its attributes and child sections.</summary>
+    public class PanelLight
+    {
+        public PanelLight(FormProcGeneric proc) { }
+
+        public string TagName { get; set; }
+        public bool Excluded { get; set; }
+        public bool AutoActive { get; set; }
+        public PanelHierar ParentHierar { get; set; }
+        public List<PanelAtrib> Atribs { get; } = new List<PanelAtrib>();
+        public List<PanelLight> Panels { get; } = new List<PanelLight>();
+
+        public PanelAtrib getAtribByTagname(string tag) => Atribs.FirstOrDefault(a => a.TagName == tag);
+        public PanelAtrib getAtribByTagnameStart(string tag) => Atribs.FirstOrDefault(a => a.TagName.StartsWith(tag));
+        public string getAtribValueByTagname(string tag) => getAtribByTagname(tag)?.Value;
+        public void setAtrValueByTag(string tag, string v) { var a = getAtribByTagname(tag); if (a != null) a.Value = v; }
+        public PanelAtrib findAtribByXpath(string xpath) => getAtribByTagname(xpath.Split('@').Last());
+        public string getFullText(bool withExcluded = true) => string.Concat(Atribs.Select(a => a.Value)) + string.Concat(Panels.Where(p => withExcluded || !p.Excluded).Select(p => p.getFullText(withExcluded)));
+        public PanelLight getPanelOwnByTagName(string tag) => Panels.FirstOrDefault(p => p.TagName == tag);
+        public List<PanelLight> getPanelsOwnByTagName(string tag) => Panels.Where(p => p.TagName == tag).ToList();
+        public List<PanelLight> getPanelsOwnByTagNameFull(string tag) => Panels.SelectMany(p => new[] { p }.Concat(p.getPanelsOwnByTagNameFull(tag))).Where(p => p.TagName == tag).ToList();
+        public List<PanelLight> getPanelsByXPathFull(string path)
+        {
+            IEnumerable<PanelLight> l = new[] { this };
+            foreach (var part in path.Split('/', '\\')) l = l.SelectMany(p => p.getPanelsOwnByTagName(part));
+            return l.ToList();
+        }
+        public void loadFromNode(XmlNode n)
+        {
+            foreach (XmlAttribute a in n.Attributes) setAtrValueByTag(a.Name, a.Value);
+        }
+    }
+
+    /// <summary>A node of the form's section tree.</summary>
+    public class PanelHierar
+    {
+        public PanelLight Light { get; set; }
+        public PanelHierar Parent { get; set; }
+        public string DisplayName { get; set; }
+        public string ExtraPrefix { get; set; }
+        public TreeViewItem ParentTreeViewItem { get; set; }
+        public List<PanelHierar> listChildHierarhs { get; } = new List<PanelHierar>();
+        public XmlNode NodeElem { get; set; }
+
+        public XmlNode getNodeElem() => NodeElem;
+
+        public void addChildHier(PanelHierar h)
+        {
+            h.Parent = this;
+            listChildHierarhs.Add(h);
+        }
+
+        public PanelHierar getChildRazdelByXpath(string path)
+        {
+            var h = this;
+            foreach (var part in path.Split('/', '\\'))
+                h = h?.listChildHierarhs.FirstOrDefault(c => c.Light?.TagName == part);
+            return h;
+        }
+    }
+
+    /// <summary>An error of a hierarchical form, shown with its section.</summary>
+    public class PanelError
+    {
+        public string Text { get; set; }
+        public string RazdelName { get; set; }
+        public TreeViewItem TreeViewItem { get; set; }
+        public ErrorType ErrType { get; set; }
+        public List<KeyValuePair<object, string>> Objects { get; } = new List<KeyValuePair<object, string>>();
+
+        public void addObjects(object o, string text) => Objects.Add(new KeyValuePair<object, string>(o, text));
+    }
+}
+
+namespace WpfFormsLib.classes.fake
+{
+    public class TabControl1 : TabControl
+    {
+        public List<PanelMul> getPanels(bool all) => Items.OfType<TabItem>().Select(t => t.Content).OfType<PanelMul>().ToList();
+    }
+}
+
+namespace WpfFormsLib.classes.fake.boxes
+{
+    public class RefButton : Button
+    {
+        public string Id { get; set; }
+    }
+}
+
+namespace WpfFormsLib.classes.refplugins
+{
+    /// <summary>Fills fields from a chosen employee of the reference.</summary>
+    public class RefPluginEmplo
+    {
+        public virtual void afterAllExt(RefButton b, FormProcGeneric proc, string[] resArr) { }
+        public virtual void afterAllExt2(RefButton refButton, FormProcGeneric proc, object o) { }
+        public virtual void clearMultiFields(proc2018_hierar p, Button b) { }
+    }
+}
+
+namespace WpfFormsLib.forms
+{
+    /// <summary>A block of a form page: its text boxes and inner blocks, found by Id or tag name.</summary>
+    public class PanelMul : Border, ITagablePanel
+    {
+        public string Id { get; set; }
+        public string TagName { get; set; }
+        public bool Excluded { get; set; }
+        public bool IsClonable { get; set; } = true;
+        public bool IsExcludable { get; set; } = true;
+        public bool IsSelectable { get; set; } = true;
+        public int MaxCount { get; set; }
+        public string NameRef { get; set; }
+        public string Ref { get; set; }
+        public Dictionary<string, PanelMul> mapPanelsId { get; private set; } = new Dictionary<string, PanelMul>();
+
+        private IEnumerable<TextBox1> boxes => Tree.all<TextBox1>(this);
+        private IEnumerable<PanelMul> panels => Tree.all<PanelMul>(this);
+
+        public static PanelMul getFirstParentPanelMul(DependencyObject d) => d.getFirstParentByType(typeof(PanelMul)) as PanelMul;
+
+        public virtual void loadPfr(XmlNode n, FormProcGeneric proc, XmlNamespaceManager nsm, Func<PanelMul, PanelMul> clonePanel) { }
+
+        public TextBox1 findTextBoxById(string id) => boxes.FirstOrDefault(t => t.Id == id);
+        public TextBox1 findTextBoxByTagName(string tag) => boxes.FirstOrDefault(t => t.TagName == tag);
+        public string findTextBoxValueTrimmed(string id) => findTextBoxById(id)?.getText();
+        public string findTextBoxValueByIdTrimmed(string id) => findTextBoxValueTrimmed(id);
+        public string findTextBoxValueByIdTrimmedOrZero(string id) => string.IsNullOrEmpty(findTextBoxValueTrimmed(id)) ? "0" : findTextBoxValueTrimmed(id);
+        public string findTextBoxValueByTagNameTrimmed(string tag) => findTextBoxByTagName(tag)?.getText();
+        public object findAtribByTagName(string tag) => Tree.all<ITagableAttrib>(this).FirstOrDefault(a => (a as TextBox1)?.TagName == tag || (a as DatePicker1)?.TagName == tag);
+        public List<ITagableAttrib> getAtribsById(string id) => Tree.all<ITagableAttrib>(this).Where(a => a.Id == id).ToList();
+        public List<IEditableAtrib> getAllAtribs1() => Tree.all<IEditableAtrib>(this).ToList();
+        public List<IEditableAtrib> getAllAtribsByTagName(string tag) => boxes.Where(t => t.TagName == tag).Cast<IEditableAtrib>().ToList();
+        public PanelMul findPanelById(string id) => panels.FirstOrDefault(p => p.Id == id);
+        public List<PanelMul> findPanelsById(string id) => panels.Where(p => p.Id == id).ToList();
+        public PanelMul findPanelByTagName(string tag) => panels.FirstOrDefault(p => p.TagName == tag);
+        public List<PanelMul> findPanelsByTagName(string tag) => panels.Where(p => p.TagName == tag).ToList();
+        public PanelMul[] findPanelMulByTagname(string tag) => findPanelsByTagName(tag).ToArray();
+        public PanelMul getPanelFromIdMap(string id) => mapPanelsId.TryGetValue(id, out var p) ? p : null;
+        public void updatePanelsMapId() => mapPanelsId = panels.Where(p => p.Id != null).GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.First());
+
+        public void setValueToTextBoxById(string id, string v) => findTextBoxById(id)?.setText(v);
+        public void setValueToTextBoxByIdIfAC(string id, string v) => findTextBoxById(id)?.setTextIfAC(v);
+        public void setValueToTextBoxByTagName(string tag, string v) => findTextBoxByTagName(tag)?.setText(v);
+        public void setValueToTextBoxByTagNameIfAC(string tag, string v) => findTextBoxByTagName(tag)?.setTextIfAC(v);
+        public void setValueToTextBoxByTagNameFromAtr(string tag, XmlNode n) => setValueToTextBoxByTagName(tag, n?.Attributes?[tag]?.Value);
+        public void setValueToAnyAtribByTagName(string tag, string v, bool ifAC)
+        {
+            var a = findAtribByTagName(tag);
+            if (a is TextBox1 t) { if (!ifAC || t.AC) t.setText(v); }
+            else if (a is DatePicker1 d) d.SelectedDate = DateTime.TryParse(v, out var dt) ? dt : (DateTime?)null;
+        }
+        public void setValuesFromAtribs(XmlNode n)
+        {
+            foreach (XmlAttribute a in n.Attributes) setValueToTextBoxByTagName(a.Name, a.Value);
+        }
+        public void setValsWithStates(XmlNode n, Action<ITagableAttrib, string> set)
+        {
+            if (n?.Attributes == null) return;
+            foreach (XmlAttribute a in n.Attributes)
+            {
+                var t = findTextBoxByTagName(a.Name);
+                if (t != null) set(t, a.Value);
+            }
+        }
+        public void clearTextBoxes()
+        {
+            foreach (var t in boxes) t.setText("");
+        }
+        public object findAtribById(string id) => Tree.all<ITagableAttrib>(this).FirstOrDefault(a => a.Id == id);
+        public bool IsEmptyText => boxes.All(t => t.IsEmpty);
+        public bool Required { get; set; }
+        public void ClickMe() => RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left) { RoutedEvent = MouseLeftButtonDownEvent });
+        public void highlight(bool on) => BorderThickness = new Thickness(on ? 1 : 0);
+
+        /// <summary>Writes the block as an element named TagName with its boxes as attributes.</summary>
+        public void procTags(XmlTextWriter w, FormProcGeneric proc, StringBuilder log, string prefix = "")
+        {
+            if (Excluded) return;
+            w.WriteStartElement(TagName);
+            foreach (var t in boxes.Where(t => t.TagName != null && t.IsNonEmpty)) w.WriteAttributeString(t.TagName, t.getText());
+            w.WriteEndElement();
+        }
+    }
+
+    /// <summary>The header of a section in the form's tree.</summary>
+    public class PanelTreeViewItem : StackPanel
+    {
+        private readonly TextBlock text = new TextBlock();
+        private readonly CheckBox check = new CheckBox();
+
+        public PanelTreeViewItem()
+        {
+            Orientation = Orientation.Horizontal;
+            Children.Add(check);
+            Children.Add(text);
+        }
+
+        public PanelHierar Hierar { get; set; }
+        public void setDisplay(string s) => text.Text = s;
+        public void setExclude(bool b)
+        {
+            check.IsChecked = !b;
+            if (Hierar?.Light != null) Hierar.Light.Excluded = b;
+        }
+        public void turn(bool on) => setExclude(!on);
+    }
+
+    /// <summary>A certificate of a person in a form for individuals.</summary>
+    public class SpravkaInfo
+    {
+        public string Inn { get; set; }
+        public string Fam { get; set; }
+        public string Ima { get; set; }
+        public string Otch { get; set; }
+    }
+
+    public class generic_nbo_reorg : generic_nbo
+    {
+        protected virtual string getPerContKvart() => null;
+        protected virtual string getPerContMonth() => null;
+        protected virtual string readInnFlFromNPFLnode(XmlNode nodeNP) => null;
+        protected virtual void checkPoMestu(List<ErrorItem> a) { }
+        protected virtual void manualCondiReq() { }
+        public virtual bool isPanelCanBeClone(PanelMul p) => false;
+        protected void checkPoMestuKpp56(List<ErrorItem> a, string poMestu, params string[] kpp56) { }
+    }
+
+    public class generic_nbo_reorg1 : generic_nbo_reorg
+    {
+        public virtual string isPanelCanBeDeleted(PanelMul pm) => null;
+        protected string cantDeleteSinglePanel(string s, PanelMul pm) => null;
+        protected void checkEmptyRazdels(List<ErrorItem> a, object x) { }
+    }
+
+    public class generic_nbo_oktmo : generic_nbo
+    {
+        protected virtual string getRefContentPoMestu() => null;
+        protected virtual void afterOpenTagWriting(XmlTextWriter w, UIElement ui, string tag) { }
+        protected virtual void setInitialDataToChild(PanelMul c, string nameRef) { }
+    }
+
+    public class generic_nbo_oktmo_kbk : generic_nbo_oktmo
+    {
+        protected virtual bool deleteRazdel(PanelMul pm, TabItem ti) => false;
+        protected virtual string getReorgString() => null;
+        protected virtual string processTagName(ITagableAttrib a) => null;
+        protected virtual void afterChildClone(PanelMul p) { }
+        protected virtual void beforeClearPanelSingle(PanelMul panelMul) { }
+        protected virtual void writeExtraInfo(XmlTextWriter w) { }
+    }
+
+    public class generic_pfr : FormProcGeneric
+    {
+        public static object getPfrRegnomText() => "РегНомерПФР";
+        public static object getPfrKodUchastka() => "КодУчасткаПФР";
+    }
+
+    public class proc2018_hierar_fl : proc2018_hierar
+    {
+        protected virtual List<PanelHierar> getEnumeratedHierarhs() => null;
+        protected virtual SpravkaInfo getSpravkaInfo(PanelLight light) => null;
+        protected virtual string getTagNameOfSpravkaRazdel() => null;
+        protected virtual void setDataToSpravka(PanelLight spravka0, EmploItem ei) { }
+    }
+}
