@@ -25,7 +25,7 @@ namespace WpfFormsLib.classes.editor
         public string getXmlItem(string bigName, object x, Action<StringBuilder> extra, object y, bool rs)
         {
             var sb = new StringBuilder("<item ");
-            foreach (var (k, v) in new[] { ("proc", "proc2018_hierar"), ("dir", "DirRS"), ("okud", okud), ("code", code), ("knd", okud),
+            foreach (var (k, v) in new[] { ("proc", "WpfFormsLib.forms.proc2018_hierar"), ("dir", "DirRS"), ("okud", okud), ("code", code), ("knd", okud),
                 ("title", title), ("filename", bigName), ("region", region), ("periods", "GOD"), ("dateprikaz", date) })
                 sb.AppendFormat(" {0}=\"{1}\"", k, System.Security.SecurityElement.Escape(v ?? ""));
             extra?.Invoke(sb);

@@ -1,6 +1,6 @@
 // Stand-in for the maker's FormInfo and FilestoreHelper (WpfFormsLib.classes): a form of the
 // [form] table with its saved calculations (rows of [history]) for the selected abonent and
-// period, and the processor class that its ProcInfo names (looked up in QuaroNia, then here).
+// period, and the processor class that its ProcInfo names by full name (looked up in QuaroNia, then here).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,9 +70,8 @@ namespace WpfFormsLib.classes
         public static Type findProcessorType(string name) =>
             new[] { "QuaroNia", typeof(FormProcGeneric).Assembly.GetName().Name }
                 .Select(a => { try { return Assembly.Load(a); } catch (Exception) { return null; } })
-                .Where(a => a != null)
-                .SelectMany(a => a.GetTypes())
-                .FirstOrDefault(t => t.FullName == name || t.Name == name);
+                .Select(a => a?.GetType(name, false))
+                .FirstOrDefault(t => t != null);
 
         /// <summary>Creates the processor class that ProcInfo.ProcName names.</summary>
         public FormProcGeneric createProcessor()

@@ -24,8 +24,8 @@ namespace WpfFormsLib.forms
     {
         private Abonent abnSet;
 
-        /// <summary>The form's pages; the first one holds the document's header.</summary>
-        protected TabControl1 tab1 = new TabControl1();
+        /// <summary>The form's pages, given by the panel that shows the form; the first one holds the document's header.</summary>
+        protected internal TabControl1 tab1;
         protected StringBuilder sbResLog = new StringBuilder();
         protected Dictionary<string, object> mapForChildWin = new Dictionary<string, object>();
 
@@ -64,10 +64,11 @@ namespace WpfFormsLib.forms
         public static TabItem getTabItemByElement(DependencyObject d) => d.getFirstParentByType(typeof(TabItem)) as TabItem;
         protected FrameworkElement getMainElementOfTabItem(TabItem ti) => ti?.Content as FrameworkElement;
         protected PanelMul getMainElementOfTabItemAsPanel(TabItem ti) => getMainElementOfTabItem(ti) as PanelMul;
-        protected FrameworkElement getMainElementOfTabItemByIndex(int i) => i < tab1.Items.Count ? getMainElementOfTabItem(tab1.Items[i] as TabItem) : null;
+        protected IEnumerable<TabItem> tabs => tab1?.Items.OfType<TabItem>() ?? Enumerable.Empty<TabItem>();
+        protected FrameworkElement getMainElementOfTabItemByIndex(int i) => getMainElementOfTabItem(tabs.ElementAtOrDefault(i));
         protected PanelMul getMainElementOfTabItemByIndexAsPanelMul(int i) => getMainElementOfTabItemByIndex(i) as PanelMul;
         protected FrameworkElement getMainElementOfTabItemFromElement(DependencyObject d) => getMainElementOfTabItem(getTabItemByElement(d));
-        protected IEnumerable<PanelMul> pages => tab1.Items.OfType<TabItem>().Select(getMainElementOfTabItemAsPanel).Where(p => p != null);
+        protected IEnumerable<PanelMul> pages => tabs.Select(getMainElementOfTabItemAsPanel).Where(p => p != null);
         protected void processRazdels(Action<PanelMul> act) { foreach (var p in pages.ToList()) act(p); }
         protected void processElements(DependencyObject root, Action<UIElement> act) { foreach (var e in Tree.all<UIElement>(root).ToList()) act(e); }
         protected List<TabControl1> getInnerTabControls(string tag) => Tree.all<TabControl1>(tab1).ToList();
@@ -100,13 +101,13 @@ namespace WpfFormsLib.forms
         protected TabItem clonePageByTabItem(TabItem ti, bool select, bool add)
         {
             var t = new TabItem { Header = ti.Header, Content = clonePanelPure(getMainElementOfTabItemAsPanel(ti) ?? new PanelMul()) };
-            if (add) tab1.Items.Add(t);
+            if (add) tab1?.Items.Add(t);
             if (select) t.IsSelected = true;
             return t;
         }
         protected List<TabItem> getClonedTabs(TabItem ti, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => clonePageByTabItem(ti, false, true)).ToList();
         protected List<PanelMul> xmlClonePanelsFromNodesList(PanelMul p, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => { var c = clonePanelPure(p); c.setValuesFromAtribs(n); return c; }).ToList();
-        protected void updateTabsNumbers() { for (int i = 0; i < tab1.Items.Count; i++) (tab1.Items[i] as TabItem).Tag = i + 1; }
+        protected void updateTabsNumbers() { int i = 1; foreach (var t in tabs) t.Tag = i++; }
         protected void updateHeaderWithOktmo(PanelMul p, string oktmo, string counter = null)
         {
             var ti = getTabItemByElement(p);
@@ -253,7 +254,7 @@ namespace WpfFormsLib.forms
 
     public class proc2018_hierar : FormProcGeneric
     {
-        protected TreeView tree1 = new TreeView();
+        protected internal TreeView tree1;
         protected TreeViewItem curTreeViewItem;
         protected string importedFromWay;
         protected PanelNabivalka nabi;

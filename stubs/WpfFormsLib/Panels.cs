@@ -11,6 +11,7 @@ using CommonWpfLib.components;
 using CommonWpfLib.forms;
 using CommonWpfLib.utils;
 using WpfFormsLib.classes;
+using WpfFormsLib.classes.fake;
 
 namespace WpfFormsLib.forms
 {
@@ -44,7 +45,10 @@ namespace WpfFormsLib.forms
             bar.Children.Add(close);
             SetDock(bar, Dock.Top);
             Children.Add(bar);
-            Children.Add(new TextBlock { Margin = new Thickness(4), Text = proc.FormInfo.ProcInfo.Title + ", " + abn?.NameOrFio + ", корр. " + proc.FormInfo.Corr });
+            var title = new TextBlock { Margin = new Thickness(4), Text = proc.FormInfo.ProcInfo.Title + ", " + abn?.NameOrFio + ", корр. " + proc.FormInfo.Corr };
+            SetDock(title, Dock.Top);
+            Children.Add(title);
+            Children.Add(proc.tab1 = new TabControl1());
             Loaded += (s, e) => OnTabLoad?.Invoke(this);
         }
 
