@@ -242,7 +242,7 @@ namespace WpfFormsLib.forms
         protected virtual string isPanelCanBeCloned(PanelMul p) => null;
         protected virtual string processAtrValue(TextBox1 tb) => null;
         protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
-        protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2) => null;
+        protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2) => new string[0];
         protected virtual void afterRefPressed(TextBox1 cbr, Button btn, string val, string valOld, params string[] sarr) { }
         protected virtual void calc1() { }
         protected virtual void setHints(Dictionary<string, string> map) { }

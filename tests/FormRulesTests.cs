@@ -1,0 +1,165 @@
+using QuaroNia;
+using QuaroNia.forms.fns.IuSogntob;
+using QuaroNia.forms.fns.perssvfl;
+using QuaroNia.forms.fns.Vodanal;
+using QuaroNia.forms.pfr.zppv;
+using WpfFormsLib.classes;
+using WpfFormsLib.classes.nabivalka.abn;
+using WpfFormsLib.classes.nabivalka.panelext;
+using WpfFormsLib.forms;
+using Xunit;
+
+/// <summary>The rules of the form processors that run without WPF, on sections built here.</summary>
+public class FormRulesTests
+{
+    private static PanelLight light(string tag, params (string tag, string value)[] atribs)
+    {
+        var l = new PanelLight(null) { TagName = tag };
+        foreach (var (t, v) in atribs) l.Atribs.Add(new PanelAtrib { TagName = t, Value = v, AC = true });
+        return l;
+    }
+
+    private static PanelLight with(PanelLight l, params PanelLight[] children)
+    {
+        l.Panels.AddRange(children);
+        return l;
+    }
+
+    /// <summary>The sections as the form's tree (hierarMain), one node per top section.</summary>
+    private static PanelHierar tree(params PanelLight[] sections)
+    {
+        var root = new PanelHierar { Light = light("Файл") };
+        foreach (var s in sections) root.addChildHier(new PanelHierar { Light = s });
+        return root;
+    }
+
+    private static FormInfo formInfo(PerCat cat, int number) =>
+        new FormInfo(new Dictionary<string, object> { ["FORM_ID"] = 1, ["FORM_NAME"] = "f" }, null,
+            new List<Dictionary<string, object>>(), null, 1, new PeriodInfo(PeriodItem.getPeriodItem(cat, number), 2020), true);
+
+    private class Akcavnef : NoAkcavnef501
+    {
+        public string periods() => getRefContentPeriods();
+        public string periodsReorg() => getRefContentPeriodsReorg();
+        public string[] filter(string[] sa, string[] arr2) => filterRefPeriod(sa, sa, arr2);
+    }
+
+    [Fact]
+    public void ExciseOnFuelOffersMonthlyCodesAndKeepsThoseOfTheFormsMonth()
+    {
+        var f = new Akcavnef();
+        var lines = f.periods().Split("\r\n").Where(l => l.Length > 0).ToList();
+        Assert.Equal(36, lines.Count);
+        Assert.StartsWith("E1-за январь", lines[0]);
+        Assert.StartsWith("AB-за декабрь", lines[23]);
+        Assert.StartsWith("C1-за январь", lines[24]);
+        var reorg = f.periodsReorg().Split("\r\n").Where(l => l.Length > 0).ToList();
+        Assert.Equal(36, reorg.Count);
+        Assert.All(reorg, l => Assert.EndsWith(" при реорганизации (ликвидации) организации", l));
+        Assert.StartsWith("D1-", reorg[24]);
+
+        var codes = Enumerable.Range(0, 48).Select(i => "c" + i).ToArray();
+        var texts = Enumerable.Range(0, 48).Select(i => "t" + i).ToArray();
+        f.FormInfo = formInfo(PerCat.MONTH, 1);
+        Assert.Equal(new[] { "c12", "t12", "c24", "t24", "c36", "t36" }, f.filter(codes, texts));
+        f.FormInfo = formInfo(PerCat.MONTH, 12);
+        Assert.Equal(new[] { "c23", "t23", "c35", "t35", "c47", "t47" }, f.filter(codes, texts));
+    }
+
+    private class Vodanal : NoVodanal502
+    {
+        public Vodanal(PanelHierar h) { hierarMain = h; }
+        public void calc030() => calcManual(new List<PanelError>());
+    }
+
+    [Fact]
+    public void WaterTaxSumsTheTaxOfSectionsWithTheSameKbkAndOktmo()
+    {
+        var sumPu = light("СумПУ", ("ОКТМО", "111"), ("НалПУ", ""));
+        var other = light("СумПУ", ("ОКТМО", "222"), ("НалПУ", "5"));
+        other.Atribs[1].AC = false;
+        var calc1 = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "111")),
+            light("РасчНБКод", ("ПодлУпл", "100")), light("РасчНБКод", ("ПодлУпл", "")));
+        var excluded = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "111")), light("РасчНБКод", ("ПодлУпл", "1000")));
+        excluded.Excluded = true;
+        var otherPair = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "222")), light("РасчНБКод", ("ПодлУпл", "7")));
+        var outside = light("РасчНБИсклЗабВод", ("КБК", "K"), ("ОКТМО", "111"), ("ПодлУпл", "20"));
+        var form = new Vodanal(tree(with(light("СумНалПУ", ("КБК", "K")), sumPu, other), calc1, excluded, otherPair, outside));
+
+        form.calc030();
+
+        Assert.Equal("120", sumPu.getAtribValueByTagname("НалПУ"));
+        Assert.Equal("5", other.getAtribValueByTagname("НалПУ"));
+    }
+
+    private class Sogl : IuSogntob501
+    {
+        public Sogl(PanelHierar h) { hierarMain = h; }
+        public List<PanelError> control() { var l = new List<PanelError>(); controlManual(l); return l; }
+    }
+
+    [Fact]
+    public void AgreementTextIsAllowedOnlyWithCode1400()
+    {
+        PanelLight razd(string code) => with(light("СоглНТОбщ", ("ТекстСвед", "текст")), light("КодСвед", ("КодСвед", code)));
+        Assert.Single(new Sogl(tree(razd("1300"))).control());
+        Assert.Empty(new Sogl(tree(razd("1400"))).control());
+    }
+
+    private class Perssvfl : NO_PERSSVFL_501
+    {
+        public SpravkaInfo read(PanelLight l) => getSpravkaInfo(l);
+        public void write(PanelLight l, EmploItem e) => setDataToSpravka(l, e);
+    }
+
+    [Fact]
+    public void PersonalDataSectionIsFilledFromAnEmployeeAndReadBack()
+    {
+        var section = with(light("ПерсСвФЛ", ("ИННФЛ", ""), ("СНИЛС", "")), light("ФИО", ("Фамилия", ""), ("Имя", ""), ("Отчество", "")));
+        var f = new Perssvfl();
+        f.write(section, new EmploItem { Inn = "500100732259", Snils = "112-233-445 95", Fam = "Иванов", Ima = "Иван", Otch = "Петрович" });
+
+        var s = f.read(section);
+        Assert.Equal(("500100732259", "Иванов", "Иван", "Петрович"), (s.Inn, s.Fam, s.Ima, s.Otch));
+        Assert.Equal("112-233-445 95", section.getAtribValueByTagname("СНИЛС"));
+        Assert.Null(f.read(null).Inn);
+    }
+
+    [Fact]
+    public void PensionApplicationTitleIsSurnameWithInitials()
+    {
+        var m = typeof(zppv).GetMethod("getFioForTitul", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        object[] args(string f, string i, string o) => new object[] { f, i, o, null };
+
+        var a = args("Иванов", "Иван", "Петрович");
+        Assert.Equal("Иванов И. П.", m.Invoke(new zppv(), a));
+        Assert.True((bool)a[3]);
+        a = args("Иванов", "", null);
+        Assert.Equal("Иванов", m.Invoke(new zppv(), a));
+        a = args("", " ", null);
+        Assert.Equal("[]", m.Invoke(new zppv(), a));
+        Assert.False((bool)a[3]);
+    }
+
+    [Fact]
+    public void MineralTaxCoefficientsDecideTheTaxpayerSignAndRegionCode()
+    {
+        List<PanelError> check(string koef, string prNp, string kodSub)
+        {
+            var calc = with(light("КолПИУчНал", ("ПрНП", prNp), ("КодСуб", kodSub)), light("ПрЗначКоэф", ("ПрКоэф", koef)));
+            var form = Activator.CreateInstance(typeof(NoSrchis401).Assembly.GetType("QuaroNia.forms.fns.NoNdpi508.NoNdpi508"));
+            typeof(FormProcGeneric).GetField("hierarMain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(form, tree(with(light("ИсчУплНалИскл"), calc)));
+            var errors = new List<PanelError>();
+            form.GetType().GetMethod("checkKoefsRazdel5").Invoke(form, new object[] { errors });
+            return errors;
+        }
+
+        Assert.Empty(check("01", "1", "77"));
+        Assert.Empty(check("02", "2", "77"));
+        Assert.Empty(check("05", "", ""));
+        Assert.Equal(2, check("03", "2", "").Count);
+        Assert.Single(check("02", "1", "77"));
+        Assert.Single(check("05", "", "77"));
+    }
+}
