@@ -76,7 +76,9 @@ namespace WpfFormsLib
             tell(ex.Message);
         }
 
-        public static void setIcon(Window w) { }
+        /// <summary>The program's icon (a blank placeholder: the art is not to be had).</summary>
+        public static void setIcon(Window w) =>
+            w.Icon = CommonWpfLib.utils.CommonHelper.getBitmapImage(forms.PanelNabivalka.getImgPath("icon.png"), typeof(engineLib));
 
         public static void setIconAndBackground(Window w) => setIcon(w);
 
