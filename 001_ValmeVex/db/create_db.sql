@@ -1,7 +1,7 @@
 -- Creates the local database of ValmeVex on SQL Server (run once, see README):
 --   sqlcmd -S localhost -E -i db/create_db.sql
 -- The login that runs it becomes the program's user of the first abonent.
-IF DB_ID(N'ValmeVex') IS NULL CREATE DATABASE ValmeVex;
+IF DB_ID(N'ValmeVex') IS NULL CREATE DATABASE ValmeVex COLLATE Cyrillic_General_CI_AS;
 GO
 USE ValmeVex;
 GO

@@ -54,6 +54,9 @@ namespace WpfFormsLib.classes
 
         private Dictionary<string, object> current => rows.Where(r => (int)r["FH_CORR"] == Corr).OrderBy(r => (DateTime)r["FH_DATE"]).LastOrDefault();
 
+        /// <summary>The latest row of the closest correction below Corr.</summary>
+        private Dictionary<string, object> previous => rows.Where(r => (int)r["FH_CORR"] < Corr).OrderBy(r => (int)r["FH_CORR"]).ThenBy(r => (DateTime)r["FH_DATE"]).LastOrDefault();
+
         public int CorrMax => rows.Count == 0 ? 0 : rows.Max(r => (int)r["FH_CORR"]);
         public bool IsHasCorr => rows.Count > 0;
         public string LastDate => current == null ? null : ((DateTime)current["FH_DATE"]).ToString("dd.MM.yyyy HH:mm");
@@ -108,18 +111,34 @@ namespace WpfFormsLib.classes
             Sql.ExecuteNonQuery("update history set fh_date_delete=getdate() where fh_form_id=@par1 and fh_abn_id=@par2 and fh_period=@par3 and fh_corr=@par4 and fh_date_delete is null",
                 Id, AbnId, PeriodOnForm.getFull(), Corr);
 
-        public int getFilestoreCodeFromCurrentCorr() => current?["FH_FILESTORE"] as int? ?? -1;
+        /// <summary>The current correction's row: on SQL Server its FH_ID, otherwise its file store code.</summary>
+        public int getFilestoreCodeFromCurrentCorr() => current?[Sql.IsMSSQL ? "FH_ID" : "FH_FILESTORE"] as int? ?? -1;
 
-        /// <summary>Unpacks the current correction's document into a temporary file and returns its name.</summary>
+        /// <summary>Unpacks the document of the row with FH_ID filestoreCode into a temporary file and returns its name.</summary>
         public string decompressToFileByFormCode(int filestoreCode)
         {
             var fn = Path.Combine(engineLib.getTmpDir(), Guid.NewGuid() + ".xml");
             Directory.CreateDirectory(engineLib.getTmpDir());
-            using (var src = new GZipStream(new MemoryStream((byte[])current["FH_DATA"]), CompressionMode.Decompress))
+            using (var src = openRow(rows.First(r => (int)r["FH_ID"] == filestoreCode)))
             using (var dst = File.Create(fn))
                 src.CopyTo(dst);
             return fn;
         }
+
+        /// <summary>The stored document of Corr, or with previousCorr that of the correction before it; null when none is saved.</summary>
+        public XmlDocument getStoredDoc(bool previousCorr)
+        {
+            var r = previousCorr ? previous : current;
+            if (r == null) return null;
+            var d = new XmlDocument();
+            using (var z = openRow(r))
+                d.Load(z);
+            return d;
+        }
+
+        private static Stream openRow(Dictionary<string, object> r) => r["FH_DATA"] is byte[] b
+            ? new GZipStream(new MemoryStream(b), CompressionMode.Decompress)
+            : (Stream)File.OpenRead(FilestoreHelper.getFilenameByCode((int)r["FH_FILESTORE"]));
 
         public static byte[] getArhivedBlob(string fn)
         {

@@ -39,7 +39,8 @@ namespace WpfFormsLib.forms
         public FormInfo FormInfo { get; set; }
         public Dispatcher Disp { get; set; }
         public IFormLoader Loader { get; private set; }
-        public string WayImportedFrom { get; private set; }
+        protected string importedFromWay;
+        public string WayImportedFrom => importedFromWay;
         public bool IsLoadingExternal { get; set; }
         public virtual bool NeedAbnInfoInXml => true;
 
@@ -133,7 +134,23 @@ namespace WpfFormsLib.forms
         protected void xmlLoadAuto(XmlDocument doc) { foreach (var p in pages) p.setValuesFromAtribs(doc.DocumentElement); }
         protected void reloadRefsOfPanels() { }
         protected void addRefFromClassif(TextBox1 t, object list, string refName, string id) { }
-        protected Abonent getAbonent(XmlDocument doc) => readAbonentDataFromXml(doc);
+
+        /// <summary>The taxpayer of Документ/СвНП (НПЮЛ, or НПФЛ with its ФИО), or null when the file has none.</summary>
+        protected Abonent getAbonent(XmlDocument doc)
+        {
+            var np = doc.DocumentElement?.SelectSingleNode("Документ/СвНП");
+            if (np == null) return null;
+            string a(string path, string name) => np.SelectSingleNode(path)?.Attributes?[name]?.Value;
+            return new Abonent
+            {
+                Name = a("НПЮЛ", "НаимОрг"),
+                Inn = a("НПЮЛ", "ИННЮЛ") ?? a("НПФЛ", "ИННФЛ") ?? np.SelectSingleNode("НПФЛ/ИННФЛ")?.InnerText,
+                Kpp = a("НПЮЛ", "КПП"),
+                Fam = a("НПФЛ/*[@Фамилия]", "Фамилия"),
+                Ima = a("НПФЛ/*[@Фамилия]", "Имя"),
+                Otch = a("НПФЛ/*[@Фамилия]", "Отчество"),
+            };
+        }
 
         // XML writing
         protected void start(XmlTextWriter w, string tag, params string[] attrs)
@@ -184,10 +201,34 @@ namespace WpfFormsLib.forms
         /// <summary>The format mismatches of an imported file; null when the processor has no check.</summary>
         public virtual List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => null;
 
-        /// <summary>A question about the file's version, or null.</summary>
-        public virtual string checkImportingVersFormat(XmlDocument doc) => null;
+        /// <summary>
+        /// The engines' check: the root is Файл, ИдФайл starts with getFilePrefix() and
+        /// Документ holds getMainNodeName(), where the form names them.
+        /// </summary>
+        protected List<ImportCheckItem> checkImportingFormatByForm(XmlDocument doc)
+        {
+            var a = new List<ImportCheckItem>();
+            var root = doc.DocumentElement;
+            if (root?.Name != "Файл") a.Add(new ImportCheckItem(root?.Name, "Файл"));
+            var id = root?.Attributes["ИдФайл"]?.Value ?? "";
+            if (getFilePrefix() != null && !id.StartsWith(getFilePrefix() + "_")) a.Add(new ImportCheckItem(id, getFilePrefix()));
+            if (getMainNodeName() != null && root?.SelectSingleNode("Документ/" + getMainNodeName()) == null) a.Add(new ImportCheckItem("Документ", "Документ/" + getMainNodeName()));
+            return a;
+        }
 
-        public virtual Abonent readAbonentDataFromXml(XmlDocument doc) => null;
+        /// <summary>A question when the file's ВерсФорм is not getVersForm(), or null.</summary>
+        public virtual string checkImportingVersFormat(XmlDocument doc)
+        {
+            var v = doc.DocumentElement?.Attributes["ВерсФорм"]?.Value;
+            return getVersForm() == null || v == getVersForm() ? null : "Версия формата файла " + v + ", ожидалась " + getVersForm() + ". Продолжить загрузку?";
+        }
+
+        /// <summary>The form's format version: ВерсФорм of its files.</summary>
+        protected virtual string getVersForm() => FormInfo?.ProcInfo?.Version;
+        protected virtual string getFilePrefix() => null;
+        protected virtual string getMainNodeName() => null;
+
+        public virtual Abonent readAbonentDataFromXml(XmlDocument doc) => getAbonent(doc);
 
         /// <summary>Same INN, and the same KPP where both have one.</summary>
         public bool compareAbonents(Abonent a, Abonent b) =>
@@ -197,7 +238,7 @@ namespace WpfFormsLib.forms
 
         public virtual bool isAllGoodBeforeImport(XmlDocument doc) => true;
 
-        public void setWayWhereImportedFrom(string s) => WayImportedFrom = s;
+        public void setWayWhereImportedFrom(string s) => importedFromWay = s;
 
         public virtual void correctBeforeCloneIfNeeded(XmlDocument doc) { }
 
@@ -225,20 +266,17 @@ namespace WpfFormsLib.forms
 
     public class generic_nbo : FormProcGeneric
     {
-        public override List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => new List<ImportCheckItem>();
+        public override List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => checkImportingFormatByForm(doc);
         protected void writeSvNp(XmlTextWriter w) => writeSvNpInner(w);
         protected string getRefStringFromFreeStrings(string lines) =>
             string.Join(";", lines.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()));
         protected string[] filterByRequisit(string[] sarr, params string[] keep) => sarr.Where(s => keep.Any(k => s.StartsWith(k))).ToArray();
         protected virtual bool IsFormHasAlterNalPuAtribs() => false;
         protected virtual bool isNeedsMainTag() => false;
-        protected virtual string getFilePrefix() => null;
         protected virtual string getHashtagForKbk() => null;
-        protected virtual string getMainNodeName() => null;
         protected virtual string getOtchestvo() => null;
         protected virtual string getRefContentPeriods() => null;
         protected virtual string getRefContentPeriodsReorg() => null;
-        protected virtual string getVersForm() => null;
         protected virtual string isPanelCanBeCloned(PanelMul p) => null;
         protected virtual string processAtrValue(TextBox1 tb) => null;
         protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
@@ -256,8 +294,7 @@ namespace WpfFormsLib.forms
     {
         protected internal TreeView tree1;
         protected TreeViewItem curTreeViewItem;
-        protected string importedFromWay;
-        protected PanelNabivalka nabi;
+        protected internal PanelNabivalka nabi;
 
         protected PanelHierar createHierarhFromElemNode(XmlNode elem, object parent = null, object x = null) =>
             new PanelHierar { NodeElem = elem, Light = new PanelLight(this) { TagName = elem?.Attributes?["name"]?.Value }, DisplayName = elem?.Attributes?["name"]?.Value };
@@ -271,6 +308,8 @@ namespace WpfFormsLib.forms
         protected PanelMul getCurrentPanelMul() => (curTreeViewItem?.Header as PanelTreeViewItem)?.Tag as PanelMul ?? new PanelMul { TagName = (curTreeViewItem?.Header as PanelTreeViewItem)?.Hierar?.Light?.TagName };
         protected PanelMul getParentalPanelMulByTagName(PanelMul p, string tag) => p.getParentalsChain(true).OfType<PanelMul>().FirstOrDefault(x => x.TagName == tag);
         public bool IsNewCorr { get; set; }
+
+        public override List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => checkImportingFormatByForm(doc);
 
         public double getHierarWidth() => 250;
 

@@ -25,6 +25,8 @@ namespace WpfFormsLib.forms
     /// <summary>
     /// The data-entry panel of a form. Here it shows the form's title and saves its document
     /// (the form's DocXml, or its template file) as a calculation of FormInfo's correction.
+    /// Without a DocXml it opens the stored document of the correction, or, for a new correction
+    /// with passCorr, that of the previous one; a DocXml given beforehand (an import) is a change.
     /// </summary>
     public class PanelNabivalka : DockPanel, IPanelNabivalka
     {
@@ -35,7 +37,11 @@ namespace WpfFormsLib.forms
         {
             this.proc = proc;
             proc.setAbn(abn);
+            if (proc is proc2018_hierar h) h.nabi = this;
             IsReadOnly = isReadOnly;
+            var fi = proc.FormInfo;
+            if (fi.DocXml != null) Mody = true;
+            else fi.DocXml = fi.getStoredDoc(passCorr && !fi.getCorrsList().Contains(fi.Corr));
             var bar = new StackPanel { Orientation = Orientation.Horizontal };
             var save = new Button { Content = "Сохранить", Margin = new Thickness(2), IsEnabled = !isReadOnly };
             var close = new Button { Content = "Закрыть", Margin = new Thickness(2) };
@@ -57,7 +63,7 @@ namespace WpfFormsLib.forms
         public string LoginAndWorkstationAndPeriod { get; set; }
         public int BlockId { get; private set; } = -1;
         public bool IsReadOnly { get; }
-        public bool IsMody => false;
+        public bool IsMody => Mody;
         public event Action<PanelNabivalka> OnTabLoad;
         public Action<PanelNabivalka, bool> OnCloseForm { get; set; }
 
@@ -77,9 +83,18 @@ namespace WpfFormsLib.forms
 
         public static Image getImagePng(string name) => new Image { Source = CommonHelper.getBitmapImage(getImgPath(name + ".png"), typeof(PanelNabivalka)) };
 
-        /// <summary>Closes the panel; a null sender means the program is exiting.</summary>
+        /// <summary>
+        /// Closes the panel; a null sender means the program is exiting. A change is first offered
+        /// for saving: Cancel keeps the panel open and returns false.
+        /// </summary>
         public bool close_panel_Click(object sender, RoutedEventArgs e)
         {
+            if (Mody)
+            {
+                var res = MessageBox.Show("Сохранить изменения?", "Вопрос", MessageBoxButton.YesNoCancel);
+                if (res == MessageBoxResult.Cancel) return false;
+                if (res == MessageBoxResult.Yes) save();
+            }
             OnCloseForm?.Invoke(this, sender == null);
             return true;
         }
@@ -99,6 +114,7 @@ namespace WpfFormsLib.forms
             fi.insertPure1(FormInfo.getArhivedBlob(fn), -1);
             engineLib.addLogToDB(sql, fi.AbnId.Value, fi.Id, LogMode ?? "CHANGE", "Корр " + fi.Corr + LoginAndWorkstationAndPeriod);
             LogMode = "CHANGE";
+            Mody = false;
             engineLib.tell("Сохранено");
         }
 

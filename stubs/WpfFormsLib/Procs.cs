@@ -35,8 +35,9 @@ namespace WpfFormsLib.classes.procInfos
         public string Prikaz => attr("prikaz", "");
         public string Prim => attr("prim", "");
         public string Params => attr("params", "");
-        public PeriodInfo PeriodStart => new PeriodInfo(PeriodItem.getPeriodItem(PerCat.GOD, 1), int.Parse(attr("start", "2000")));
-        public PeriodInfo PeriodEnd => new PeriodInfo(PeriodItem.getPeriodItem(PerCat.GOD, 1), int.Parse(attr("end", "2099")));
+        /// <summary>The first month of the first year and the last month of the last year.</summary>
+        public PeriodInfo PeriodStart => new PeriodInfo(PeriodItem.getPeriodItem(PerCat.MONTH, 1), int.Parse(attr("start", "2000")));
+        public PeriodInfo PeriodEnd => new PeriodInfo(PeriodItem.getPeriodItem(PerCat.MONTH, 12), int.Parse(attr("end", "2099")));
         public bool IsDefPassCorrLoad => attr("passcorr") == "true";
         public bool IsCorrEnabled => attr("corr") != "false";
         public bool IsCloneEnabled => attr("clone") != "false";
