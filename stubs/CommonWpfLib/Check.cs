@@ -70,14 +70,14 @@ namespace WpfCustomFileDialog
             dock.Children.Add(browse);
             dock.Children.Add(path);
             w.init(dock);
-            var addOn = new T { ParentDlg = this, Owner = w };
+            var addOn = new T { ParentDlg = this };
             path.TextChanged += (s, e) => EventFileNameChanged?.Invoke(this, path.Text);
             browse.Click += (s, e) =>
             {
                 var ofd = new Microsoft.Win32.OpenFileDialog { Filter = Filter };
                 if (ofd.ShowDialog(w) == true) path.Text = ofd.FileName;
             };
-            w.Loaded += (s, e) => { addOn.Left = w.Left + w.ActualWidth; addOn.Top = w.Top; addOn.Show(); };
+            w.Loaded += (s, e) => { addOn.Owner = w; addOn.Left = w.Left + w.ActualWidth; addOn.Top = w.Top; addOn.Show(); };
             var res = w.ShowDialog();
             FileName = path.Text;
             return res == true && System.IO.File.Exists(FileName);

@@ -32,12 +32,12 @@ namespace CommonWpfLib.components
         }
     }
 
-    /// <summary>A ListView over a GridView.</summary>
+    /// <summary>A ListView over a GridView whose one column shows each item as its text.</summary>
     public class ListVewWpf : ListView
     {
         public ListVewWpf()
         {
-            View = new GridView();
+            View = new GridView { Columns = { new GridViewColumn { DisplayMemberBinding = new System.Windows.Data.Binding() } } };
         }
 
         public GridView GridView => View as GridView;

@@ -112,12 +112,19 @@ namespace WpfFormsLib.classes
                 emplo.Add(new[] { "Fam", "Ima", "Otch", "Dol", "Inn", "IsManager" }.Select(t => n.SelectSingleNode(t)?.InnerText).ToArray());
         }
 
-        /// <summary>Inserts the abonent and returns its new id.</summary>
+        /// <summary>
+        /// Inserts the abonent and returns its new id; on SQL Server the current login becomes its
+        /// user, with the role that the login has.
+        /// </summary>
         public int addToDb(DinamicSQLGeneric sql)
         {
             sql.ExecuteNonQuery("insert into abonent (abn_name, abn_inn, abn_kpp, abn_dir, abn_xml) values (@par1, @par2, @par3, @par4, @par5)",
                 Name, Inn, Kpp, Dir?.GetType().Name, getXml());
             Id = Convert.ToInt32(sql.Identity);
+            if (sql.IsMSSQL)
+                sql.ExecuteNonQuery("insert into [USER] (USR_LOGIN, USR_NAME, USR_ABN_ID, USR_ROLE_ID) values (@par1, @par2, @par3, " +
+                    "(select top 1 USR_ROLE_ID from [USER] where USR_LOGIN=@par1 and USR_DELETED is null order by USR_ID))",
+                    engineLib.loginCurrent ?? "", engineLib.user_cu?.Name ?? engineLib.loginCurrent ?? "", Id);
             return Id.Value;
         }
 

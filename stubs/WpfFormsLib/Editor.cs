@@ -21,11 +21,14 @@ namespace WpfFormsLib.classes.editor
     {
         public string okud, code, date, title, region;
 
-        /// <summary>An &lt;item/&gt; text of the reference for this template; extra adds attributes.</summary>
+        /// <summary>
+        /// An &lt;item/&gt; text of the reference for this template, with an id of its own
+        /// ("rs-okud-code-region", free of '_'); extra adds attributes.
+        /// </summary>
         public string getXmlItem(string bigName, object x, Action<StringBuilder> extra, object y, bool rs)
         {
             var sb = new StringBuilder("<item ");
-            foreach (var (k, v) in new[] { ("proc", "WpfFormsLib.forms.proc2018_hierar"), ("dir", "DirRS"), ("okud", okud), ("code", code), ("knd", okud),
+            foreach (var (k, v) in new[] { ("id", "rs-" + string.Join("-", okud, code, region)), ("proc", "WpfFormsLib.forms.proc2018_hierar"), ("dir", "DirRS"), ("okud", okud), ("code", code), ("knd", okud),
                 ("title", title), ("filename", bigName), ("region", region), ("periods", "GOD"), ("dateprikaz", date) })
                 sb.AppendFormat(" {0}=\"{1}\"", k, System.Security.SecurityElement.Escape(v ?? ""));
             extra?.Invoke(sb);

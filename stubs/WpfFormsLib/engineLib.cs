@@ -114,12 +114,12 @@ namespace WpfFormsLib
             db_ver = ver;
         }
 
-        /// <summary>Reads the [reference] rows through the connection that getSql made, then runs act.</summary>
+        /// <summary>Reads the [reference] rows through the connection that getSql made (the last row of a repeated key wins), then runs act.</summary>
         public static void loadRefsFromDb(Action act)
         {
             references = sqlLocal.ExecuteQuery("select ref_category, ref_key, ref_value from [reference]")
                 .GroupBy(r => (string)r["REF_CATEGORY"])
-                .ToDictionary(g => g.Key, g => g.ToDictionary(r => (string)r["REF_KEY"], r => r["REF_VALUE"] as string));
+                .ToDictionary(g => g.Key, g => g.GroupBy(r => (string)r["REF_KEY"]).ToDictionary(k => k.Key, k => k.Last()["REF_VALUE"] as string));
             act?.Invoke();
         }
 
