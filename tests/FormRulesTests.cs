@@ -49,21 +49,22 @@ public class FormRulesTests
     {
         var f = new Akcavnef();
         var lines = f.periods().Split("\r\n").Where(l => l.Length > 0).ToList();
-        Assert.Equal(36, lines.Count);
-        Assert.StartsWith("E1-за январь", lines[0]);
-        Assert.StartsWith("AB-за декабрь", lines[23]);
-        Assert.StartsWith("C1-за январь", lines[24]);
+        Assert.Equal(48, lines.Count);
+        Assert.StartsWith("01-январь", lines[0]);
+        Assert.StartsWith("E1-за январь", lines[12]);
+        Assert.StartsWith("AB-за декабрь", lines[35]);
+        Assert.StartsWith("C1-за январь", lines[36]);
         var reorg = f.periodsReorg().Split("\r\n").Where(l => l.Length > 0).ToList();
-        Assert.Equal(36, reorg.Count);
+        Assert.Equal(48, reorg.Count);
         Assert.All(reorg, l => Assert.EndsWith(" при реорганизации (ликвидации) организации", l));
-        Assert.StartsWith("D1-", reorg[24]);
+        Assert.StartsWith("D1-", reorg[36]);
 
         var codes = Enumerable.Range(0, 48).Select(i => "c" + i).ToArray();
         var texts = Enumerable.Range(0, 48).Select(i => "t" + i).ToArray();
         f.FormInfo = formInfo(PerCat.MONTH, 1);
-        Assert.Equal(new[] { "c12", "t12", "c24", "t24", "c36", "t36" }, f.filter(codes, texts));
+        Assert.Equal(new[] { "c0", "t0", "c12", "t12", "c24", "t24", "c36", "t36" }, f.filter(codes, texts));
         f.FormInfo = formInfo(PerCat.MONTH, 12);
-        Assert.Equal(new[] { "c23", "t23", "c35", "t35", "c47", "t47" }, f.filter(codes, texts));
+        Assert.Equal(new[] { "c11", "t11", "c23", "t23", "c35", "t35", "c47", "t47" }, f.filter(codes, texts));
     }
 
     private class Vodanal : NoVodanal502
@@ -141,19 +142,24 @@ public class FormRulesTests
         Assert.False((bool)a[3]);
     }
 
+    /// <summary>Runs the check method of the mineral tax declaration of the given version over the sections.</summary>
+    private static List<PanelError> ndpi(string cls, string method, params PanelLight[] sections)
+    {
+        var form = Activator.CreateInstance(typeof(NoSrchis401).Assembly.GetType(cls));
+        typeof(FormProcGeneric).GetField("hierarMain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .SetValue(form, tree(sections));
+        var errors = new List<PanelError>();
+        form.GetType().GetMethod(method).Invoke(form, new object[] { errors });
+        return errors;
+    }
+
+    private const string Ndpi508 = "QuaroNia.forms.fns.NoNdpi508.NoNdpi508", Ndpi509 = "QuaroNia.NoNdpi509", Ndpi510 = "QuaroNia.NoNdpi510";
+
     [Fact]
     public void MineralTaxCoefficientsDecideTheTaxpayerSignAndRegionCode()
     {
-        List<PanelError> check(string koef, string prNp, string kodSub)
-        {
-            var calc = with(light("КолПИУчНал", ("ПрНП", prNp), ("КодСуб", kodSub)), light("ПрЗначКоэф", ("ПрКоэф", koef)));
-            var form = Activator.CreateInstance(typeof(NoSrchis401).Assembly.GetType("QuaroNia.forms.fns.NoNdpi508.NoNdpi508"));
-            typeof(FormProcGeneric).GetField("hierarMain", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(form, tree(with(light("ИсчУплНалИскл"), calc)));
-            var errors = new List<PanelError>();
-            form.GetType().GetMethod("checkKoefsRazdel5").Invoke(form, new object[] { errors });
-            return errors;
-        }
+        List<PanelError> check(string koef, string prNp, string kodSub, string cls = Ndpi508) =>
+            ndpi(cls, "checkKoefsRazdel5", with(light("ИсчУплНалИскл"), with(light("КолПИУчНал", ("ПрНП", prNp), ("КодСуб", kodSub)), light("ПрЗначКоэф", ("ПрКоэф", koef)))));
 
         Assert.Empty(check("01", "1", "77"));
         Assert.Empty(check("02", "2", "77"));
@@ -161,5 +167,43 @@ public class FormRulesTests
         Assert.Equal(2, check("03", "2", "").Count);
         Assert.Single(check("02", "1", "77"));
         Assert.Single(check("05", "", "77"));
+        // from 5.09 on, a taxpayer sign 1 or 2 alone also asks for the region code
+        Assert.Empty(check("05", "1", ""));
+        Assert.Single(check("05", "1", "", Ndpi509));
+        Assert.Single(check("05", "2", "", Ndpi510));
+    }
+
+    [Fact]
+    public void MineralTaxSection7CoalCoefficientRules()
+    {
+        PanelLight coal508(string kodDpi, string kug) =>
+            with(light("ИсчУплНалУг", ("Куг", kug)), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi))));
+        PanelLight coal509(string kodDpi, string kug, bool excluded = false)
+        {
+            var s = with(light("ИсчУплНалУг", ("Куг", kug)), with(light("РасчНалВидУгл"), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi)))));
+            s.Excluded = excluded;
+            return s;
+        }
+        PanelLight coal510(string koef, string kodSub) => with(light("ИсчУплНалУг", ("КодСуб", kodSub)), light("ПрЗначКоэф", ("ПрКоэф", koef)));
+
+        // 5.08: Куг is required with code 01150 and forbidden without it
+        Assert.Single(ndpi(Ndpi508, "checkRazdel7", coal508("01150", "")));
+        Assert.Single(ndpi(Ndpi508, "checkRazdel7", coal508("01100", "1.2")));
+        Assert.Empty(ndpi(Ndpi508, "checkRazdel7", coal508("01150", "1.2")));
+        // 5.09: only required, per coal kind, excluded sections skipped
+        Assert.Single(ndpi(Ndpi509, "checkRazdel7", coal509("01150", "")));
+        Assert.Empty(ndpi(Ndpi509, "checkRazdel7", coal509("01100", "1.2")));
+        Assert.Empty(ndpi(Ndpi509, "checkRazdel7", coal509("01150", "", true)));
+        // 5.10: the region code follows the coefficient signs 01-03
+        Assert.Single(ndpi(Ndpi510, "checkRazdel7", coal510("01", "")));
+        Assert.Single(ndpi(Ndpi510, "checkRazdel7", coal510("05", "77")));
+        Assert.Empty(ndpi(Ndpi510, "checkRazdel7", coal510("02", "77")));
+    }
+
+    [Fact]
+    public void MedicalIncomeInformationIsForOrganisationsOnly()
+    {
+        Assert.True(new NoDohobmed501().IsGoodAbonentType(new Abonent { Inn = "7701234567" }));
+        Assert.False(new NoDohobmed501().IsGoodAbonentType(new Abonent { Inn = "770123456789" }));
     }
 }

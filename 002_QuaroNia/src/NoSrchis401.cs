@@ -30,8 +30,5 @@ namespace QuaroNia
         protected virtual void xmlLoadFromDocSrChis(XmlDocument doc) { }
 
         protected virtual void checkDay(List<ErrorItem> a) { }
-
-        /// <summary>Called before a block's element is closed, to add what belongs inside it.</summary>
-        protected virtual void beforeElementEnding(XmlTextWriter w, ITagablePanel pm) { }
     }
 }

@@ -160,7 +160,19 @@ namespace WpfFormsLib.classes.nabivalka.panelext
         public PanelAtrib getAtribByTagnameStart(string tag) => Atribs.FirstOrDefault(a => a.TagName.StartsWith(tag));
         public string getAtribValueByTagname(string tag) => getAtribByTagname(tag)?.Value;
         public void setAtrValueByTag(string tag, string v) { var a = getAtribByTagname(tag); if (a != null) a.Value = v; }
-        public PanelAtrib findAtribByXpath(string xpath) => getAtribByTagname(xpath.Split('@').Last());
+
+        /// <summary>
+        /// The attribute at a path of sections ("ФИО\\@Фамилия", "УТ2:ФИО/УТ2:Имя/@Имя"): each step
+        /// is a child section named as written or without its prefix; the last step is the attribute.
+        /// </summary>
+        public PanelAtrib findAtribByXpath(string xpath)
+        {
+            var steps = xpath.Split('/', '\\');
+            var l = this;
+            foreach (var s in steps.Take(steps.Length - 1))
+                l = l?.Panels.FirstOrDefault(p => p.TagName == s || p.TagName == s.Substring(s.IndexOf(':') + 1));
+            return l?.getAtribByTagname(steps.Last().TrimStart('@'));
+        }
         public string getFullText(bool withExcluded = true) => string.Concat(Atribs.Select(a => a.Value)) + string.Concat(Panels.Where(p => withExcluded || !p.Excluded).Select(p => p.getFullText(withExcluded)));
         public PanelLight getPanelOwnByTagName(string tag) => Panels.FirstOrDefault(p => p.TagName == tag);
         public List<PanelLight> getPanelsOwnByTagName(string tag) => Panels.Where(p => p.TagName == tag).ToList();
@@ -320,12 +332,13 @@ namespace WpfFormsLib.forms
         public void ClickMe() => RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left) { RoutedEvent = MouseLeftButtonDownEvent });
         public void highlight(bool on) => BorderThickness = new Thickness(on ? 1 : 0);
 
-        /// <summary>Writes the block as an element named TagName with its boxes as attributes.</summary>
+        /// <summary>Writes the block as an element named TagName with its boxes as attributes; the processor adds what belongs inside before it ends.</summary>
         public void procTags(XmlTextWriter w, FormProcGeneric proc, StringBuilder log, string prefix = "")
         {
             if (Excluded) return;
             w.WriteStartElement(TagName);
             foreach (var t in boxes.Where(t => t.TagName != null && t.IsNonEmpty)) w.WriteAttributeString(t.TagName, t.getText());
+            proc?.beforeElementEnding(w, this);
             w.WriteEndElement();
         }
     }
@@ -370,14 +383,32 @@ namespace WpfFormsLib.forms
         protected virtual void checkPoMestu(List<ErrorItem> a) { }
         protected virtual void manualCondiReq() { }
         public virtual bool isPanelCanBeClone(PanelMul p) => false;
-        protected void checkPoMestuKpp56(List<ErrorItem> a, string poMestu, params string[] kpp56) { }
+
+        /// <summary>An error for each page whose ПоМесту is poMestu while the 5th-6th digits of its КПП are none of kpp56.</summary>
+        protected void checkPoMestuKpp56(List<ErrorItem> a, string poMestu, params string[] kpp56)
+        {
+            foreach (var p in pages)
+            {
+                var kpp = p.findTextBoxByTagName("КПП") ?? p.findTextBoxById("кпп_id");
+                if (p.findTextBoxValueByTagNameTrimmed("ПоМесту") == poMestu && kpp?.getText().Length == 9 && !kpp56.Contains(kpp.getText().Substring(4, 2)))
+                    addError(a, kpp, "при коде места учета", poMestu, "5 и 6 символы КПП должны быть", string.Join(" или ", kpp56));
+            }
+        }
     }
 
     public class generic_nbo_reorg1 : generic_nbo_reorg
     {
         public virtual string isPanelCanBeDeleted(PanelMul pm) => null;
-        protected string cantDeleteSinglePanel(string s, PanelMul pm) => null;
-        protected void checkEmptyRazdels(List<ErrorItem> a, object x) { }
+
+        /// <summary>A refusal when pm is a block with Id id and the only one of its tag on its page; otherwise null.</summary>
+        protected string cantDeleteSinglePanel(string id, PanelMul pm) =>
+            pm.Id == id && findPanelMulByTagname(getMainElementOfTabItemFromElement(pm), pm.TagName).Length <= 1 ? "Нельзя удалить единственный блок" : null;
+
+        /// <summary>An error for each page that is not excluded and left empty.</summary>
+        protected void checkEmptyRazdels(List<ErrorItem> a, object x)
+        {
+            foreach (var p in pages.Where(p => !p.Excluded && p.IsEmptyText)) addError(a, p, "Раздел не заполнен");
+        }
     }
 
     public class generic_nbo_oktmo : generic_nbo

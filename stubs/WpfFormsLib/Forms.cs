@@ -242,6 +242,8 @@ namespace WpfFormsLib.forms
 
         public virtual void correctBeforeCloneIfNeeded(XmlDocument doc) { }
 
+        /// <summary>Called by PanelMul.procTags before a block's element is closed, to add what belongs inside it.</summary>
+        protected internal virtual void beforeElementEnding(XmlTextWriter w, ITagablePanel pm) { }
         protected virtual List<LinkSetting> getRequiredRequisites() => null;
         protected virtual string processAtrValueDatePicker(DatePicker1 dt, string txt, ref bool raw) => null;
         protected virtual string processTagNameOfNode(ITagablePanel pan1) => null;
@@ -275,12 +277,24 @@ namespace WpfFormsLib.forms
         protected virtual bool isNeedsMainTag() => false;
         protected virtual string getHashtagForKbk() => null;
         protected virtual string getOtchestvo() => null;
-        protected virtual string getRefContentPeriods() => null;
-        protected virtual string getRefContentPeriodsReorg() => null;
+        private static readonly string[] months = { "январь", "февраль", "март", "апрель", "май", "июнь", "июль", "август", "сентябрь", "октябрь", "ноябрь", "декабрь" };
+
+        /// <summary>The base period codes: the twelve months, "01-январь" to "12-декабрь".</summary>
+        protected virtual string getRefContentPeriods() => string.Join("\r\n", months.Select((m, i) => (i + 1).ToString("00") + "-" + m));
+
+        /// <summary>The base period codes at reorganisation (liquidation): the twelve months.</summary>
+        protected virtual string getRefContentPeriodsReorg() =>
+            string.Join("\r\n", months.Select((m, i) => (i + 1).ToString("00") + "-" + m + " при реорганизации (ликвидации) организации"));
         protected virtual string isPanelCanBeCloned(PanelMul p) => null;
         protected virtual string processAtrValue(TextBox1 tb) => null;
         protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
-        protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2) => new string[0];
+
+        /// <summary>The lines of the form's period: sa[j] and, with codes at reorganisation, arr2[j], j the period's index in its category.</summary>
+        protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2)
+        {
+            int j = PeriodItem.getIndexOfPeriod(FormInfo.PeriodOnForm.Period);
+            return new[] { sa, arr2 }.Where(a => a != null && j < a.Length).Select(a => a[j]).ToArray();
+        }
         protected virtual void afterRefPressed(TextBox1 cbr, Button btn, string val, string valOld, params string[] sarr) { }
         protected virtual void calc1() { }
         protected virtual void setHints(Dictionary<string, string> map) { }

@@ -101,7 +101,7 @@ namespace QuaroNia.forms.fns.Buhotch
                 this.mapOuters.Remove(hier.Light.TagName);
 
                 this.clearFilename(hier.Light, NAIM_PZ);
-                this.clearFilename(hier.Light, NAIM_AZ);
+                this.clearFilename(hier.Light, NaimFileAz_AtrName);
 
                 nabi.setMody(true);
 
@@ -225,11 +225,11 @@ namespace QuaroNia.forms.fns.Buhotch
         {
             var fnjust = Path.GetFileName(fnfull);
 
-            lt.setAtrValueByTag(NAIM_AZ, fnjust);
+            lt.setAtrValueByTag(NaimFileAz_AtrName, fnjust);
 
             var pm = this.getCurrentPanelMul();
 
-            pm.setValueToTextBoxByTagName(NAIM_AZ, fnjust);
+            pm.setValueToTextBoxByTagName(NaimFileAz_AtrName, fnjust);
         }
 
 
@@ -855,10 +855,10 @@ namespace QuaroNia.forms.fns.Buhotch
                 w.WriteEndElement();
             }
 
-            if (this.mapOuters.ContainsKey(RAZD_AUDIT))
+            if (this.mapOuters.ContainsKey(AuditZaklTag))
             {
-                w.WriteStartElement(RAZD_AUDIT);
-                w.WriteString(this.mapOuters[RAZD_AUDIT]);
+                w.WriteStartElement(AuditZaklTag);
+                w.WriteString(this.mapOuters[AuditZaklTag]);
                 w.WriteEndElement();
             }
         }
@@ -879,10 +879,10 @@ namespace QuaroNia.forms.fns.Buhotch
                     else this.mapOuters.Add(tg, nd.InnerText);
                 }
 
-                nd = doc.DocumentElement.SelectSingleNode(RAZD_AUDIT);
+                nd = doc.DocumentElement.SelectSingleNode(AuditZaklTag);
                 if (nd != null)
                 {
-                    var tg = RAZD_AUDIT;
+                    var tg = AuditZaklTag;
                     if (this.mapOuters.ContainsKey(tg))
                         this.mapOuters[tg] = nd.InnerText;
                     else this.mapOuters.Add(tg, nd.InnerText);
@@ -956,7 +956,7 @@ namespace QuaroNia.forms.fns.Buhotch
         }
 
 
-        List<string> enableTags = new List<string>("Пояснения,АудитЗакл".Split(','));
+        List<string> enableTags => new List<string>(new[] { "Пояснения", AuditZaklTag });
         List<string> enableTags1 = new List<string>("Актив1,Пассив1,ФинРез1,ЦелИсп1,ОтчетИзмКап1,ДвижениеДен1".Split(','));
         Dictionary<string, string> mapStra = new Dictionary<string, string>()
         {  { "Пояснения","КнПокСтр"}, { "КнигаПокупДЛ","КнПокДЛСтр"}, {"КнигаПрод", "КнПродСтр"}, { "КнигаПродДЛ","КнПродДЛСтр"},

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Xml;
 using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
@@ -9,9 +11,11 @@ using WpfFormsLib.forms;
 namespace WpfFormsRes.classes.forms.envd
 {
     /// <summary>
-    /// Base of the imputed-income tax declarations (NoEnvd507 and later). Section 3 is the last
-    /// page; the calculation fills section 2, then lines 010-040 of section 3; loading, checks
-    /// and writing go to the *Envd506 hooks.
+    /// Base of the imputed-income tax declarations (NoEnvd507 and later): section 1 holds the
+    /// OKTMO codes, section 2 (page 2, cloned per OKTMO) the calculations, section 3 (the page
+    /// that getPanelLast gives) lines 010-040. The calculation takes section 2's tax by OKTMO,
+    /// puts its total into line 010, then lines 020-040; loading, checks and writing go to the
+    /// *Envd506 hooks.
     /// </summary>
     public class NoEnvd506 : generic_nbo
     {
@@ -23,12 +27,23 @@ namespace WpfFormsRes.classes.forms.envd
         protected override void calc1()
         {
             base.calc1();
-            calcRazd2();
+            var sums = calcRazd2();
+            if (sums.Count > 0) findTextBoxById(Razdel3, "СумНалИсчислОбщ")?.setTextIfAC(getIntegerStr(sums.Values.Sum()));
             calcLines10_40();
         }
 
-        /// <summary>Section 2's tax bases by OKTMO.</summary>
-        protected virtual Dictionary<string, double> calcRazd2() => new Dictionary<string, double>();
+        /// <summary>Section 2's calculated tax (сумма_исчисленного) by OKTMO, of the sections not excluded.</summary>
+        protected virtual Dictionary<string, double> calcRazd2()
+        {
+            var map = new Dictionary<string, double>();
+            processRazdels(p =>
+            {
+                var oktmo = findAtribValueById(p, "lblOktmo");
+                if (p.Id != "oktmoChild" || p.Excluded || string.IsNullOrWhiteSpace(oktmo)) return;
+                map[oktmo] = (map.TryGetValue(oktmo, out var s) ? s : 0) + findAtribValueById_dbl(p, "сумма_исчисленного");
+            });
+            return map;
+        }
 
         protected virtual void calcLines10_40() { }
 
@@ -47,7 +62,22 @@ namespace WpfFormsRes.classes.forms.envd
             xmlLoadFromDocEnvd506(doc);
         }
 
-        protected virtual void xmlLoadFromDocEnvd506(XmlDocument doc) { }
+        /// <summary>Section 1 from СумПУВД, a copy of section 2 per РасчНалВД (with its OKTMO), section 3 from СумНалПУ.</summary>
+        protected virtual void xmlLoadFromDocEnvd506(XmlDocument doc)
+        {
+            var nl1 = doc.DocumentElement.SelectNodes("Документ/ЕНВД/СумНалПУВД/СумПУВД");
+            var li1 = xmlClonePanelsFromNodesList(getMainElementOfTabItemByIndexAsPanelMul(1).findPanelById("parentOktmoMul"), nl1);
+            for (int i = 0; i < nl1.Count; i++) setValuesToPanelWithStates(li1[i], nl1[i]);
+            var nl2 = doc.DocumentElement.SelectNodes("Документ/ЕНВД/СумНалПУВД/СумПУВД/РасчНалВД");
+            var li2 = getClonedTabs(tab1.Items[2] as TabItem, nl2);
+            for (int i = 0; i < nl2.Count; i++)
+            {
+                var p = getMainElementOfTabItemAsPanel(li2[i]);
+                setValuesToPanelWithStates(p, nl2[i]);
+                p.setValueToTextBoxById("lblOktmo", nl2[i].ParentNode.Attributes["ОКТМО"]?.Value);
+            }
+            setValuesToPanelWithStates(Razdel3, doc.DocumentElement.SelectSingleNode("Документ/ЕНВД/СумНалПУ"));
+        }
 
         /// <summary>Section 3 is written with the tax sums of writeSumNalPu506 after its own values.</summary>
         public override void processTags(XmlTextWriter w, UIElement ui)
@@ -56,12 +86,13 @@ namespace WpfFormsRes.classes.forms.envd
             if (ui == Razdel3) writeSumNalPu506(w);
         }
 
-        protected virtual void writeSumNalPu506(XmlTextWriter w) { }
+        /// <summary>Writes section 3 (СумНалПУ) with its values.</summary>
+        protected virtual void writeSumNalPu506(XmlTextWriter w) => Razdel3.procTags(w, this, sbResLog);
 
         public override void init(XmlDocument doc)
         {
             base.init(doc);
-            setInitialExtra(getMainElementOfTabItemByIndexAsPanelMul(1));
+            setInitialExtra(getMainElementOfTabItemByIndexAsPanelMul(2));
         }
 
         protected virtual void setInitialExtra(PanelMul pm) { }
