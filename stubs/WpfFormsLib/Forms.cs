@@ -216,11 +216,11 @@ namespace WpfFormsLib.forms
             return a;
         }
 
-        /// <summary>A question when the file's ВерсФорм is not getVersForm(), or null.</summary>
+        /// <summary>A question when the file has a ВерсФорм other than getVersForm(), or null.</summary>
         public virtual string checkImportingVersFormat(XmlDocument doc)
         {
             var v = doc.DocumentElement?.Attributes["ВерсФорм"]?.Value;
-            return getVersForm() == null || v == getVersForm() ? null : "Версия формата файла " + v + ", ожидалась " + getVersForm() + ". Продолжить загрузку?";
+            return v == null || getVersForm() == null || v == getVersForm() ? null : "Версия формата файла " + v + ", ожидалась " + getVersForm() + ". Продолжить загрузку?";
         }
 
         /// <summary>The form's format version: ВерсФорм of its files.</summary>
