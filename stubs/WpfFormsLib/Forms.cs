@@ -40,7 +40,6 @@ namespace WpfFormsLib.forms
         public Dispatcher Disp { get; set; }
         public IFormLoader Loader { get; private set; }
         protected string importedFromWay;
-        public string WayImportedFrom => importedFromWay;
         public bool IsLoadingExternal { get; set; }
         public virtual bool NeedAbnInfoInXml => true;
 
@@ -279,12 +278,13 @@ namespace WpfFormsLib.forms
         protected virtual string getOtchestvo() => null;
         private static readonly string[] months = { "январь", "февраль", "март", "апрель", "май", "июнь", "июль", "август", "сентябрь", "октябрь", "ноябрь", "декабрь" };
 
+        private static string monthCodes(string suffix) => string.Join("\r\n", months.Select((m, i) => (i + 1).ToString("00") + "-" + m + suffix));
+
         /// <summary>The base period codes: the twelve months, "01-январь" to "12-декабрь".</summary>
-        protected virtual string getRefContentPeriods() => string.Join("\r\n", months.Select((m, i) => (i + 1).ToString("00") + "-" + m));
+        protected virtual string getRefContentPeriods() => monthCodes("");
 
         /// <summary>The base period codes at reorganisation (liquidation): the twelve months.</summary>
-        protected virtual string getRefContentPeriodsReorg() =>
-            string.Join("\r\n", months.Select((m, i) => (i + 1).ToString("00") + "-" + m + " при реорганизации (ликвидации) организации"));
+        protected virtual string getRefContentPeriodsReorg() => monthCodes(" при реорганизации (ликвидации) организации");
         protected virtual string isPanelCanBeCloned(PanelMul p) => null;
         protected virtual string processAtrValue(TextBox1 tb) => null;
         protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;

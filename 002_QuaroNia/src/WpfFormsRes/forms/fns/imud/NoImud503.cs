@@ -62,9 +62,9 @@ namespace WpfFormsRes.forms.fns.imud
         /// <summary>The other text box in the grid row of t.</summary>
         private TextBox1 getSecondTextBox1(TextBox1 t)
         {
-            var b = t.getFirstParentByType(typeof(System.Windows.Controls.Border)) as System.Windows.Controls.Border;
+            var b = t.getFirstParentByType(typeof(Border)) as Border;
             var g = b.getFirstParentByType(typeof(Grid)) as Grid;
-            return g.getMapOfRows()[Grid.GetRow(b)].OfType<System.Windows.Controls.Border>()
+            return g.getMapOfRows()[Grid.GetRow(b)].OfType<Border>()
                 .Select(x => (x.Child as Panel)?.Children.OfType<TextBox1>().FirstOrDefault()).FirstOrDefault(x => x != null && x != t);
         }
 
