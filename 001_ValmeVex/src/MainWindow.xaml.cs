@@ -799,7 +799,7 @@ namespace ValmeVex
 
         /// <summary>
         /// The directory is chosen by abonent type when one came from the KO base, otherwise by the
-        /// saved index if it is not negative. The year is chosen by its saved text. The
+        /// saved index if it is in range; when none is selected, the first one is. The year is chosen by its saved text. The
         /// period-category and period indexes are restored only when they are in range; otherwise
         /// the first item is selected, and an empty combo is left untouched.
         /// </summary>
@@ -809,9 +809,11 @@ namespace ValmeVex
                 if(typeInKoBase111!=null) setDirInComboByAbnType(typeInKoBase111);
             else
             {
-                if (set1.LastDirIndex >= 0)
+                if (set1.LastDirIndex >= 0 && set1.LastDirIndex < cbDir1.Items.Count)
                     cbDir1.SelectedIndex = set1.LastDirIndex;
             }
+                if (cbDir1.SelectedIndex < 0 && cbDir1.Items.Count > 0)
+                    cbDir1.SelectedIndex = 0;
                 cbYear1.SelectedIndex= getYearIndexByText(settHelper.year);
             
             if (периодичность.Items.Count > 0)

@@ -187,8 +187,8 @@ namespace WpfFormsLib.forms
 
         public virtual bool IsGoodAbonentType(Abonent a) => true;
 
-        /// <summary>A processor can import XML when it overrides xmlLoadFromDoc.</summary>
-        public bool isCanLoad() => GetType().GetMethod(nameof(xmlLoadFromDoc)).DeclaringType != typeof(FormProcGeneric);
+        /// <summary>A processor can import XML when it is of an engine family (they read their document themselves) or overrides xmlLoadFromDoc.</summary>
+        public bool isCanLoad() => this is generic_nbo || this is proc2018_hierar || GetType().GetMethod(nameof(xmlLoadFromDoc)).DeclaringType != typeof(FormProcGeneric);
 
         public virtual void xmlLoadFromDoc(XmlDocument doc) { }
 
@@ -201,8 +201,8 @@ namespace WpfFormsLib.forms
         public virtual List<ImportCheckItem> checkImportingFormat(XmlDocument doc) => null;
 
         /// <summary>
-        /// The engines' check: the root is Файл, ИдФайл starts with getFilePrefix() and
-        /// Документ holds getMainNodeName(), where the form names them.
+        /// The engines' check: the root is Файл, ИдФайл starts with getFilePrefix(),
+        /// Документ holds getMainNodeName() and its КНД is the form's Knd, where both name them.
         /// </summary>
         protected List<ImportCheckItem> checkImportingFormatByForm(XmlDocument doc)
         {
@@ -212,14 +212,17 @@ namespace WpfFormsLib.forms
             var id = root?.Attributes["ИдФайл"]?.Value ?? "";
             if (getFilePrefix() != null && !id.StartsWith(getFilePrefix() + "_")) a.Add(new ImportCheckItem(id, getFilePrefix()));
             if (getMainNodeName() != null && root?.SelectSingleNode("Документ/" + getMainNodeName()) == null) a.Add(new ImportCheckItem("Документ", "Документ/" + getMainNodeName()));
+            var knd = root?.SelectSingleNode("Документ/@КНД")?.Value;
+            if (Knd != null && knd != null && knd != Knd) a.Add(new ImportCheckItem(knd, Knd));
             return a;
         }
 
-        /// <summary>A question when the file has a ВерсФорм other than getVersForm(), or null.</summary>
+        /// <summary>A question when the file has a ВерсФорм other than the form's version (ref.xml, else getVersForm()), or null.</summary>
         public virtual string checkImportingVersFormat(XmlDocument doc)
         {
             var v = doc.DocumentElement?.Attributes["ВерсФорм"]?.Value;
-            return v == null || getVersForm() == null || v == getVersForm() ? null : "Версия формата файла " + v + ", ожидалась " + getVersForm() + ". Продолжить загрузку?";
+            var expected = FormInfo?.ProcInfo?.Version ?? getVersForm();
+            return v == null || expected == null || v == expected ? null : "Версия формата файла " + v + ", ожидалась " + expected + ". Продолжить загрузку?";
         }
 
         /// <summary>The form's format version: ВерсФорм of its files.</summary>

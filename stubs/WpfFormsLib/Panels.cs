@@ -112,6 +112,7 @@ namespace WpfFormsLib.forms
             var fn = System.IO.Path.GetTempFileName();
             doc.Save(fn);
             fi.insertPure1(FormInfo.getArhivedBlob(fn), -1);
+            fi.SaveCorrLast();
             engineLib.addLogToDB(sql, fi.AbnId.Value, fi.Id, LogMode ?? "CHANGE", "Корр " + fi.Corr + LoginAndWorkstationAndPeriod);
             LogMode = "CHANGE";
             Mody = false;
