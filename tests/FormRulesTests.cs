@@ -83,13 +83,15 @@ public class FormRulesTests
             light("РасчНБКод", ("ПодлУпл", "100")), light("РасчНБКод", ("ПодлУпл", "")));
         var excluded = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "111")), light("РасчНБКод", ("ПодлУпл", "1000")));
         excluded.Excluded = true;
+        var calc2 = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "111")), light("РасчНБКод", ("ПодлУпл", "30")));
+        var otherKbk = with(light("РасчНБЗабВод", ("КБК", "L"), ("ОКТМО", "111")), light("РасчНБКод", ("ПодлУпл", "500")));
         var otherPair = with(light("РасчНБЗабВод", ("КБК", "K"), ("ОКТМО", "222")), light("РасчНБКод", ("ПодлУпл", "7")));
         var outside = light("РасчНБИсклЗабВод", ("КБК", "K"), ("ОКТМО", "111"), ("ПодлУпл", "20"));
-        var form = new Vodanal(tree(with(light("СумНалПУ", ("КБК", "K")), sumPu, other), calc1, excluded, otherPair, outside));
+        var form = new Vodanal(tree(with(light("СумНалПУ", ("КБК", "K")), sumPu, other), calc1, excluded, calc2, otherKbk, otherPair, outside));
 
         form.calc030();
 
-        Assert.Equal("120", sumPu.getAtribValueByTagname("НалПУ"));
+        Assert.Equal("150", sumPu.getAtribValueByTagname("НалПУ"));
         Assert.Equal("5", other.getAtribValueByTagname("НалПУ"));
     }
 
@@ -102,9 +104,10 @@ public class FormRulesTests
     [Fact]
     public void AgreementTextIsAllowedOnlyWithCode1400()
     {
-        PanelLight razd(string code) => with(light("СоглНТОбщ", ("ТекстСвед", "текст")), light("КодСвед", ("КодСвед", code)));
+        PanelLight razd(string code, string text = "текст") => with(light("СоглНТОбщ", ("ТекстСвед", text)), light("КодСвед", ("КодСвед", code)));
         Assert.Single(new Sogl(tree(razd("1300"))).control());
         Assert.Empty(new Sogl(tree(razd("1400"))).control());
+        Assert.Empty(new Sogl(tree(razd("1300", " "))).control());
     }
 
     private class Perssvfl : NO_PERSSVFL_501
@@ -167,10 +170,13 @@ public class FormRulesTests
         Assert.Equal(2, check("03", "2", "").Count);
         Assert.Single(check("02", "1", "77"));
         Assert.Single(check("05", "", "77"));
-        // from 5.09 on, a taxpayer sign 1 or 2 alone also asks for the region code
+        // from 5.09 on (5.10 has its own copy of the rule), a taxpayer sign 1 or 2 alone also asks for the region code, and allows it
         Assert.Empty(check("05", "1", ""));
-        Assert.Single(check("05", "1", "", Ndpi509));
-        Assert.Single(check("05", "2", "", Ndpi510));
+        foreach (var version in new[] { Ndpi509, Ndpi510 })
+        {
+            Assert.Single(check("05", "1", "", version));
+            Assert.Empty(check("05", "2", "77", version));
+        }
     }
 
     [Fact]

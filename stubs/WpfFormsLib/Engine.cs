@@ -39,7 +39,10 @@ namespace WpfFormsLib.classes
     {
         public string Id { get; set; }
         public string TagName { get; set; }
-        public bool AC { get; set; }
+        private bool? ac;
+
+        /// <summary>Whether the box is auto-calculated: one that CanAC is until setACattrPure or a typed value says otherwise.</summary>
+        public bool AC { get => ac ?? CanAC; set => ac = value; }
         public bool Calced { get; set; }
         public List<string> checkList { get; } = new List<string>();
         public bool IsEmpty => string.IsNullOrWhiteSpace(Text);
@@ -59,6 +62,12 @@ namespace WpfFormsLib.classes
         /// <summary>The value cut to the box's MaxLength, when it has one.</summary>
         public string getRestrictedValue(string s) => MaxLength > 0 && s.Length > MaxLength ? s.Substring(0, MaxLength) : s;
         public List<PanelMul> getParentsList() => this.getParentalsChain().OfType<PanelMul>().ToList();
+
+        protected override void OnTextChanged(TextChangedEventArgs e)
+        {
+            base.OnTextChanged(e);
+            if (IsKeyboardFocused) ac = false;
+        }
     }
 
     public class DatePicker1 : DatePicker, ITagableAttrib
@@ -138,7 +147,7 @@ namespace WpfFormsLib.classes.nabivalka.panelext
     public class PanelAtrib
     {
         public string TagName { get; set; }
-        public string Value { get; set; }
+        public string Value { get; set; } = "";
         public bool AC { get; set; }
         public bool IsEmpty => string.IsNullOrWhiteSpace(Value);
         public string ValueToCalc => IsEmpty ? "0" : Value;
@@ -192,7 +201,18 @@ namespace WpfFormsLib.classes.nabivalka.panelext
     /// <summary>A node of the form's section tree.</summary>
     public class PanelHierar
     {
-        public PanelLight Light { get; set; }
+        private PanelLight light;
+
+        /// <summary>The node's section, which is linked back to the node.</summary>
+        public PanelLight Light
+        {
+            get => light;
+            set
+            {
+                light = value;
+                if (value != null) value.ParentHierar = this;
+            }
+        }
         public PanelHierar Parent { get; set; }
         public string DisplayName { get; set; }
         public string ExtraPrefix { get; set; }
@@ -332,14 +352,33 @@ namespace WpfFormsLib.forms
         public void ClickMe() => RaiseEvent(new System.Windows.Input.MouseButtonEventArgs(System.Windows.Input.Mouse.PrimaryDevice, 0, System.Windows.Input.MouseButton.Left) { RoutedEvent = MouseLeftButtonDownEvent });
         public void highlight(bool on) => BorderThickness = new Thickness(on ? 1 : 0);
 
-        /// <summary>Writes the block as an element named TagName with its boxes as attributes; the processor adds what belongs inside before it ends.</summary>
+        /// <summary>
+        /// Writes the block as an element named TagName: its own boxes as attributes, each nested
+        /// block as its own element; the processor adds what belongs inside before it ends.
+        /// </summary>
         public void procTags(XmlTextWriter w, FormProcGeneric proc, StringBuilder log, string prefix = "")
         {
             if (Excluded) return;
             w.WriteStartElement(TagName);
-            foreach (var t in boxes.Where(t => t.TagName != null && t.IsNonEmpty)) w.WriteAttributeString(t.TagName, t.getText());
+            writeContent(this, w, proc, log);
             proc?.beforeElementEnding(w, this);
             w.WriteEndElement();
+        }
+
+        /// <summary>The boxes and blocks directly within d (what lies in a nested block is that block's).</summary>
+        internal static IEnumerable<UIElement> ownParts(DependencyObject d) =>
+            LogicalTreeHelper.GetChildren(d).OfType<UIElement>().SelectMany(c => c is PanelMul || c is ITagableAttrib ? new[] { c } : ownParts(c));
+
+        /// <summary>Writes the boxes directly within d as attributes (the value the form gives, else the text), then each block within it.</summary>
+        internal static void writeContent(DependencyObject d, XmlTextWriter w, FormProcGeneric proc, StringBuilder log)
+        {
+            var parts = ownParts(d).ToList();
+            foreach (var t in parts.OfType<TextBox1>().Where(t => t.TagName != null))
+            {
+                var v = (proc as generic_nbo)?.processAtrValue(t) ?? t.getText();
+                if (!string.IsNullOrWhiteSpace(v)) w.WriteAttributeString(t.TagName, v);
+            }
+            foreach (var p in parts.OfType<PanelMul>()) p.procTags(w, proc, log);
         }
     }
 

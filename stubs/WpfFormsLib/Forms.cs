@@ -96,17 +96,63 @@ namespace WpfFormsLib.forms
         protected string findAtribValueById(string id) => findFirstElementById<ITagableAttrib>(id)?.getText();
         protected string findAtribValueById(PanelMul p, string id) => Tree.all<ITagableAttrib>(p).FirstOrDefault(a => a.Id == id)?.getText();
 
-        // cloning: a page or block is copied as a new empty one of the same kind
-        public PanelMul clonePanelPure(PanelMul p) => new PanelMul { Id = p.Id, TagName = p.TagName };
+        // cloning: a page or block is copied with its boxes and nested blocks (same kind, Id and TagName), values empty
+        /// <summary>A copy of the block, put right after it when it stands in a panel.</summary>
+        public PanelMul clonePanelPure(PanelMul p)
+        {
+            var c = (PanelMul)copyOf(p);
+            if (p.Parent is Panel parent) parent.Children.Insert(parent.Children.IndexOf(p) + 1, c);
+            return c;
+        }
+
+        private static UIElement copyOf(UIElement e)
+        {
+            var c = (UIElement)Activator.CreateInstance(e.GetType());
+            if (e is PanelMul p)
+            {
+                var m = (PanelMul)c;
+                (m.Id, m.TagName) = (p.Id, p.TagName);
+                var content = new StackPanel();
+                foreach (var x in PanelMul.ownParts(p)) content.Children.Add(copyOf(x));
+                m.Child = content;
+            }
+            else if (e is TextBox1 t)
+            {
+                var b = (TextBox1)c;
+                (b.Id, b.TagName, b.CanAC, b.MaxLength) = (t.Id, t.TagName, t.CanAC, t.MaxLength);
+            }
+            else if (e is DatePicker1 d)
+            {
+                var b = (DatePicker1)c;
+                (b.Id, b.TagName) = (d.Id, d.TagName);
+            }
+            return c;
+        }
+
+        /// <summary>A copy of the page, put right after it when add is given.</summary>
         protected TabItem clonePageByTabItem(TabItem ti, bool select, bool add)
         {
             var t = new TabItem { Header = ti.Header, Content = clonePanelPure(getMainElementOfTabItemAsPanel(ti) ?? new PanelMul()) };
-            if (add) tab1?.Items.Add(t);
+            if (add) tab1?.Items.Insert(tab1.Items.IndexOf(ti) + 1, t);
             if (select) t.IsSelected = true;
             return t;
         }
-        protected List<TabItem> getClonedTabs(TabItem ti, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => clonePageByTabItem(ti, false, true)).ToList();
-        protected List<PanelMul> xmlClonePanelsFromNodesList(PanelMul p, XmlNodeList nodes) => nodes.Cast<XmlNode>().Select(n => { var c = clonePanelPure(p); c.setValuesFromAtribs(n); return c; }).ToList();
+
+        /// <summary>A page per node: the first is ti, each further one a copy right after the one before.</summary>
+        protected List<TabItem> getClonedTabs(TabItem ti, XmlNodeList nodes)
+        {
+            var l = new List<TabItem>();
+            for (int i = 0; i < nodes.Count; i++) l.Add(i == 0 ? ti : clonePageByTabItem(l[i - 1], false, true));
+            return l;
+        }
+
+        /// <summary>A block per node: the first is p, each further one a copy right after the one before.</summary>
+        protected List<PanelMul> xmlClonePanelsFromNodesList(PanelMul p, XmlNodeList nodes)
+        {
+            var l = new List<PanelMul>();
+            for (int i = 0; i < nodes.Count; i++) l.Add(i == 0 ? p : clonePanelPure(l[i - 1]));
+            return l;
+        }
         protected void updateTabsNumbers() { int i = 1; foreach (var t in tabs) t.Tag = i++; }
         protected void updateHeaderWithOktmo(PanelMul p, string oktmo, string counter = null)
         {
@@ -115,7 +161,9 @@ namespace WpfFormsLib.forms
         }
 
         // values
-        protected void setValueAndStateToAtrib(ITagableAttrib a, string v) => (a as IEditableAtrib)?.setText(v);
+        /// <summary>Sets a box from a file; a value is first handed to the form (processAtrValueBeforeSet), which may give another.</summary>
+        protected void setValueAndStateToAtrib(ITagableAttrib a, string v) =>
+            (a as IEditableAtrib)?.setText(v == null ? v : (this as generic_nbo)?.processAtrValueBeforeSet(a, v, null) ?? v);
         protected void setValueAndStateToAtrib(ITagableAttrib a, XmlNode n) => setValueAndStateToAtrib(a, n?.Attributes?[(a as TextBox1)?.TagName ?? a.Id]?.Value);
         protected void setTextBoxInit(TextBox1 t) { }
         protected void setValuesToPanelWithStates(PanelMul p, XmlNode n) => p.setValsWithStates(n, setValueAndStateToAtrib);
@@ -262,7 +310,12 @@ namespace WpfFormsLib.forms
         public virtual void beginInfo(XmlTextWriter w) { }
         public virtual void clearMultyFields(Button b, PanelNabivalka nabi, TextBox1 t) { }
         public virtual void endInfo(XmlTextWriter w) { }
-        public virtual void processTags(XmlTextWriter w, UIElement ui) { }
+        /// <summary>Writes ui: a block through its procTags; other content as attributes and blocks of the open element.</summary>
+        public virtual void processTags(XmlTextWriter w, UIElement ui)
+        {
+            if (ui is PanelMul p) p.procTags(w, this, sbResLog);
+            else PanelMul.writeContent(ui, w, this, sbResLog);
+        }
         public virtual void setHandlers(UIElement uiTarget) { }
         public virtual void writeRootAttribs(XmlTextWriter w) { }
         public virtual void xmlLoadSpecialPfrTag(PanelMul pan, XmlNode n, string tag, XmlNamespaceManager nsm1) { }
@@ -289,8 +342,11 @@ namespace WpfFormsLib.forms
         /// <summary>The base period codes at reorganisation (liquidation): the twelve months.</summary>
         protected virtual string getRefContentPeriodsReorg() => monthCodes(" при реорганизации (ликвидации) организации");
         protected virtual string isPanelCanBeCloned(PanelMul p) => null;
-        protected virtual string processAtrValue(TextBox1 tb) => null;
-        protected virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
+        /// <summary>The value to write for a box, or null for its text.</summary>
+        protected internal virtual string processAtrValue(TextBox1 tb) => null;
+
+        /// <summary>The value to set into a box from a file, or null for s itself.</summary>
+        protected internal virtual string processAtrValueBeforeSet(ITagableAttrib a, string s, object o) => null;
 
         /// <summary>The lines of the form's period: sa[j] and, with codes at reorganisation, arr2[j], j the period's index in its category.</summary>
         protected virtual string[] filterRefPeriod(string[] sarr1, string[] sa, string[] arr2)
@@ -321,7 +377,49 @@ namespace WpfFormsLib.forms
             h.ParentTreeViewItem = t;
             return t;
         }
-        protected void visualizeViaTree() { }
+        /// <summary>Gives every section of hierarMain that has none its tree item, under its parent's item or tree1.</summary>
+        protected void visualizeViaTree()
+        {
+            tree1 = tree1 ?? new TreeView();
+            void add(ItemsControl parent, PanelHierar h)
+            {
+                if (h.ParentTreeViewItem == null) parent.Items.Add(getTreeViewItemFromHierar(h));
+                foreach (var c in h.listChildHierarhs) add(h.ParentTreeViewItem, c);
+            }
+            foreach (var h in hierarMain.listChildHierarhs) add(tree1, h);
+        }
+
+        /// <summary>
+        /// Loads the document into the section tree, hierarMain being its root: a section per element,
+        /// matched by tag and order among its siblings and added where missing, with its attributes;
+        /// then the tree shows every section.
+        /// </summary>
+        public override void xmlLoadFromDoc(XmlDocument doc)
+        {
+            base.xmlLoadFromDoc(doc);
+            loadHierar(hierarMain, doc.DocumentElement);
+            visualizeViaTree();
+        }
+
+        private void loadHierar(PanelHierar h, XmlElement e)
+        {
+            h.Light = h.Light ?? new PanelLight(this) { TagName = e.Name };
+            h.Light.Excluded = false;
+            foreach (XmlAttribute a in e.Attributes)
+            {
+                if (h.Light.getAtribByTagname(a.Name) == null) h.Light.Atribs.Add(new PanelAtrib { TagName = a.Name });
+                h.Light.setAtrValueByTag(a.Name, a.Value);
+            }
+            var order = new Dictionary<string, int>();
+            foreach (var c in e.ChildNodes.OfType<XmlElement>())
+            {
+                order[c.Name] = order.TryGetValue(c.Name, out var n) ? n + 1 : 0;
+                var ch = h.listChildHierarhs.Where(x => x.Light?.TagName == c.Name).ElementAtOrDefault(order[c.Name]);
+                if (ch == null) h.addChildHier(ch = new PanelHierar { DisplayName = c.Name });
+                loadHierar(ch, c);
+                if (!h.Light.Panels.Contains(ch.Light)) h.Light.Panels.Add(ch.Light);
+            }
+        }
         protected PanelMul getCurrentPanelMul() => (curTreeViewItem?.Header as PanelTreeViewItem)?.Tag as PanelMul ?? new PanelMul { TagName = (curTreeViewItem?.Header as PanelTreeViewItem)?.Hierar?.Light?.TagName };
         protected PanelMul getParentalPanelMulByTagName(PanelMul p, string tag) => p.getParentalsChain(true).OfType<PanelMul>().FirstOrDefault(x => x.TagName == tag);
         public bool IsNewCorr { get; set; }

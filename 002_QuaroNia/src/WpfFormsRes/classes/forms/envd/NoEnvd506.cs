@@ -15,7 +15,7 @@ namespace WpfFormsRes.classes.forms.envd
     /// OKTMO codes, section 2 (page 2, cloned per OKTMO) the calculations, section 3 (the page
     /// that getPanelLast gives) lines 010-040. The calculation takes section 2's tax by OKTMO,
     /// puts its total into line 010, then lines 020-040; loading, checks and writing go to the
-    /// *Envd506 hooks.
+    /// *Envd506 hooks. Its files are NO_ENVD, Документ/ЕНВД.
     /// </summary>
     public class NoEnvd506 : generic_nbo
     {
@@ -79,15 +79,18 @@ namespace WpfFormsRes.classes.forms.envd
             setValuesToPanelWithStates(Razdel3, doc.DocumentElement.SelectSingleNode("Документ/ЕНВД/СумНалПУ"));
         }
 
-        /// <summary>Section 3 is written with the tax sums of writeSumNalPu506 after its own values.</summary>
+        /// <summary>Each page is written as its block; after section 3 comes what writeSumNalPu506 adds.</summary>
         public override void processTags(XmlTextWriter w, UIElement ui)
         {
             base.processTags(w, ui);
             if (ui == Razdel3) writeSumNalPu506(w);
         }
 
-        /// <summary>Writes section 3 (СумНалПУ) with its values.</summary>
-        protected virtual void writeSumNalPu506(XmlTextWriter w) => Razdel3.procTags(w, this, sbResLog);
+        protected virtual void writeSumNalPu506(XmlTextWriter w) { }
+
+        protected override string getFilePrefix() => "NO_ENVD";
+
+        protected override string getMainNodeName() => "ЕНВД";
 
         public override void init(XmlDocument doc)
         {
