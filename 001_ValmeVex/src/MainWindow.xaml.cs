@@ -799,9 +799,10 @@ namespace ValmeVex
 
         /// <summary>
         /// The directory is chosen by abonent type when one came from the KO base, otherwise by the
-        /// saved index if it is in range; when none is selected, the first one is. The year is chosen by its saved text. The
-        /// period-category and period indexes are restored only when they are in range; otherwise
-        /// the first item is selected, and an empty combo is left untouched.
+        /// saved index if it is in range; when none is selected, the first one is. The year is
+        /// chosen by its saved text. The period-category and period indexes are restored only when
+        /// they are in range; otherwise the first item is selected, and an empty combo is left
+        /// untouched.
         /// </summary>
         private void restoreComboBoxes(string typeInKoBase111)
         {
