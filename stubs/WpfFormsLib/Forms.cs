@@ -261,7 +261,7 @@ namespace WpfFormsLib.forms
             if (getFilePrefix() != null && !id.StartsWith(getFilePrefix() + "_")) a.Add(new ImportCheckItem(id, getFilePrefix()));
             if (getMainNodeName() != null && root?.SelectSingleNode("Документ/" + getMainNodeName()) == null) a.Add(new ImportCheckItem("Документ", "Документ/" + getMainNodeName()));
             var knd = root?.SelectSingleNode("Документ/@КНД")?.Value;
-            if (Knd != null && knd != null && knd != Knd) a.Add(new ImportCheckItem(knd, Knd));
+            if (!string.IsNullOrEmpty(Knd) && knd != null && knd != Knd) a.Add(new ImportCheckItem(knd, Knd));
             return a;
         }
 

@@ -123,11 +123,15 @@ namespace WpfFormsLib
             act?.Invoke();
         }
 
-        /// <summary>From five years back to next year, as strings.</summary>
+        /// <summary>From the earliest start year of ref.xml's forms to next year, as strings.</summary>
         public static void loadYears(ComboBox cb)
         {
             cb.Items.Clear();
-            for (int y = DateTime.Now.Year - 5; y <= DateTime.Now.Year + 1; y++) cb.Items.Add(y.ToString());
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(getRef());
+            int first = doc.DocumentElement.SelectNodes("item/@start").Cast<System.Xml.XmlNode>().Select(a => int.Parse(a.Value))
+                .DefaultIfEmpty(DateTime.Now.Year).Min();
+            for (int y = first; y <= DateTime.Now.Year + 1; y++) cb.Items.Add(y.ToString());
         }
 
         public static string[] verbosePeriod(int p) => new[] { ((Periods)p).ToString(), ((Periods)p).ToString().Replace('_', ' ') };
