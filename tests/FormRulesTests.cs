@@ -175,6 +175,8 @@ public class FormRulesTests
         foreach (var version in new[] { Ndpi509, Ndpi510 })
         {
             Assert.Single(check("05", "1", "", version));
+            Assert.Single(check("05", "2", "", version));
+            Assert.Empty(check("05", "1", "77", version));
             Assert.Empty(check("05", "2", "77", version));
         }
     }

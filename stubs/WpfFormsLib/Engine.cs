@@ -42,6 +42,7 @@ namespace WpfFormsLib.classes
         private bool? ac;
 
         /// <summary>Whether the box is auto-calculated: one that CanAC is until setACattrPure or a typed value says otherwise.</summary>
+        [System.ComponentModel.DesignerSerializationVisibility(System.ComponentModel.DesignerSerializationVisibility.Hidden)]
         public bool AC { get => ac ?? CanAC; set => ac = value; }
         public bool Calced { get; set; }
         public List<string> checkList { get; } = new List<string>();
@@ -76,7 +77,8 @@ namespace WpfFormsLib.classes
         public string TagName { get; set; }
         public bool IsEmpty => SelectedDate == null;
         public string ValueInsteadEmpty { get; set; }
-        public void setText(string s) => SelectedDate = DateTime.TryParse(s, out var d) ? d : (DateTime?)null;
+        public void setText(string s) =>
+            SelectedDate = DateTime.TryParseExact(s, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) || DateTime.TryParse(s, out d) ? d : (DateTime?)null;
         public string getText() => SelectedDate?.ToString("dd.MM.yyyy") ?? "";
     }
 
@@ -123,7 +125,9 @@ namespace WpfFormsLib.classes.nabivalka
 
     public interface ITagableAttrib : IElement
     {
+        string TagName { get; }
         string getText();
+        void setText(string s);
     }
 
     public interface ITagablePanel
@@ -291,6 +295,7 @@ namespace WpfFormsLib.forms
         public int MaxCount { get; set; }
         public string NameRef { get; set; }
         public string Ref { get; set; }
+        [System.ComponentModel.DesignerSerializationVisibility(System.ComponentModel.DesignerSerializationVisibility.Hidden)]
         public Dictionary<string, PanelMul> mapPanelsId { get; private set; } = new Dictionary<string, PanelMul>();
 
         private IEnumerable<TextBox1> boxes => Tree.all<TextBox1>(this);
@@ -298,7 +303,40 @@ namespace WpfFormsLib.forms
 
         public static PanelMul getFirstParentPanelMul(DependencyObject d) => d.getFirstParentByType(typeof(PanelMul)) as PanelMul;
 
-        public virtual void loadPfr(XmlNode n, FormProcGeneric proc, XmlNamespaceManager nsm, Func<PanelMul, PanelMul> clonePanel) { }
+        /// <summary>
+        /// Loads the block from n: a box from the child element of its TagName (the element's text),
+        /// nested blocks from the child elements of theirs, any other tag through the processor.
+        /// </summary>
+        public virtual void loadPfr(XmlNode n, FormProcGeneric proc, XmlNamespaceManager nsm, Func<PanelMul, PanelMul> clonePanel)
+        {
+            if (n == null) return;
+            var parts = ownParts(this).ToList();
+            foreach (var g in n.ChildNodes.OfType<XmlElement>().GroupBy(e => e.Name).ToList())
+            {
+                var box = parts.OfType<ITagableAttrib>().FirstOrDefault(a => a.TagName == g.Key);
+                var blocks = parts.OfType<PanelMul>().Where(p => p.TagName == g.Key).ToList();
+                if (box != null) box.setText(g.First().InnerText);
+                else if (blocks.Count > 0) loadBlocks(blocks, g.ToList(), clonePanel, (b, e) => b.loadPfr(e, proc, nsm, clonePanel));
+                else proc.xmlLoadSpecialPfrTag(this, n, g.Key, nsm);
+            }
+        }
+
+        /// <summary>Loads the block as procTags writes it: own boxes from e's attributes (through set), nested blocks from its child elements.</summary>
+        internal void loadXml(XmlElement e, Action<ITagableAttrib, string> set, Func<PanelMul, PanelMul> clonePanel)
+        {
+            var parts = ownParts(this).ToList();
+            foreach (var a in parts.OfType<ITagableAttrib>().Where(a => a.TagName != null && e.HasAttribute(a.TagName))) set(a, e.GetAttribute(a.TagName));
+            foreach (var g in e.ChildNodes.OfType<XmlElement>().GroupBy(c => c.Name).ToList())
+                loadBlocks(parts.OfType<PanelMul>().Where(p => p.TagName == g.Key).ToList(), g.ToList(), clonePanel, (b, c) => b.loadXml(c, set, clonePanel));
+        }
+
+        /// <summary>The blocks of one tag take the elements in order; further elements go into copies of the last block.</summary>
+        private static void loadBlocks(List<PanelMul> blocks, List<XmlElement> els, Func<PanelMul, PanelMul> clonePanel, Action<PanelMul, XmlElement> load)
+        {
+            if (blocks.Count == 0) return;
+            while (blocks.Count < els.Count) blocks.Add(clonePanel(blocks.Last()));
+            for (int i = 0; i < els.Count; i++) load(blocks[i], els[i]);
+        }
 
         public TextBox1 findTextBoxById(string id) => boxes.FirstOrDefault(t => t.Id == id);
         public TextBox1 findTextBoxByTagName(string tag) => boxes.FirstOrDefault(t => t.TagName == tag);
@@ -338,8 +376,7 @@ namespace WpfFormsLib.forms
             if (n?.Attributes == null) return;
             foreach (XmlAttribute a in n.Attributes)
             {
-                var t = findTextBoxByTagName(a.Name);
-                if (t != null) set(t, a.Value);
+                if (findAtribByTagName(a.Name) is ITagableAttrib t) set(t, a.Value);
             }
         }
         public void clearTextBoxes()
@@ -360,6 +397,7 @@ namespace WpfFormsLib.forms
         {
             if (Excluded) return;
             w.WriteStartElement(TagName);
+            (proc as generic_nbo_oktmo)?.afterOpenTagWriting(w, this, TagName);
             writeContent(this, w, proc, log);
             proc?.beforeElementEnding(w, this);
             w.WriteEndElement();
@@ -369,14 +407,17 @@ namespace WpfFormsLib.forms
         internal static IEnumerable<UIElement> ownParts(DependencyObject d) =>
             LogicalTreeHelper.GetChildren(d).OfType<UIElement>().SelectMany(c => c is PanelMul || c is ITagableAttrib ? new[] { c } : ownParts(c));
 
-        /// <summary>Writes the boxes directly within d as attributes (the value the form gives, else the text), then each block within it.</summary>
+        /// <summary>
+        /// Writes the boxes and dates directly within d as attributes (named as the form names them, else
+        /// by TagName; the value the form gives, else the text), then each block within it.
+        /// </summary>
         internal static void writeContent(DependencyObject d, XmlTextWriter w, FormProcGeneric proc, StringBuilder log)
         {
             var parts = ownParts(d).ToList();
-            foreach (var t in parts.OfType<TextBox1>().Where(t => t.TagName != null))
+            foreach (var a in parts.OfType<ITagableAttrib>().Where(a => a.TagName != null))
             {
-                var v = (proc as generic_nbo)?.processAtrValue(t) ?? t.getText();
-                if (!string.IsNullOrWhiteSpace(v)) w.WriteAttributeString(t.TagName, v);
+                var v = (a is TextBox1 t ? (proc as generic_nbo)?.processAtrValue(t) : null) ?? a.getText();
+                if (!string.IsNullOrWhiteSpace(v)) w.WriteAttributeString((proc as generic_nbo_oktmo_kbk)?.processTagName(a) ?? a.TagName, v);
             }
             foreach (var p in parts.OfType<PanelMul>()) p.procTags(w, proc, log);
         }
@@ -453,7 +494,8 @@ namespace WpfFormsLib.forms
     public class generic_nbo_oktmo : generic_nbo
     {
         protected virtual string getRefContentPoMestu() => null;
-        protected virtual void afterOpenTagWriting(XmlTextWriter w, UIElement ui, string tag) { }
+        /// <summary>Called by PanelMul.procTags right after a block's element is opened.</summary>
+        protected internal virtual void afterOpenTagWriting(XmlTextWriter w, UIElement ui, string tag) { }
         protected virtual void setInitialDataToChild(PanelMul c, string nameRef) { }
     }
 
@@ -461,7 +503,8 @@ namespace WpfFormsLib.forms
     {
         protected virtual bool deleteRazdel(PanelMul pm, TabItem ti) => false;
         protected virtual string getReorgString() => null;
-        protected virtual string processTagName(ITagableAttrib a) => null;
+        /// <summary>The attribute name to write a box under, or null for its TagName.</summary>
+        protected internal virtual string processTagName(ITagableAttrib a) => null;
         protected virtual void afterChildClone(PanelMul p) { }
         protected virtual void beforeClearPanelSingle(PanelMul panelMul) { }
         protected virtual void writeExtraInfo(XmlTextWriter w) { }

@@ -96,44 +96,48 @@ namespace WpfFormsLib.forms
         protected string findAtribValueById(string id) => findFirstElementById<ITagableAttrib>(id)?.getText();
         protected string findAtribValueById(PanelMul p, string id) => Tree.all<ITagableAttrib>(p).FirstOrDefault(a => a.Id == id)?.getText();
 
-        // cloning: a page or block is copied with its boxes and nested blocks (same kind, Id and TagName), values empty
-        /// <summary>A copy of the block, put right after it when it stands in a panel.</summary>
+        // cloning: a page or block is copied whole (every element with its settings), its boxes' values empty
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, object> originals = new System.Runtime.CompilerServices.ConditionalWeakTable<object, object>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, string> headers = new System.Runtime.CompilerServices.ConditionalWeakTable<object, string>();
+
+        private static object originOf(object o) => originals.TryGetValue(o, out var x) ? x : o;
+
+        /// <summary>The place after o and the copies of the same original that follow it in l.</summary>
+        private static int afterCopies(System.Collections.IList l, object o)
+        {
+            int i = l.IndexOf(o);
+            while (i + 1 < l.Count && originOf(l[i + 1]) == originOf(o)) i++;
+            return i + 1;
+        }
+
+        /// <summary>A whole copy of e (written out as XAML and read back), its boxes' values empty, marked as a copy of e's original.</summary>
+        private static UIElement copyOf(UIElement e)
+        {
+            var c = (UIElement)System.Windows.Markup.XamlReader.Parse(System.Windows.Markup.XamlWriter.Save(e));
+            foreach (var a in Tree.all<ITagableAttrib>(c)) a.setText("");
+            originals.Add(c, originOf(e));
+            return c;
+        }
+
+        /// <summary>A copy of the block, put after it and its copies when it stands in a panel.</summary>
         public PanelMul clonePanelPure(PanelMul p)
         {
             var c = (PanelMul)copyOf(p);
-            if (p.Parent is Panel parent) parent.Children.Insert(parent.Children.IndexOf(p) + 1, c);
+            if (p.Parent is Panel parent) parent.Children.Insert(afterCopies(parent.Children, p), c);
             return c;
         }
 
-        private static UIElement copyOf(UIElement e)
-        {
-            var c = (UIElement)Activator.CreateInstance(e.GetType());
-            if (e is PanelMul p)
-            {
-                var m = (PanelMul)c;
-                (m.Id, m.TagName) = (p.Id, p.TagName);
-                var content = new StackPanel();
-                foreach (var x in PanelMul.ownParts(p)) content.Children.Add(copyOf(x));
-                m.Child = content;
-            }
-            else if (e is TextBox1 t)
-            {
-                var b = (TextBox1)c;
-                (b.Id, b.TagName, b.CanAC, b.MaxLength) = (t.Id, t.TagName, t.CanAC, t.MaxLength);
-            }
-            else if (e is DatePicker1 d)
-            {
-                var b = (DatePicker1)c;
-                (b.Id, b.TagName) = (d.Id, d.TagName);
-            }
-            return c;
-        }
-
-        /// <summary>A copy of the page, put right after it when add is given.</summary>
+        /// <summary>A copy of the page with a header of its own, put after it and its copies when add is given.</summary>
         protected TabItem clonePageByTabItem(TabItem ti, bool select, bool add)
         {
-            var t = new TabItem { Header = ti.Header, Content = clonePanelPure(getMainElementOfTabItemAsPanel(ti) ?? new PanelMul()) };
-            if (add) tab1?.Items.Insert(tab1.Items.IndexOf(ti) + 1, t);
+            var t = (TabItem)copyOf(ti);
+            if (headers.TryGetValue(ti, out var h))
+            {
+                t.Header = h;
+                headers.Add(t, h);
+            }
+            t.IsSelected = false;
+            if (add) tab1?.Items.Insert(afterCopies(tab1.Items, ti), t);
             if (select) t.IsSelected = true;
             return t;
         }
@@ -154,17 +158,18 @@ namespace WpfFormsLib.forms
             return l;
         }
         protected void updateTabsNumbers() { int i = 1; foreach (var t in tabs) t.Tag = i++; }
+        /// <summary>The page's own header followed by the OKTMO and counter.</summary>
         protected void updateHeaderWithOktmo(PanelMul p, string oktmo, string counter = null)
         {
             var ti = getTabItemByElement(p);
-            if (ti != null) ti.ToolTip = (oktmo + " " + counter).Trim();
+            if (ti != null) ti.Header = (headers.GetValue(ti, t => ((TabItem)t).Header as string ?? "") + " " + oktmo + " " + counter).Trim();
         }
 
         // values
         /// <summary>Sets a box from a file; a value is first handed to the form (processAtrValueBeforeSet), which may give another.</summary>
         protected void setValueAndStateToAtrib(ITagableAttrib a, string v) =>
-            (a as IEditableAtrib)?.setText(v == null ? v : (this as generic_nbo)?.processAtrValueBeforeSet(a, v, null) ?? v);
-        protected void setValueAndStateToAtrib(ITagableAttrib a, XmlNode n) => setValueAndStateToAtrib(a, n?.Attributes?[(a as TextBox1)?.TagName ?? a.Id]?.Value);
+            a?.setText(v == null ? v : (this as generic_nbo)?.processAtrValueBeforeSet(a, v, null) ?? v);
+        protected void setValueAndStateToAtrib(ITagableAttrib a, XmlNode n) => setValueAndStateToAtrib(a, n?.Attributes?[a.TagName ?? a.Id]?.Value);
         protected void setTextBoxInit(TextBox1 t) { }
         protected void setValuesToPanelWithStates(PanelMul p, XmlNode n) => p.setValsWithStates(n, setValueAndStateToAtrib);
         protected void setValuesToPanelWithStatesFull(PanelMul p, XmlNode n) => setValuesToPanelWithStates(p, n);
@@ -178,7 +183,12 @@ namespace WpfFormsLib.forms
             p.setValuesFromAtribs(n);
             foreach (XmlNode c in n.ChildNodes) sub(c, p);
         }
-        protected void xmlLoadAuto(XmlDocument doc) { foreach (var p in pages) p.setValuesFromAtribs(doc.DocumentElement); }
+        /// <summary>Loads each page as procTags writes it, from the first element of its TagName in the document.</summary>
+        protected void xmlLoadAuto(XmlDocument doc)
+        {
+            foreach (var p in pages.Where(p => p.TagName != null).ToList())
+                if (doc.GetElementsByTagName(p.TagName)[0] is XmlElement e) p.loadXml(e, setValueAndStateToAtrib, clonePanelPure);
+        }
         protected void reloadRefsOfPanels() { }
         protected void addRefFromClassif(TextBox1 t, object list, string refName, string id) { }
 
@@ -373,7 +383,9 @@ namespace WpfFormsLib.forms
             new PanelHierar { NodeElem = elem, Light = new PanelLight(this) { TagName = elem?.Attributes?["name"]?.Value }, DisplayName = elem?.Attributes?["name"]?.Value };
         protected TreeViewItem getTreeViewItemFromHierar(PanelHierar h)
         {
-            var t = new TreeViewItem { Header = new PanelTreeViewItem { Hierar = h } };
+            var header = new PanelTreeViewItem { Hierar = h };
+            header.setDisplay(h.DisplayName);
+            var t = new TreeViewItem { Header = header };
             h.ParentTreeViewItem = t;
             return t;
         }
