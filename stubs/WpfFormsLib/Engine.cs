@@ -344,7 +344,7 @@ namespace WpfFormsLib.forms
         public string findTextBoxValueByIdTrimmed(string id) => findTextBoxValueTrimmed(id);
         public string findTextBoxValueByIdTrimmedOrZero(string id) => string.IsNullOrEmpty(findTextBoxValueTrimmed(id)) ? "0" : findTextBoxValueTrimmed(id);
         public string findTextBoxValueByTagNameTrimmed(string tag) => findTextBoxByTagName(tag)?.getText();
-        public object findAtribByTagName(string tag) => Tree.all<ITagableAttrib>(this).FirstOrDefault(a => (a as TextBox1)?.TagName == tag || (a as DatePicker1)?.TagName == tag);
+        public object findAtribByTagName(string tag) => Tree.all<ITagableAttrib>(this).FirstOrDefault(a => a.TagName == tag);
         public List<ITagableAttrib> getAtribsById(string id) => Tree.all<ITagableAttrib>(this).Where(a => a.Id == id).ToList();
         public List<IEditableAtrib> getAllAtribs1() => Tree.all<IEditableAtrib>(this).ToList();
         public List<IEditableAtrib> getAllAtribsByTagName(string tag) => boxes.Where(t => t.TagName == tag).Cast<IEditableAtrib>().ToList();
@@ -365,7 +365,7 @@ namespace WpfFormsLib.forms
         {
             var a = findAtribByTagName(tag);
             if (a is TextBox1 t) { if (!ifAC || t.AC) t.setText(v); }
-            else if (a is DatePicker1 d) d.SelectedDate = DateTime.TryParse(v, out var dt) ? dt : (DateTime?)null;
+            else if (a is DatePicker1 d) d.setText(v);
         }
         public void setValuesFromAtribs(XmlNode n)
         {

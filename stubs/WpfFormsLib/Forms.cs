@@ -224,7 +224,7 @@ namespace WpfFormsLib.forms
         // errors
         protected void addError(List<ErrorItem> a, object el, params object[] text) => a.Add(new ErrorItem(el, string.Join(" ", text.Select(errText))));
         protected void addError(List<ErrorItem> a, object el, int level, params object[] text) => a.Add(new ErrorItem(el, string.Join(" ", text.Select(errText)), level));
-        private static string errText(object o) => o is ITagableAttrib t ? "<" + ((t as TextBox1)?.TagName ?? t.Id) + ">" : o?.ToString();
+        private static string errText(object o) => o is ITagableAttrib t ? "<" + (t.TagName ?? t.Id) + ">" : o?.ToString();
         protected void addErrorBothMustBe(List<ErrorItem> a, TextBox1 t1, TextBox1 t2)
         {
             if (t1.IsEmpty != t2.IsEmpty) addError(a, t1.IsEmpty ? t1 : t2, "должны быть заполнены оба поля");
