@@ -276,9 +276,9 @@ namespace ValmeVex
         /// <summary>
         /// Repeats the whole connect-and-setup sequence until a database user is found for the
         /// entered login. For SQL CE, setCurrentUser always returns true, so there the outer loop
-        /// runs once.
+        /// runs once. Returns false when connecting is cancelled or fails and the window closes.
         /// </summary>
-        void connecting(string connStrCuBase)
+        bool connecting(string connStrCuBase)
         {
             string connStrOriginal = connStrCuBase;
             while (true)
@@ -297,14 +297,14 @@ namespace ValmeVex
                         if(connStrCuBase=="CANCEL_CONNECT")
                         {
                             Close();
-                            return;
+                            return false;
 
                         }
                         if(connStrCuBase==null)
                         {
                             tell("Ошибка при подключении к БД. Программа будет закрыта.");
                             Close();
-                            return;
+                            return false;
                         }
 
                         sql.setConnectionStringAndCloseConn(connStrCuBase);
@@ -320,7 +320,7 @@ namespace ValmeVex
                             if (isCancelButton)
                             {
                                 Close();
-                                return;
+                                return false;
 
                             }
                             continue;
@@ -338,7 +338,7 @@ namespace ValmeVex
                     {
                         engineLib.runEx(e);
                         Close();
-                        return;
+                        return false;
                     }
                 }
                 if(sql.IsMSSQL)
@@ -402,7 +402,7 @@ namespace ValmeVex
                 bool u = setCurrentUser();
                 if (u)
                 {
-                    return;
+                    return true;
                 }
                 // The message is shown and the loop starts again from the password prompt, which
                 // lets the user try another login.
@@ -488,6 +488,7 @@ namespace ValmeVex
                     {
                         tell(string.Format("Запуск программы {0} невозможен", getProgName()));
                         Close();
+                        return;
                     }
                     log("версия " + engineLib.VerProg);
                     string connStrCuBase =getConnStr();
@@ -497,7 +498,7 @@ namespace ValmeVex
                     {
                         btnJournal.Visibility = Visibility.Hidden;
                     }
-                    connecting(connStrCuBase);
+                    if (!connecting(connStrCuBase)) return;
                     // Years are loaded before reloadall, because restoreComboBoxes selects the
                     // saved year by its text.
                     engineLib.loadYears(cbYear1);
@@ -929,6 +930,7 @@ namespace ValmeVex
             List<object> lst = abn.getEmploFullCollection();
             // An abonent with no employees is left alone.
             if (lst.Count == 0) return;
+            if (lst.Any(o => ((EmploItem)o).IsManager)) return;
             bool OK = false;
             bool shouldSet = false;
             for (int i = 0; i < lst.Count; i++)

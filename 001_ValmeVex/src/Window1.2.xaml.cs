@@ -736,8 +736,7 @@ namespace ValmeVex {
                 var isOnce = list1.Count == 1 && list1[0].Cat == PerCat.Единовременный;
                 var isManyOrOnce = isMany || isOnce;
 
-                // btnClone is set again below from IsCloneEnabled; that later call decides the
-                // state left on the button.
+                // btnClone is set again below, where IsCloneEnabled is added to this condition.
                 PanelNabivalka.setButtEnab(btnClone, fi.IsHasCorr && isManyOrOnce);
 
                 var canDel = fi.IsHasCorr;
@@ -751,7 +750,7 @@ namespace ValmeVex {
                     PanelNabivalka.setButtEnab(btnNew, fi.Proc.Dir.canBeCorrected && fi.Proc.IsCorrEnabled);
                 }
 
-                PanelNabivalka.setButtEnab(btnClone, fi.Proc.IsCloneEnabled);
+                PanelNabivalka.setButtEnab(btnClone, fi.IsHasCorr && isManyOrOnce && fi.Proc.IsCloneEnabled);
                 PanelNabivalka.setButtEnab(btnLoad, fi.Proc.IsImportEnabled);
                 
             }

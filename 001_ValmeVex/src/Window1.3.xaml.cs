@@ -604,6 +604,7 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
                 engineLib.log("начали start", false);
                 FrameworkElement fe;
                 Abonent abn = getSelectedAbn(false);
+                if (abn == null) return;
                 abn.initViaXml();
 
                 #region блокировки

@@ -84,7 +84,6 @@ namespace ValmeVex
                 var sum1 = getPanelNabivalka();
                 if (sum1 != null)
                 {
-                    deleteBlocking(sum1 as PanelNabivalka);
                     if (sum1.IsMody)
                     {
                         var pass = sum1.close_panel_Click(null, null);
@@ -94,6 +93,7 @@ namespace ValmeVex
                             return;
                         }
                     }
+                    deleteBlocking(sum1 as PanelNabivalka);
 
                     // Only hierarchical 2018 processors have a hierarchy panel; its width is
                     // written to the user-folder settings so the next session can restore it.

@@ -370,8 +370,9 @@ namespace ValmeVex
                 log("соединение с сервером MS SQL");
                 var conn = connFromCO;
                 // Each failed testConnection shows the error and asks for the login again. The
-                // loop ends only on a successful test or when the dialog is cancelled, which makes
-                // getConnStrWithPassword return null.
+                // loop ends on a successful test, when the dialog is cancelled, which makes
+                // getConnStrWithPassword return null, or when Windows authentication, which has
+                // no dialog, fails.
                 while (true)
                 {
                     string log;
@@ -390,6 +391,7 @@ namespace ValmeVex
                     {
                         string tell = String.Format("Ошибка соединения с БД: {0} Возможно, Вы ввели неправильный логин/пароль.", ex.Message);
                         WpfFormsLib.engineLib.tell(tell);
+                        if (isNtAutoriz) return null;
                         continue;
                     }
                     break;

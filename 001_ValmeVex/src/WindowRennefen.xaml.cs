@@ -328,17 +328,16 @@ namespace ValmeVex
 
                        int zz = sql.ExecuteNonQuery(sqql);
 
-
+                        refHelper.saveCustom();
                     }
                     catch (Exception exx)
                     {
-                        // A failure in the count or database step is reported, but the reference
-                        // is still saved and the list reloaded below.
+                        // A failure in the count or database step is reported and the reference
+                        // is not saved; the list is reloaded below from the files.
                         engineLib.runEx(exx);
                     }
 
 
-                    refHelper.saveCustom();
                     reloadAllAfterCustomRosstat();
                 }
 
@@ -524,7 +523,7 @@ namespace ValmeVex
             // selects the period-category list from mapPerCats.
             var ddd11 = (DIR_KEEPER)cf.Tag;
 
-            ff.dir = cf.ToString();
+            ff.dir = cf.Content.ToString();
 
             var z = ddd11.Dir.GetType();
 

@@ -144,12 +144,13 @@ namespace ValmeVex.forms
             
             // Live items enable edit, make-current, delete and restore. The next line sets restore
             // to the reverse, so it is on only for deleted items. Delete is then switched off for
-            // the current organisation. Example: abnCurrId is 5 and the selected item has Id 5 and
-            // is not deleted; edit and make-current are on, while restore and delete are off.
+            // deleted items and the current organisation. Example: abnCurrId is 5 and the selected
+            // item has Id 5 and is not deleted; edit and make-current are on, while restore and
+            // delete are off.
             setEnab(!ab.DateDeleted.HasValue);
 
             PanelNabivalka.setEnableToButtons(ab.DateDeleted.HasValue, btnRestore);
-            PanelNabivalka.setEnableToButtons(!(abnCurrId == ab.Id.GetValueOrDefault() && ab.Id.HasValue), btnDelete);
+            PanelNabivalka.setEnableToButtons(!ab.DateDeleted.HasValue && !(abnCurrId == ab.Id.GetValueOrDefault() && ab.Id.HasValue), btnDelete);
         }
 
         /// <summary>
@@ -230,12 +231,11 @@ namespace ValmeVex.forms
         private void edit_Click(object sender, RoutedEventArgs e)
         {
             runCurrAbn((Abonent a, int i) => {
-                // The returned value is not used. The list is refetched and the same index is
-                // selected again, which is the same row only if the order and count did not
-                // change.
+                // The returned value is not used. The list is refetched and the edited row is
+                // selected again by its Id.
                 var abn = WinOrganiz.editAbn(a, sql,this);
                 reload();
-                listView1.SelectedIndex = i;
+                listView1.SelectedItem = listView1.Items.Cast<Abonent>().FirstOrDefault(x => x.Id == a.Id);
             });
         }
 
@@ -286,6 +286,7 @@ namespace ValmeVex.forms
             var c = getFreshCombo(cbShowDeleted.IsChecked.GetValueOrDefault());
             
             listView1.ItemsSource = c.Items;
+            CollectionViewSource.GetDefaultView(listView1.ItemsSource).Filter = UserFilter;
             // The row is re-selected by Id rather than by reference, since the refetched items can
             // be different objects.
             if (sid != -1)
@@ -374,8 +375,7 @@ namespace ValmeVex.forms
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             // The default view is shared with the ListView, so its Filter hides rows there. reload
-            // replaces ItemsSource, which gives a new view, and this filter is applied to it only
-            // on the next text change.
+            // replaces ItemsSource, which gives a new view, and sets this filter on it too.
             var cv = (CollectionView)CollectionViewSource.GetDefaultView(listView1.ItemsSource);
             cv.Filter = UserFilter;
             cv.Refresh();

@@ -43,6 +43,7 @@ namespace ValmeVex.forms
                 {
                     cbType.SelectedItem = c;
                     cbType_SelectionChanged(null, null);
+                    cv.DateDeleted = dir.DateDeleted;
                     break;
                 }
             }
@@ -92,9 +93,9 @@ namespace ValmeVex.forms
 
         /// <summary>
         /// Fills and returns the prototype object held in the combo item itself, so repeated calls
-        /// return the same instance. DateDeleted is set only when the box is checked; an unchecked
-        /// box leaves any earlier value in place. createXml builds XML from the panels, and init
-        /// reloads the object from that XML.
+        /// return the same instance. A checked box keeps the card's deletion date, or sets the
+        /// current time when it had none; an unchecked box clears it. createXml builds XML from
+        /// the panels, and init reloads the object from that XML.
         /// </summary>
         public DirGeneric getFilledDir()
         {
@@ -102,7 +103,7 @@ namespace ValmeVex.forms
             dir.Name = tbName.Text;
             dir.Inn = tbInn.Text;
 
-            if (cbDeleted.IsChecked.GetValueOrDefault()) dir.DateDeleted = DateTime.Now;
+            if (cbDeleted.IsChecked.GetValueOrDefault()) dir.DateDeleted = dir.DateDeleted ?? DateTime.Now; else dir.DateDeleted = null;
            
             var l = getListPanels();
             dir.createXml(l);
