@@ -143,6 +143,11 @@ public class FormRulesTests
         a = args("", " ", null);
         Assert.Equal("[]", m.Invoke(new zppv(), a));
         Assert.False((bool)a[3]);
+
+        // the names are read from the section's ФИО, each part from its own element
+        var section = with(light("ЗППВ"), with(light("ФИО"), light("Фамилия", ("Фамилия", "Иванов")), light("Имя", ("Имя", "Иван")), light("Отчество", ("Отчество", "Петрович"))));
+        var s = typeof(zppv).GetMethod("getSpravkaInfo", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(new zppv(), new object[] { section });
+        Assert.Equal(new[] { "Иванов", "Иван", "Петрович" }, new[] { "Surname", "FirstName", "Otch" }.Select(n => s.GetType().GetProperty(n).GetValue(s)));
     }
 
     /// <summary>Runs the check method of the mineral tax declaration of the given version over the sections.</summary>
@@ -184,20 +189,18 @@ public class FormRulesTests
     [Fact]
     public void MineralTaxSection7CoalCoefficientRules()
     {
-        PanelLight coal508(string kodDpi, string kug) =>
-            with(light("ИсчУплНалУг", ("Куг", kug)), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi))));
-        PanelLight coal509(string kodDpi, string kug, bool excluded = false)
-        {
-            var s = with(light("ИсчУплНалУг", ("Куг", kug)), with(light("РасчНалВидУгл"), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi)))));
-            s.Excluded = excluded;
-            return s;
-        }
+        PanelLight excluded(PanelLight s, bool e) { s.Excluded = e; return s; }
+        PanelLight coal508(string kodDpi, string kug, bool excl = false) =>
+            excluded(with(light("ИсчУплНалУг", ("Куг", kug)), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi)))), excl);
+        PanelLight coal509(string kodDpi, string kug, bool excl = false) =>
+            excluded(with(light("ИсчУплНалУг", ("Куг", kug)), with(light("РасчНалВидУгл"), with(light("ДанДПИУг"), light("ДанДПИУгУч", ("КодДПИ", kodDpi))))), excl);
         PanelLight coal510(string koef, string kodSub) => with(light("ИсчУплНалУг", ("КодСуб", kodSub)), light("ПрЗначКоэф", ("ПрКоэф", koef)));
 
-        // 5.08: Куг is required with code 01150 and forbidden without it
+        // 5.08: Куг is required with code 01150 and forbidden without it, excluded sections skipped
         Assert.Single(ndpi(Ndpi508, "checkRazdel7", coal508("01150", "")));
         Assert.Single(ndpi(Ndpi508, "checkRazdel7", coal508("01100", "1.2")));
         Assert.Empty(ndpi(Ndpi508, "checkRazdel7", coal508("01150", "1.2")));
+        Assert.Empty(ndpi(Ndpi508, "checkRazdel7", coal508("01150", "", true)));
         // 5.09: only required, per coal kind, excluded sections skipped
         Assert.Single(ndpi(Ndpi509, "checkRazdel7", coal509("01150", "")));
         Assert.Empty(ndpi(Ndpi509, "checkRazdel7", coal509("01100", "1.2")));

@@ -177,7 +177,7 @@ namespace QuaroNia
 				PanelMul p2 = pm0.findPanelByTagName(st2);
 				p2.Excluded = !p.Excluded;
 			}
-			if (p.TagName == "ПолучОрг" || p.TagName == "ПолучИП")
+			else if (p.TagName == "ПолучОрг" || p.TagName == "ПолучИП")
 			{
 				PanelMul pm0 = CommonHelper.getFirstParentByType(p, typeof(PanelMul)) as PanelMul;
 				string st2 = p.TagName == "ПолучОрг" ? "ПолучИП" : "ПолучОрг";

@@ -538,7 +538,7 @@ true
 
         private void T001_LostFocus(object sender, RoutedEventArgs e) {
             var tb = sender as TextBox1;
-            tb.Text = String.Format("{0}", tb.Text.PadLeft(12, '0'));
+            if (tb.Text.Length > 0) tb.Text = String.Format("{0}", tb.Text.PadLeft(12, '0'));
         }
 
 

@@ -196,7 +196,7 @@ namespace QuaroNia
                     }
                     else
                     {
-                        d = Math.Round(d010 / 2.0) - d040part;
+                        d = Math.Round(d010 / 2.0, 0, MidpointRounding.AwayFromZero) - d040part;
                     }
 
                     t040.setCustomValue(getIntegerStr(d));

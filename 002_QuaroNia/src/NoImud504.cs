@@ -247,6 +247,7 @@ namespace QuaroNia
             {
                 var pPar = clonePanelPure(panelParent);
                 setValuesToPanelWithStatesFull(pPar, sumNals[i]);
+                OKATO_OKTMO(sumNals[i], pPar);
 
                 string kb = pPar.findTextBoxValueByIdTrimmed("tbKbk");
                 string okt = pPar.findTextBoxValueByIdTrimmed("tbOktmo1");
@@ -258,8 +259,6 @@ namespace QuaroNia
                 var p2 = clonePageByTabItem(page_2, false, true);
                 var p4 = clonePageByTabItem(page_4, false, true);
                 var p3 = clonePageByTabItem(page_3, false, true);
-
-                OKATO_OKTMO(sumNals[i], pPar);
 
                 xmlLoadParentAndChildren(sumNals[i], pPar, p2, p4, p3);
             }
@@ -310,6 +309,13 @@ namespace QuaroNia
             r2.Excluded = sn_r2 == null;
             r3.Excluded = sn_r3 == null;
             r4.Excluded = sn_r4 == null;
+            string kbk_ = XmlUtils.ReadAttr(snTemp, "КБК");
+            string oktmo_ = XmlUtils.ReadAttr(snTemp, "ОКТМО");
+            if (string.IsNullOrWhiteSpace(oktmo_)) oktmo_ = XmlUtils.ReadAttr(snTemp, "ОКАТО");
+            setKbkOktmo(r2, kbk_, oktmo_);
+            setKbkOktmo(r3, kbk_, oktmo_);
+            setKbkOktmo(r4, kbk_, oktmo_);
+
             if(r4.TagName == "ОбъектОблНал")
             {
                 string oktmo = r4.findTextBoxValueByIdTrimmed("lblOktmo");
@@ -326,13 +332,6 @@ namespace QuaroNia
                     }
                 }
             }
-
-            string kbk_ = XmlUtils.ReadAttr(snTemp, "КБК");
-            string oktmo_ = XmlUtils.ReadAttr(snTemp, "ОКТМО");
-            if (string.IsNullOrWhiteSpace(oktmo_)) oktmo_ = XmlUtils.ReadAttr(snTemp, "ОКАТО");
-            setKbkOktmo(r2, kbk_, oktmo_);
-            setKbkOktmo(r3, kbk_, oktmo_);
-            setKbkOktmo(r4, kbk_, oktmo_);
 
             xmlRazdel2Or3(sn_r2, r2);
             xmlRazdel4(sn_r4, r4);

@@ -344,7 +344,7 @@ namespace QuaroNia
                     }
                     else
                     {
-                        sum = 0;
+                        continue;
                     }
                 }
             }
@@ -373,7 +373,7 @@ namespace QuaroNia
                     }
                     else
                     {
-                        sum = 0;
+                        continue;
                     }
                 }
             }
@@ -1069,7 +1069,7 @@ namespace QuaroNia
 
         protected override void beforeClearPanelSingle(PanelMul panelMul)
         {
-            if (panelMul.Id == "parentOktmoMul")
+            if (panelMul.Id == "parentOktmoMul" && panelMul == getParentPanels()[0])
                 resetAndExludeRazdel2And3();
             else base.beforeClearPanelSingle(panelMul);
         }

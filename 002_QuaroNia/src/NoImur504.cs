@@ -169,7 +169,7 @@ namespace QuaroNia
                     }
                     else
                     {
-                        su2 = 0;
+                        continue;
                     }
                 }
             }
@@ -201,7 +201,7 @@ namespace QuaroNia
                     }
                     else
                     {
-                        su3 = 0;
+                        continue;
                     }
                 }
             }

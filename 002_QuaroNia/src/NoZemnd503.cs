@@ -301,7 +301,7 @@ namespace QuaroNia
 
             for (var i1 = 0; i1 < panelsRazd2.Count(); i1++)
             {
-                xmlRazdel2Or3(lst1[i1], panelsRazd2[i1]);
+                xmlRazdel2Or3(lst1.ElementAtOrDefault(i1), panelsRazd2[i1]);
             }
 
             // связываем разделы 1 и 2
@@ -376,7 +376,7 @@ namespace QuaroNia
             if (nL3 != null)
             {
                 var p1 = pOpr.findPanelByTagName("Льгот387_2Пл");
-                p1.setValsWithStates(nL3, setValueAndStateToAtrib);
+                setValsIfPanelExist(p1, nL3);
             }
 
             var nRN = n2.SelectSingleNode("СумНалИсчисл");

@@ -652,9 +652,12 @@ namespace QuaroNia.forms.fns.Boupr
 
             }
             w.WriteEndElement();
-            w.WriteStartElement("pz");
-            w.WriteString(tbSelect.Text);
-            w.WriteEndElement();
+            if (mapOuters.TryGetValue("Пояснения", out var pz))
+            {
+                w.WriteStartElement("pz");
+                w.WriteString(pz);
+                w.WriteEndElement();
+            }
         }
         public override void xmlLoadFromDoc(XmlDocument doc)
         {
@@ -667,6 +670,8 @@ namespace QuaroNia.forms.fns.Boupr
                     var tag = "Пояснения";
                     if (mapOuters.ContainsKey(tag)) mapOuters[tag] = xp.InnerText; else mapOuters.Add(tag, xp.InnerText);
                 }
+                foreach (XmlNode pril in doc.DocumentElement.SelectNodes("prils/pril"))
+                    mapOuters[pril.Attributes["name"].Value] = pril.Attributes["value"].Value;
             }
             if (!this.IsDatabaseSaveLoad)
             {

@@ -50,6 +50,7 @@ namespace QuaroNia.forms.fns.NoNdpi508 {
 		public virtual void checkRazdel7(List<PanelError> a) {
 			List<PanelLight> razds = getRazdelsByAbsoluteTag("ИсчУплНалУг");
 			foreach (PanelLight razd in razds) {
+				if (razd.Excluded) continue;
 				PanelLight dpiObj = razd.getPanelOwnByTagName("ДанДПИУг");
 				List<PanelLight> udpis = dpiObj.getPanelsOwnByTagNameFull("ДанДПИУгУч");
 				PanelAtrib kug = razd.getAtribByTagname("Куг");

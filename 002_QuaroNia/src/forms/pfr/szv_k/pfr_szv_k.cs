@@ -166,7 +166,7 @@ namespace QuaroNia.forms.pfr.szv_k
                     continue;
                 if (abn.isUl())
                 {
-                    if (abn.NaimOrgShort != null && !Regex.IsMatch(abn.NaimOrgShort, "[^a-zA-Z]"))
+                    if (abn.NaimOrgShort != null && Regex.IsMatch(abn.NaimOrgShort, "[a-zA-Z]"))
                     {
                         addError(a, pm, "Краткое наименование организации должно содержать только кириллические символы");
                     }
@@ -254,7 +254,7 @@ namespace QuaroNia.forms.pfr.szv_k
 
             struct_pfr = new StructXml();
             XmlNode vv = doc2.DocumentElement.SelectSingleNode("ПачкаВходящихДокументов");
-            struct_pfr.rootName = vv.LastChild.Name;
+            struct_pfr.rootName = vv?.LastChild?.Name;
         }
 
         public override List<ImportCheckItem> checkImportingFormat(XmlDocument doc)

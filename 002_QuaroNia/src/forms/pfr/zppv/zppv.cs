@@ -48,8 +48,8 @@ namespace QuaroNia.forms.pfr.zppv
         private SpravkaInfo getSpravkaInfo(PanelLight light)
         {
             PanelAtrib fam = light.findAtribByXpath("УТ2:ФИО/УТ2:Фамилия/@Фамилия");
-            PanelAtrib ima = light.findAtribByXpath("УТ2:ФИО/УТ2:Имя/@Фамилия");
-            PanelAtrib otch = light.findAtribByXpath("УТ2:ФИО/УТ2:Отчество/@Фамилия");
+            PanelAtrib ima = light.findAtribByXpath("УТ2:ФИО/УТ2:Имя/@Имя");
+            PanelAtrib otch = light.findAtribByXpath("УТ2:ФИО/УТ2:Отчество/@Отчество");
             SpravkaInfo p = new SpravkaInfo();
             p.Surname = fam.Value;
             p.FirstName = ima.Value;

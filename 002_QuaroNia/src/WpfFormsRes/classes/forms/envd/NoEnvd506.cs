@@ -114,7 +114,7 @@ namespace WpfFormsRes.classes.forms.envd
         /// </summary>
         protected void setValueToLine40(TextBox1 line40, double sum010, double calcVal)
         {
-            line40.setCustomValue(getIntegerStr(calcVal >= sum010 / 2.0 ? calcVal : Math.Round(sum010 / 2.0)));
+            line40.setCustomValue(getIntegerStr(calcVal >= sum010 / 2.0 ? calcVal : Math.Round(sum010 / 2.0, 0, MidpointRounding.AwayFromZero)));
         }
     }
 }
