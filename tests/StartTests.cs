@@ -12,7 +12,7 @@ public class StartTests
     public void TheStartupUriNamesACompiledWindow()
     {
         var app = new XmlDocument();
-        app.Load(Path.Combine(Path.GetDirectoryName(here()), "..", "001_ValmeVex", "src", "App.xaml"));
+        app.Load(Path.Combine(Path.GetDirectoryName(here()), "..", "ValmeVex", "src", "App.xaml"));
         var baml = Path.ChangeExtension(app.DocumentElement.GetAttribute("StartupUri").TrimStart('/'), ".baml").ToLowerInvariant();
 
         var exe = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ValmeVex.exe"));
