@@ -55,7 +55,7 @@ namespace ValmeVex
 
             showTitle(string.Format("[{0} {1}]"+ isupText, abn.Name, abn.Inn));
 
-            bool pass = setCurrentUser();
+            setCurrentUser();
 
         }
         //****************************************************************
@@ -241,19 +241,19 @@ namespace ValmeVex
         }
 
         /// <summary>
-        /// Runs new1 on the form selected in the list.
+        /// Runs newForm on the form selected in the list.
         /// </summary>
         void new_Click(object sender, RoutedEventArgs e)
         {
-            runCurrentForm((fi) => { new1(fi); }, false);
+            runCurrentForm((fi) => { newForm(fi); }, false);
         }
         
         /// <summary>
-        /// Creates the processor and starts it with action "NEW" through runForm1. The callback
+        /// Creates the processor and starts it with action "NEW" through runForm. The callback
         /// decides whether the form opens as a new correction, as a primary calculation, or not at
         /// all (CORR_DONTRUN).
         /// </summary>
-        void new1(FormInfo fi1)
+        void newForm(FormInfo fi1)
         {
 
 
@@ -263,7 +263,7 @@ namespace ValmeVex
 
 
 
-                runForm1(fi1, pro, "NEW", getLoginAndWorkstationAndPeriod(fi1), (fi) =>
+                runForm(fi1, pro, "NEW", getLoginAndWorkstationAndPeriod(fi1), (fi) =>
                 {
                     // A non-null last date means the form is already saved for this period, so a
                     // correction is created. Its default number is CorrMax + 1, capped at 999. For
@@ -284,7 +284,7 @@ namespace ValmeVex
                         {
                             // The processor is flagged as a new correction only when the user did
                             // not cancel; a cancel still returns CorrInfo(CORR_CANCEL) for
-                            // runForm1 to handle.
+                            // runForm to handle.
                             if (pro is proc2018_hierar)
                             {
                                 (pro as proc2018_hierar).IsNewCorr = true;
@@ -334,12 +334,12 @@ namespace ValmeVex
         /// <summary>
         /// Opens the current correction of a saved form with action "CHANGE".
         /// </summary>
-        void edit2(FormInfo fi1)
+        void editForm(FormInfo fi1)
         {
             try
             {
                 FormProcGeneric pro = fi1.createProcessor();
-                runForm1(fi1, pro, "CHANGE", getLoginAndWorkstationAndPeriod(fi1), (fi) => new CorrInfo(fi.Corr));
+                runForm(fi1, pro, "CHANGE", getLoginAndWorkstationAndPeriod(fi1), (fi) => new CorrInfo(fi.Corr));
             }
             catch (Exception e)
             {
@@ -405,13 +405,13 @@ namespace ValmeVex
             engineLib.tell("Не выбрана форма");
         }
         /// <summary>
-        /// Runs edit2 on the form selected in the list.
+        /// Runs editForm on the form selected in the list.
         /// </summary>
         void edit_Click(object sender, RoutedEventArgs e)
         {
             
 
-            runCurrentForm((fi) => { edit2(fi); }, false);
+            runCurrentForm((fi) => { editForm(fi); }, false);
         }
 
         /// <summary>
@@ -720,7 +720,7 @@ namespace ValmeVex
         /// <summary>
         /// выход
         /// </summary>
-        private void Button_Click_5(object sender, RoutedEventArgs e)
+        private void exit_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }

@@ -176,15 +176,6 @@ namespace ValmeVex
         private void  createStubRefCustom(string fnREf)
         {
             //не стал делать на рефхелпере, хоть и проще было бы
-            string emptyCount = @"<?xml version=""1.0"" encoding=""utf-8""?>
-<ref>
-    <DirFns></DirFns>
-    <DirPfr></DirPfr>
-    <DirFss></DirFss>
-    <DirRS count=""0"" ></DirRS>
-</ref>
-";
-            
             string empty = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <ref count=""0"" >
     
@@ -580,9 +571,6 @@ namespace ValmeVex
         /// </summary>
         private void showSvejie_Click(object sender, RoutedEventArgs e)
         {
-            //тест позиции в нумерации котегорий
-            var ff = new PeriodInfo( PeriodItem.parse("kvartal_1"), 2017);
-            int indexInCat = 1;
 
 
             try

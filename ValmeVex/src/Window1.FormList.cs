@@ -4,7 +4,7 @@
  * are loaded into combo boxes as DIR_KEEPER tags holding a DirGeneric instance and its ProcInfo
  * list. runList calls loadFormsFromDB, which rebuilds the shared listFormInfo from the form,
  * history and lastcorr tables before the list view is filled and the direction's licence is shown.
- * Selecting a form sets button states through setToolBarsDependOfCurFormInfo, and runForm1 asks a
+ * Selecting a form sets button states through setToolBarsDependOfCurFormInfo, and runForm asks a
  * callback for a correction number before calling start. saveSettings writes the current
  * selections and connection strings back through engineLib.settHelper and settLocal.
  */
@@ -186,7 +186,7 @@ namespace ValmeVex {
 
 
         private void offer() {
-            var abn = addAbn(this);
+            addAbn(this);
         }
 
         /// <summary>
@@ -320,7 +320,6 @@ namespace ValmeVex {
         /// argument.
         /// </summary>
         private void setPicFromFile(Button b, string s, MenuItem mnu = null) {
-            var t = typeof(FormProcGeneric);
             var gg = PanelNabivalka.setPic1(b, s);
             setPicGG(b, gg, mnu);
         }
@@ -786,7 +785,7 @@ namespace ValmeVex {
         /// number, then calls start. Exceptions go to runEx, and the cursor is reset to Arrow on
         /// every exit path, early returns included.
         /// </summary>
-        private void runForm1(FormInfo fi, FormProcGeneric proc, string logmode, string logandwork, Func<FormInfo, CorrInfo> getCorr) {
+        private void runForm(FormInfo fi, FormProcGeneric proc, string logmode, string logandwork, Func<FormInfo, CorrInfo> getCorr) {
             try {
                 if(fi.ProcInfo is ProcInfoRosstat)
                 {
@@ -907,8 +906,6 @@ namespace ValmeVex {
             if(abonent_current != null)
                 abn_filter = " fh_abn_id=" + abonent_current.Id.ToString();
 
-            var s_period = per_info.getFull();
-
             var sql2a = string.Format("select * from history where {0} and fh_date_delete is null "
                 , abn_filter
             );
@@ -1019,8 +1016,6 @@ namespace ValmeVex {
             // Runs after every FormInfo has been built and linked to its ProcInfo.
             refHelper.calcNewEngine();
 
-            var errors11 = errors1;
-            var errInd1 = indexErr;
             setOldToRS();
 
             engineLib.log("Закончили загрузку форм..., " + (DateTime.Now - dt1).ToString());

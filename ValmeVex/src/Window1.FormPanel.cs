@@ -478,7 +478,6 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
             int i = sql.ExecuteNonQuery(string.Format("insert into [DOC_BLOCKINGS] ([BLK_DOC_ID],[BLK_USER_ID],[BLK_TIME],[BLK_OPERATION]) values ('{0}', '{1}', getdate(), '{2}')", escapeSql(doc_id), engineLib.user_cu.Id, escapeSql(login)));
             if (i > 0)
             {
-                var typ = sql.Identity.GetType();
                 if (sql.Identity is decimal)
                 {
                     decimal a = (decimal)sql.Identity;
@@ -747,7 +746,7 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
                 int blockId = pn.BlockId;
                 if (sql.IsMSSQL && blockId != -1)
                 {
-                    int i = sql.ExecuteNonQuery(string.Format("delete from [DOC_BLOCKINGS] where BLK_ID={0}", blockId));
+                    sql.ExecuteNonQuery(string.Format("delete from [DOC_BLOCKINGS] where BLK_ID={0}", blockId));
                 }
                 pn.setBlockId(-1, sql);
             }
@@ -772,11 +771,9 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
             pn.OnCloseForm = null;
 
 
-            string tc1 = engineLib.abnCurr.Taxcode1;
-            string tc2 = pn.getProc().getAbn().Taxcode1;
             showCurrAbonent(pn.getProc().getAbn());
 
-            WpfFormsLib.forms.FormProcGeneric fp = (pn.getProc() as WpfFormsLib.forms.FormProcGeneric);
+            WpfFormsLib.forms.FormProcGeneric fp = pn.getProc();
             
             var prHiet = (fp as WpfFormsLib.forms.proc2018_hierar);
             if (prHiet != null)
@@ -967,7 +964,7 @@ values ('{0}', NULL,  '{1}', getdate(), NULL )";
         /// Adds a fixed test organisation under DirFns straight to the database, without refreshing
         /// the list or changing the current abonent.
         /// </summary>
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void addTestAbonent_Click(object sender, RoutedEventArgs e)
         {
             var abn2 = new WpfFormsLib.classes.Abonent(new DirFns());
             abn2.NaimOrg = "Тестовый юрик";

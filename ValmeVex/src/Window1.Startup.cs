@@ -86,11 +86,6 @@ namespace ValmeVex
             {
             }
 
-            var v1 = 2.1f;
-            var c = Math.Truncate(v1);
-            var str18 = getHexByDec("100 56 36");
-            var str11811 = getHexByDec("162 68 40");
-            
             if (!engineLib.IsDevMode) return;
         }
 
@@ -230,10 +225,6 @@ namespace ValmeVex
                 colUserName.Width = 0;
                 tbRefreshList.Visibility = System.Windows.Visibility.Hidden;
             }
-            long x = 999999999999;
-            long y = 999999999999;
-            long xy = x + y;
-            var r = 1;
             // Menu items are taken out of the tab order, so keyboard tabbing moves only between
             // the working controls.
             CommonWpfLib.utils.CommonHelper.processChildren3(this, (d) =>
@@ -243,7 +234,6 @@ namespace ValmeVex
 
         
             grid2.Visibility = Visibility.Hidden;
-            int colsCount = listView1.GridView.Columns.Count;
             listView1.setColsClickers();
             // The list view calls back into the window to learn which directory is selected in
             // cbDir1.
@@ -601,8 +591,8 @@ namespace ValmeVex
 
             }
             restoreComboBoxes(typeInKoBase);
-            int formsCount=loadFormsFromDB();
-            int result=loadFormsToDB();
+            loadFormsFromDB();
+            loadFormsToDB();
             isLoadingProg = false;
             refreshList();
         }
@@ -716,7 +706,6 @@ namespace ValmeVex
         /// </summary>
         private void getPerCatsForDirs()
         {
-            List<ProcInfo> lstPis = refHelper.getProcInfoList();
             mapPerCats = new Dictionary<Type, List<PerCat>>();
             foreach (DirGeneric dg in engineLib.listDirs)
             {
@@ -1009,7 +998,7 @@ namespace ValmeVex
         /// Returns the byte length of the object's BinaryFormatter serialization; an object that
         /// cannot be serialized makes Serialize throw.
         /// </summary>
-        private long sz(object o)
+        private long getSerializedSize(object o)
         {
             long z = 0;
             using (Stream s = new MemoryStream())

@@ -298,7 +298,6 @@ namespace ValmeVex
                 // reporting database.
                 if(isForKO)
                     sqlPars.setExtraText(txt);
-                var brush = WpfFormsLib.engineLib.getResource("brushToolBar");
                 sqlPars.setBottomBrush(null);
                 sqlPars.Owner = this;
                 ConnHelper ch = new ConnHelper(conn);

@@ -82,17 +82,11 @@ namespace WpfFormsLib
 
         public static void setIconAndBackground(Window w) => setIcon(w);
 
-        public static object getResource(string key) => Application.Current?.TryFindResource(key);
-
         /// <summary>Shows the group's elements only in dev mode.</summary>
         public static void setVisToGroup(params UIElement[] els)
         {
             foreach (var e in els) e.Visibility = IsDevMode ? Visibility.Visible : Visibility.Collapsed;
         }
-
-        /// <summary>"100 56 36" gives "64 38 24".</summary>
-        public static string getHexByDec(string s) =>
-            string.Join(" ", s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(a => int.Parse(a).ToString("X2")));
 
         /// <summary>The local database named by the first line of CU\conn.txt; a Jet provider means Jet.</summary>
         public static DinamicSQLGeneric getSql()

@@ -39,7 +39,7 @@ namespace ValmeVex.forms {
             DialogResult = true;
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e) {
+        private void close_Click(object sender, RoutedEventArgs e) {
             DialogResult = false;
         }
 
