@@ -32,8 +32,6 @@ namespace QuaroNia {
         }
 
         protected override string getHashtagForKbk() {
-            var s = base.getHashtagForKbk();
-
             return "dohinorg";
         }
 
@@ -592,7 +590,6 @@ true
         }
 
         protected override string getRefContentPeriods() {
-            FormInfo a = FormInfo;
             if (FormInfo.PeriodOnForm.Period.Cat == PerCat.KVARTAL) {
                 return getPerContKvart();
             } else {

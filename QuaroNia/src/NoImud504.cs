@@ -559,8 +559,7 @@ namespace QuaroNia
                 double d = FormProcGeneric.getDoubleOrZero(d_s);
                 double Rn = a - (b + c);
                 double Rn1 = a - c;
-                double rRes = 0;
-                rRes = Math.Min(Rn1, d);
+                double rRes = Math.Min(Rn1, d);
                 if (isKod4)
                 {
                     R += rRes;

@@ -103,7 +103,6 @@ namespace QuaroNia
         }
         protected override string getHashtagForKbk()
         {
-            string tagSearchMain = base.getHashtagForKbk();
             return "imur";
         }
         protected override void loadReferences()

@@ -10,7 +10,6 @@ using WpfFormsLib.classes;
 using WpfFormsLib.classes.nabivalka;
 using WpfFormsLib.classes.nabivalka.panelext;
 using WpfFormsLib.forms;
-using System.Linq;
 using WpfFormsLib.classes.procInfos;
 using System.Windows.Media.Animation;
 
@@ -492,8 +491,7 @@ namespace QuaroNia
             {
                 return sarr1;
             }
-            int n = 0;
-            n = PeriodItem.getIndexOfPeriod(FormInfo.PeriodOnForm.Period);
+            int n = PeriodItem.getIndexOfPeriod(FormInfo.PeriodOnForm.Period);
             List<string> resList = new List<string>();
             if (n > sa.Length - 1)
             {

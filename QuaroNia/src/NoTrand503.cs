@@ -70,7 +70,6 @@ namespace QuaroNia
 			base.loadReferences();
 
 			page1 = getMainElementOfTabItemByIndexAsPanelMul(1);
-			var page2 = getMainElementOfTabItemByIndexAsPanelMul(2);
 
 			panelParent = page1.findPanelByTagName("СумПУ");
 		}
@@ -682,9 +681,6 @@ namespace QuaroNia
 		protected virtual void calc_razdel1()
 		{
 			
-			var fstPage = findFirstPanelMulById("razdel1");
-			var p1Mul = findPanelMulById(fstPage, "parentOktmoMul");
-
 			var p2Mul = findPanelMulById("oktmoChild");
 
 			for (int i = 0; i < p2Mul.Length; i++)
@@ -727,8 +723,6 @@ namespace QuaroNia
 				var value2 = Math.Round( multiElemsInArray(elems2) ,0, MidpointRounding.AwayFromZero)   ;
 				
 				var atr2 = p2Mul[i].findTextBoxById("КодОсвНал");
-				var atr3 = p2Mul[i].findTextBoxById("КодУменСум");
-				var atr4 = p2Mul[i].findTextBoxById("КодСнижСтав");
 				var atr5 = p2Mul[i].findTextBoxById("СумОсвНал");
 				var atr6 = p2Mul[i].findTextBoxById("СумУменСум");
 				var atr7 = p2Mul[i].findTextBoxById("СумСнижСтав");

@@ -157,7 +157,6 @@ namespace QuaroNia
 
         protected override String getHashtagForKbk()
         {
-            String res = base.getHashtagForKbk();
             return "vodanal";
         }
 

@@ -46,7 +46,6 @@ namespace QuaroNia
 
         protected override string getHashtagForKbk()
         {
-            var s = base.getHashtagForKbk();
             return "zemnd";
         }
 

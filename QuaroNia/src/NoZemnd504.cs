@@ -104,7 +104,6 @@ namespace QuaroNia
             foreach (var tb in panels2)
             {
                 var t7 = tb.findTextBoxById("КодНалЛьгот");
-                var t71 = tb.findTextBoxById("КодНалЛьгот1");
                 var t72 = tb.findTextBoxById("КодНалЛьгот2");
                 var t73 = tb.findTextBoxById("КодНалЛьгот3");
                 var t74 = tb.findTextBoxById("КодНалЛьгот4");
@@ -122,7 +121,6 @@ namespace QuaroNia
                 var t93 = tb.findTextBoxById("СумЛьг3");
                 var t94 = tb.findTextBoxById("СумЛьг4");
                 var t43 = tb.findTextBoxById("СумНеОбл");
-                var t431 = tb.findTextBoxById("СумНеОбл1");
                 var t510 = tb.findTextBoxById("ДоляПлЗУ");
                 var t511 = tb.findTextBoxById("ДоляЗУ");
                 var mvl = tb.findTextBoxById("КолМесВлЗУ");

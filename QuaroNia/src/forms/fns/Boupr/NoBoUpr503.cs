@@ -423,8 +423,6 @@ namespace QuaroNia.forms.fns.Boupr
             base.xmlLoadFromDoc(doc);
             this.curTreeViewItem = header.Hierar.ParentTreeViewItem;
             header.Hierar.Light.Excluded = false;
-            var curL = (curTreeViewItem.Header as PanelTreeViewItem).Hierar.Light;
-            var parL = header.Hierar.Parent.Light;
             this.getCurrentPanelMul().Excluded = false;
             this.curTreeViewItem.IsExpanded = true;
             
@@ -637,10 +635,10 @@ namespace QuaroNia.forms.fns.Boupr
         private Button btnLoad = null;
         protected override Action<XmlTextWriter> getWriteExtraDataMethod()
         {
-            if (this.IsDatabaseSaveLoad) return wwww;
+            if (this.IsDatabaseSaveLoad) return writeAttachments;
             return null;
         }
-        private void wwww(XmlTextWriter w)
+        private void writeAttachments(XmlTextWriter w)
         {
             w.WriteStartElement("prils");
             foreach(var kvp in mapOuters)

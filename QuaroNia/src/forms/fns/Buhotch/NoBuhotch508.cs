@@ -626,8 +626,6 @@ namespace QuaroNia.forms.fns.Buhotch
 
             curTreeViewItem = ppp.Hierar.ParentTreeViewItem;
             ppp.Hierar.Light.Excluded = false;
-            var pLt23 = (curTreeViewItem.Header as PanelTreeViewItem).Hierar.Light;
-            var pLt24 = ppp.Hierar.Parent.Light;
 
             
             getCurrentPanelMul().Excluded = false;
@@ -791,11 +789,11 @@ namespace QuaroNia.forms.fns.Buhotch
         protected override Action<XmlTextWriter> getWriteExtraDataMethod()
         {
             if (IsDatabaseSaveLoad)
-                return wwww;
+                return writeAttachments;
             return null;
         }
 
-        void wwww(XmlTextWriter w)
+        void writeAttachments(XmlTextWriter w)
         {            
             w.WriteStartElement("prils");
             foreach(var pair in mapOuters)

@@ -828,13 +828,13 @@ namespace QuaroNia.forms.fns.Buhotch
         protected override Action<System.Xml.XmlTextWriter> getWriteExtraDataMethod()
         {
             if (this.IsDatabaseSaveLoad)
-                return wwww;
+                return writeAttachments;
             return null;
         }
 
 
 
-        void wwww(System.Xml.XmlTextWriter w)
+        void writeAttachments(System.Xml.XmlTextWriter w)
         {
             w.WriteStartElement("prils");
 

@@ -140,7 +140,6 @@ namespace QuaroNia.forms.pfr.szv_k
 
         public override Dictionary<string, object> getDataForChildWindow(FrameworkElement fe)
         {
-            int idx = tab1.SelectedIndex;
             TabItem ti = FormProcGeneric.getTabItemByElement(fe);
             var textBox1 = findAtribById(ti, "Krim", true);
             Dictionary<string, object> ret = new Dictionary<string, object>();
@@ -155,7 +154,6 @@ namespace QuaroNia.forms.pfr.szv_k
             PanelMul p1 = getRazdelByTagName(tab1, "ПериодРаботы");
             if (p1 != null)
             {
-                var mapForChildWin1 = mapForChildWin;
                 checkDates(a, p1);
             }
             // второй раздел
@@ -311,7 +309,6 @@ namespace QuaroNia.forms.pfr.szv_k
 
         public override string getFilename()
         {
-            var abn0 = abn;
             var i = FormInfo.Corr + 1;
             /*
                Файл загрузки 
@@ -336,14 +333,14 @@ namespace QuaroNia.forms.pfr.szv_k
             panelFirst = this.pageFirst as PanelMul;
         }
 
-        void write1(XmlTextWriter w, string s, string v)
+        void writeElement(XmlTextWriter w, string s, string v)
         {
             w.WriteStartElement(s);
             w.WriteString(v);
             w.WriteEndElement();
         }
 
-        string Q(string s)
+        string escapeXml(string s)
         {
             if (s.Contains("&"))
                 s = s.Replace("&", "&amp;");
@@ -359,22 +356,22 @@ namespace QuaroNia.forms.pfr.szv_k
             base.beginInfo(w);
 
             // xmlns = "http://schema.pfr.ru"
-            write1(w, "ИмяФайла", getFilename());
+            writeElement(w, "ИмяФайла", getFilename());
             w.WriteStartElement("ЗаголовокФайла");
-            write1(w, "ВерсияФормата", "07.00");
-            write1(w, "ТипФайла", "ВНЕШНИЙ");
+            writeElement(w, "ВерсияФормата", "07.00");
+            writeElement(w, "ТипФайла", "ВНЕШНИЙ");
             w.WriteStartElement("ПрограммаПодготовкиДанных");
-            write1(w, "НазваниеПрограммы", engineLib.getProgName());
+            writeElement(w, "НазваниеПрограммы", engineLib.getProgName());
             if (engineLib.VerProg != "")
             {
-                write1(w, "Версия", engineLib.VerProg.Substring(3));
+                writeElement(w, "Версия", engineLib.VerProg.Substring(3));
              }
             else
             {
-                write1(w, "Версия", "1.0.0.0");
+                writeElement(w, "Версия", "1.0.0.0");
             }
             w.WriteEndElement();
-            write1(w, "ИсточникДанных", "СТРАХОВАТЕЛЬ");
+            writeElement(w, "ИсточникДанных", "СТРАХОВАТЕЛЬ");
             w.WriteEndElement();
             int i = FormInfo.Corr + 1;
             if (abn.isUl())
@@ -389,8 +386,8 @@ namespace QuaroNia.forms.pfr.szv_k
                 string s4 = s3.Replace("<Основной></Основной>", "<Основной>" + (i).ToString("00000") + "</Основной>");
                 string s5 = s4.Replace("<Количество></Количество>", "<Количество>" + tab1.Items.Count.ToString() + "</Количество>");
                 string s666 = s5.Replace("<ДатаСоставления></ДатаСоставления>", "<ДатаСоставления>" + DateTime.Now.ToString("dd.MM.yyyy") + "</ДатаСоставления>");
-                string s6 = s666.Replace("<НаименованиеОрганизации></НаименованиеОрганизации>", "<НаименованиеОрганизации>" + Q(getName())+ "</НаименованиеОрганизации>");
-                string s7 = s6.Replace("<НаименованиеКраткое></НаименованиеКраткое>", "<НаименованиеКраткое>" + Q(getName2()) + "</НаименованиеКраткое>");
+                string s6 = s666.Replace("<НаименованиеОрганизации></НаименованиеОрганизации>", "<НаименованиеОрганизации>" + escapeXml(getName())+ "</НаименованиеОрганизации>");
+                string s7 = s6.Replace("<НаименованиеКраткое></НаименованиеКраткое>", "<НаименованиеКраткое>" + escapeXml(getShortName()) + "</НаименованиеКраткое>");
                 w.WriteRaw(s7 + "\r\n");
             }
             else
@@ -404,8 +401,8 @@ namespace QuaroNia.forms.pfr.szv_k
                 string s4 = s3.Replace("<Основной></Основной>", "<Основной>" + (i).ToString("00000") + "</Основной>");
                 string s5 = s4.Replace("<Количество></Количество>", "<Количество>" + tab1.Items.Count.ToString() + "</Количество>");
                 string s666 = s5.Replace("<ДатаСоставления></ДатаСоставления>", "<ДатаСоставления>" + DateTime.Now.ToString("dd.MM.yyyy") + "</ДатаСоставления>");
-                string s6 = s666.Replace("<НаименованиеОрганизации></НаименованиеОрганизации>", "<НаименованиеОрганизации>" + Q(getName()) + "</НаименованиеОрганизации>");
-                string s7 = s6.Replace("<НаименованиеКраткое></НаименованиеКраткое>", "<НаименованиеКраткое>" + Q(getName2()) + "</НаименованиеКраткое>");
+                string s6 = s666.Replace("<НаименованиеОрганизации></НаименованиеОрганизации>", "<НаименованиеОрганизации>" + escapeXml(getName()) + "</НаименованиеОрганизации>");
+                string s7 = s6.Replace("<НаименованиеКраткое></НаименованиеКраткое>", "<НаименованиеКраткое>" + escapeXml(getShortName()) + "</НаименованиеКраткое>");
                 w.WriteRaw(s7 + "\r\n");
             }
         }
@@ -424,7 +421,7 @@ namespace QuaroNia.forms.pfr.szv_k
 
             return ss;
         }
-        string getName2()
+        string getShortName()
         {
             string ss = "";
             if (abn.isUl())
@@ -446,7 +443,6 @@ namespace QuaroNia.forms.pfr.szv_k
             {
                 var panos = findPanelMulByTagname(tab1, "КОНВЕРТАЦИЯ");
                 var nomer1 = findAtribByIdFreeExt(panelFirst, "date");
-                var date0 = nomer1 as DatePicker1;
                 if (nomer1.getText() == "")
                 {
                     setCustomValuesToFormAnyWay("date", DateTime.Now.ToString("yyyy-MM-dd"));
